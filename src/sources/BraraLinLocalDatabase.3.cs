@@ -1,6 +1,5 @@
 using System;
 using System.Data.SqlClient;
-using System.Data.SqlServerCe;
 using System.Text;
 using System.Collections.Generic;
 using System.Windows.Forms;
@@ -14,7 +13,7 @@ namespace QuaviZo.sources
     /// error field and goes to the debug log, and error is never cleared on success, so it may hold
     /// a message from an earlier call.
     /// </summary>
-    public class BraraLinLocalDatabase
+    public partial class BraraLinLocalDatabase
     {
         public string myConnectionString;
         public string myConnectionStringRead;
@@ -24,6 +23,14 @@ namespace QuaviZo.sources
         /// </summary>
         public string error;
         masterTELREVEXClass TELREVEX;
+        masterTELREVEXClass TVT { get { return TELREVEX; } }
+
+        public BraraLinLocalDatabase(masterTELREVEXClass logger, string connectionString, string connectionStringRead)
+        {
+            TELREVEX = logger;
+            myConnectionString = connectionString;
+            myConnectionStringRead = connectionStringRead;
+        }
 
 
         // *********************************

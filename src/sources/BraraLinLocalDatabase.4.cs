@@ -6,7 +6,6 @@ using System.Linq;
 using System.Web;
 
 using System.Text;
-using WinProps;
 using Newtonsoft.Json;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Drive.v2;

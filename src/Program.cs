@@ -1,0 +1,11 @@
+using System;
+
+namespace TVTBooking2
+{
+    static class Program
+    {
+        static void Main(string[] args)
+        {
+        }
+    }
+}

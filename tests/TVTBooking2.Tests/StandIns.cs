@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+using QuaviZo.sources;
+using SqlServerStandIn;
+
+namespace TVTBooking2.Tests
+{
+    /// <summary>Starts the SQL Server stand-in once, on a free port, over a fresh data folder.</summary>
+    public static class StandIns
+    {
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "tvtbooking2-tests-" + Guid.NewGuid().ToString("N"));
+        static TdsServer sql;
+
+        public static string ConnectionString(string database)
+        {
+            lock (Folder)
+            {
+                if (sql == null)
+                {
+                    sql = new TdsServer(Path.Combine(Folder, "sqlserver"), 0);
+                    sql.Start();
+                }
+            }
+            return "Data Source=127.0.0.1," + sql.Port + ";Initial Catalog=" + database + ";User ID=sa;Password=standin;";
+        }
+
+        /// <summary>A data layer over a new, empty database with the schema created.</summary>
+        public static BraraLinLocalDatabase NewLocalDatabase(masterTELREVEXClass logger = null)
+        {
+            string cs = ConnectionString("local" + Guid.NewGuid().ToString("N"));
+            BraraLinLocalDatabase db = new BraraLinLocalDatabase(logger ?? new masterTELREVEXClass(), cs, cs);
+            db.updateDatabaseDefinition();
+            return db;
+        }
+    }
+}
