@@ -425,7 +425,7 @@ namespace QuaviZo.sources
 			System.Data.SqlClient.SqlConnection myConnection = null;
 			var myDuration = (Environment.TickCount & Int32.MaxValue);
 			try {
-				myConnection = new System.Data.SqlClient.SqlConnection(myConnectionStringRead);
+				myConnection = new System.Data.SqlClient.SqlConnection(myConnectionString);
 				if (myConnection != null) {
 					myConnection.Open();
 					updateScheduleLastModifiedSQL(ref myConnection, id, dt);
@@ -512,7 +512,7 @@ namespace QuaviZo.sources
 			System.Data.SqlClient.SqlConnection myConnection = null;
 			var myDuration = (Environment.TickCount & Int32.MaxValue);
 			try {
-				myConnection = new System.Data.SqlClient.SqlConnection(myConnectionStringRead);
+				myConnection = new System.Data.SqlClient.SqlConnection(myConnectionString);
 				if (myConnection != null) {
 					myConnection.Open();
 					if (mySchedule.CompteurS == 0) {

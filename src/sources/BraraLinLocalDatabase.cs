@@ -367,7 +367,7 @@ namespace QuaviZo.sources
             }
         }
         /// <summary>
-        /// Mode 0 deletes by user, mode 1 by id and type, and mode 2 deletes every statistics row.
+        /// Mode 0 deletes by user, mode 1 by id (logsStats has no type column), and mode 2 deletes every statistics row.
         /// </summary>
         public void logsStatsDeleteSQL(SqlConnection myConnection, Int32 id, Int32 type, Int32 mode)
         {
@@ -380,7 +380,7 @@ namespace QuaviZo.sources
                         myCommand = "DELETE FROM logsStats WHERE (((logsStats.idUser)=@id));";
                         break;
                     case 1:
-                        myCommand = "DELETE FROM logsStats WHERE (((logsStats.id)=@id) AND ((logsStats.type)=@type));";
+                        myCommand = "DELETE FROM logsStats WHERE (((logsStats.id)=@id));";
                         break;
                     case 2:
                         myCommand = "DELETE FROM logsStats;";

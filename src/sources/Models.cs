@@ -45,7 +45,8 @@ namespace QuaviZo.sources
     public class GCMSite
     {
         public int compteur;
-        public string Name, Centre, Designation, Centre1, fermetures, jour, specialite, horaire, telephone;
+        public string Name = "", Centre = "", Designation = "";
+        public string Centre1, fermetures, jour, specialite, horaire, telephone;
     }
 
     public class GCMSiteUser

@@ -181,7 +181,7 @@ namespace SqlServerStandIn
             string database = dbLength > 0 ? Encoding.Unicode.GetString(msg, dbOffset, dbLength * 2) : "master";
             db = new SqliteConnection("Data Source=" + Path.Combine(server.DataDir, database + ".db") + ";Version=3");
             db.Open();
-            using (SqliteCommand c = new SqliteCommand("PRAGMA busy_timeout=10000; PRAGMA journal_mode=WAL;", db)) c.ExecuteNonQuery();
+            using (SqliteCommand c = new SqliteCommand("PRAGMA busy_timeout=10000;", db)) c.ExecuteNonQuery();
 
             TokenWriter w = new TokenWriter();
             w.EnvChange(1, database, "master");
