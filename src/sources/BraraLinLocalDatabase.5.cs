@@ -15,26 +15,9 @@ namespace QuaviZo.sources
             SqlConnection myConnection = null;
             try
             {
-                string schema;
-                using (Stream s = typeof(BraraLinLocalDatabase).Assembly.GetManifestResourceStream("schema.sql"))
-                using (StreamReader r = new StreamReader(s))
-                    schema = r.ReadToEnd();
                 myConnection = new SqlConnection(myConnectionString);
                 myConnection.Open();
-                foreach (string statement in schema.Split(new[] { "\nGO\n" }, StringSplitOptions.RemoveEmptyEntries))
-                {
-                    string table = statement.Substring(statement.IndexOf("CREATE TABLE ") + 13).Split(' ', '(')[0].Trim('[', ']');
-                    SqlCommand myCommand = new SqlCommand("SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME=@name;", myConnection);
-                    myCommand.Parameters.Add("@name", SqlDbType.NVarChar, 255).Value = table;
-                    if (Convert.ToInt32(myCommand.ExecuteScalar()) == 0)
-                    {
-                        TELREVEX.AjouteDebug("updateDatabaseDefinition: create " + table);
-                        myCommand.Parameters.Clear();
-                        myCommand.CommandText = statement;
-                        myCommand.ExecuteNonQuery();
-                    }
-                    myCommand.Dispose();
-                }
+                createTablesSQL(myConnection, "schema.sql", TELREVEX.AjouteDebug);
             }
             catch (Exception e)
             {
@@ -48,6 +31,31 @@ namespace QuaviZo.sources
                     if (myConnection.State == ConnectionState.Open) myConnection.Close();
                     myConnection.Dispose();
                 }
+            }
+        }
+
+        /// <summary>
+        /// Runs each CREATE TABLE of the embedded T-SQL schema whose table the database lacks.
+        /// </summary>
+        public static void createTablesSQL(SqlConnection myConnection, string schemaName, Action<string> log)
+        {
+            string schema;
+            using (Stream s = typeof(BraraLinLocalDatabase).Assembly.GetManifestResourceStream(schemaName))
+            using (StreamReader r = new StreamReader(s))
+                schema = r.ReadToEnd();
+            foreach (string statement in schema.Split(new[] { "\nGO\n" }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string table = statement.Substring(statement.IndexOf("CREATE TABLE ") + 13).Split(' ', '(')[0].Trim('[', ']');
+                SqlCommand myCommand = new SqlCommand("SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME=@name;", myConnection);
+                myCommand.Parameters.Add("@name", SqlDbType.NVarChar, 255).Value = table;
+                if (Convert.ToInt32(myCommand.ExecuteScalar()) == 0)
+                {
+                    log("updateDatabaseDefinition: create " + table);
+                    myCommand.Parameters.Clear();
+                    myCommand.CommandText = statement;
+                    myCommand.ExecuteNonQuery();
+                }
+                myCommand.Dispose();
             }
         }
 

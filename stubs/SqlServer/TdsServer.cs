@@ -278,7 +278,8 @@ namespace SqlServerStandIn
             if (Regex.IsMatch(sql, @"^\s*CREATE\s+TABLE", RegexOptions.IgnoreCase))
             {
                 sql = Regex.Replace(sql, @"\bint\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)(\s+NOT\s+NULL)?(\s+PRIMARY\s+KEY)?", "INTEGER PRIMARY KEY AUTOINCREMENT", RegexOptions.IgnoreCase);
-                sql = Regex.Replace(sql, @"(n?varchar\s*\(\s*(\d+|max)\s*\))", "$1 COLLATE NOCASE", RegexOptions.IgnoreCase);
+                sql = Regex.Replace(sql, @"(n?varchar)\s*\(\s*max\s*\)", "$1", RegexOptions.IgnoreCase);
+                sql = Regex.Replace(sql, @"(n?varchar(\s*\(\s*\d+\s*\))?)", "$1 COLLATE NOCASE", RegexOptions.IgnoreCase);
             }
             Match update = Regex.Match(sql, @"^\s*UPDATE\s+\[?(\w+)\]?\s", RegexOptions.IgnoreCase);
             if (update.Success)

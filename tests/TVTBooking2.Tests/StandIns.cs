@@ -24,6 +24,14 @@ namespace TVTBooking2.Tests
             return "Data Source=127.0.0.1," + sql.Port + ";Initial Catalog=" + database + ";User ID=sa;Password=standin;";
         }
 
+        /// <summary>A SQL Server stand-in of its own, over an empty folder; returns its data source.</summary>
+        public static string NewSqlServer()
+        {
+            TdsServer server = new TdsServer(Path.Combine(Folder, Guid.NewGuid().ToString("N")), 0);
+            server.Start();
+            return "127.0.0.1," + server.Port;
+        }
+
         /// <summary>A data layer over a new, empty database with the schema created.</summary>
         public static BraraLinLocalDatabase NewLocalDatabase(masterTELREVEXClass logger = null)
         {
