@@ -18,7 +18,7 @@ namespace QuaviZo.booking
         /// update was not bound, or any step threw. Callers tell a conflict apart by a non-empty
         /// rev.reason.
         /// </summary>
-        public async Task<string> creeEventE(TELREVEXBookingElt Be, Batiment bat, Room r, TELREVEXRoomEventBDD rev)
+        public async Task<string> creeEventE(TVTBookingElt Be, Batiment bat, Room r, TVTRoomEventBDD rev)
         {
             string debugMess = "";
             try
@@ -185,7 +185,7 @@ namespace QuaviZo.booking
                         {
                             int userId = 100000000;
                             
-                            int id = myTELREVEXHelper.TELREVEX.telrevexEVW.createUniqueIDSQL(userId);
+                            int id = myTVTHelper.TVT.tvtEVW.createUniqueIDSQL(userId);
                             rev.putArgument1();
                             rev.confCode = id.ToString();
 
@@ -485,7 +485,7 @@ namespace QuaviZo.booking
                                     foreach (Appointment AK_appoint in AK_appointments)
                                     {
 
-                                        TELREVEXRoomEvent e = new TELREVEXRoomEvent();
+                                        TVTRoomEvent e = new TVTRoomEvent();
                                         e.room_name = r.name;
                                         e.signage_name = r.signageName;
                                         // Falls back to the room name when no signage name is set.

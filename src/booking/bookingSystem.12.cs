@@ -15,7 +15,7 @@ namespace QuaviZo.booking
     partial class bookingSystem
     {
 
-        public string chercheEvenementsRoomG(QuaviZo.sources.TELREVEXBookingElt Be, QuaviZo.sources.Batiment bat, QuaviZo.sources.Room r, bool force, int mode, List<QuaviZo.sources.GeneralParams> gpl)
+        public string chercheEvenementsRoomG(QuaviZo.sources.TVTBookingElt Be, QuaviZo.sources.Batiment bat, QuaviZo.sources.Room r, bool force, int mode, List<QuaviZo.sources.GeneralParams> gpl)
         {
             string str = "";
             int j = 0;
@@ -31,8 +31,8 @@ namespace QuaviZo.booking
 
           
                     List<String> fileListeGoogle = new List<string>();
-                    QuaviZo.sources.TELREVEXBooking tvtb = new QuaviZo.sources.TELREVEXBooking();
-                    QuaviZo.sources.TELREVEXBooking tvtb1 = null;
+                    QuaviZo.sources.TVTBooking tvtb = new QuaviZo.sources.TVTBooking();
+                    QuaviZo.sources.TVTBooking tvtb1 = null;
 
                
                     DateTime now = DateTime.Now;
@@ -66,7 +66,7 @@ namespace QuaviZo.booking
                     // nbreJours1 exceeds the day count.
                     if (mode == 0 && Be.nbreJours1 != 0)
                     {
-                        tvtb1 = new QuaviZo.sources.TELREVEXBooking();
+                        tvtb1 = new QuaviZo.sources.TVTBooking();
                         tvtb1.startDate = tvtb.startDate;
                         tvtb1.endDate = tvtb.endDate;
                         if (Be.nbreJours1 != 0 && Be.nbreJours1 > nbjour) tvtb1.endDate = tvtb.startDate.AddDays(Be.nbreJours1);
@@ -89,18 +89,18 @@ namespace QuaviZo.booking
                     {
                         for (int rr = 0; rr < bat.Rooms.Count; rr++)
                         {
-                            QuaviZo.sources.TELREVEXRoomInfo roomi1 = bat.Rooms[rr].copieRI(1);
-                            tvtb.TELREVEXRoomInfos.Add(roomi1);
-                            if (tvtb1 != null) tvtb1.TELREVEXRoomInfos.Add(roomi1);
+                            QuaviZo.sources.TVTRoomInfo roomi1 = bat.Rooms[rr].copieRI(1);
+                            tvtb.TVTRoomInfos.Add(roomi1);
+                            if (tvtb1 != null) tvtb1.TVTRoomInfos.Add(roomi1);
                         }
                     }
                     else
                     {
-                        QuaviZo.sources.TELREVEXRoomInfo roomi1 = r.copieRI(1);
-                        tvtb.TELREVEXRoomInfos.Add(roomi1);
-                        if (tvtb1 != null) tvtb1.TELREVEXRoomInfos.Add(roomi1);
+                        QuaviZo.sources.TVTRoomInfo roomi1 = r.copieRI(1);
+                        tvtb.TVTRoomInfos.Add(roomi1);
+                        if (tvtb1 != null) tvtb1.TVTRoomInfos.Add(roomi1);
                     }
-                    r.tvtr = new List<QuaviZo.sources.TELREVEXRoomEvent>();
+                    r.tvtr = new List<QuaviZo.sources.TVTRoomEvent>();
 
                     // The query window is computed apart from tvtb.startDate, and only this one is
                     // moved to Monday in weekly mode.
@@ -290,7 +290,7 @@ namespace QuaviZo.booking
                     gereSaveEvents(Be, r, tvtb, tvtb1, force, mode);
 
 
-                    j = tvtb.TELREVEXRoomEvents.Count;
+                    j = tvtb.TVTRoomEvents.Count;
               
                     // Only mode 1 returns the serialized booking. Other modes return an empty
                     // string and rely on gereSaveEvents.
@@ -373,7 +373,7 @@ namespace QuaviZo.booking
         /// Reads recurring events as series rather than occurrences for the given window, filling
         /// r.tvtr through retrieveElementAvecOccurrence. It always returns an empty string.
         /// </summary>
-        public string chercheEvenementsRoomGRecurrence(QuaviZo.sources.TELREVEXBookingElt Be,  QuaviZo.sources.Room r, DateTime startTime, DateTime endTime1)
+        public string chercheEvenementsRoomGRecurrence(QuaviZo.sources.TVTBookingElt Be,  QuaviZo.sources.Room r, DateTime startTime, DateTime endTime1)
         {
             string str = "";
             int j = 0;
@@ -390,8 +390,8 @@ namespace QuaviZo.booking
 
 
                     List<String> fileListeGoogle = new List<string>();
-                    QuaviZo.sources.TELREVEXBooking tvtb = new QuaviZo.sources.TELREVEXBooking();
-                    QuaviZo.sources.TELREVEXBooking tvtb1 = null;
+                    QuaviZo.sources.TVTBooking tvtb = new QuaviZo.sources.TVTBooking();
+                    QuaviZo.sources.TVTBooking tvtb1 = null;
 
                
                     StoredResponse storedResponse = new StoredResponse(Be.url);
@@ -480,7 +480,7 @@ new SavedDataStore(storedResponse), null
 
                                 // r.tvtr is reset only when a matching calendar is found;
                                 // otherwise the previous list is kept.
-                                r.tvtr = new List<QuaviZo.sources.TELREVEXRoomEvent>();
+                                r.tvtr = new List<QuaviZo.sources.TVTRoomEvent>();
                                 Events events = listRequest.Execute();
                                 foreach (Google.Apis.Calendar.v3.Data.Event e in events.Items)
                                 {
@@ -542,8 +542,8 @@ new SavedDataStore(storedResponse), null
 
             // The notice address is entry 10 of bufSX, lower-cased and cut at its last '/', then
             // given the fixed page path, e.g. "a/b/c.aspx" becomes
-            // "a/b/TELREVEXSite/default.aspx". Without a '/', the whole value is kept.
-            string addr = myTELREVEXHelper.TELREVEX.telrevex.tvto.bufSX[10].ToLower();
+            // "a/b/TVTSite/default.aspx". Without a '/', the whole value is kept.
+            string addr = myTVTHelper.TVT.tvt.tvto.bufSX[10].ToLower();
 
             // rognage de l'addresse
             int pos = addr.LastIndexOf('/');
@@ -553,7 +553,7 @@ new SavedDataStore(storedResponse), null
                 addr = addr.Substring(0, pos);
             }
 
-            requestBody.Address = addr + "/TELREVEXSite/default.aspx";
+            requestBody.Address = addr + "/TVTSite/default.aspx";
 
      
             try
@@ -575,7 +575,7 @@ new SavedDataStore(storedResponse), null
         /// files are built, so null bookings go to retrieveElement, and the result string is always
         /// empty.
         /// </summary>
-        public string chercheStatsG(QuaviZo.sources.TELREVEXBookingElt Be, QuaviZo.sources.Batiment bat, QuaviZo.sources.Room r, DateTime startDate, int nbJours)
+        public string chercheStatsG(QuaviZo.sources.TVTBookingElt Be, QuaviZo.sources.Batiment bat, QuaviZo.sources.Room r, DateTime startDate, int nbJours)
         {
             string str = "";
             int j = 0;
@@ -597,7 +597,7 @@ new SavedDataStore(storedResponse), null
                     DateTime endTime = startTime.AddDays(nbj);
                 
                     DateTime endTime1 = startTime.AddDays(nbj);
-                    r.tvtr = new List<QuaviZo.sources.TELREVEXRoomEvent>();
+                    r.tvtr = new List<QuaviZo.sources.TVTRoomEvent>();
 
                     StoredResponse storedResponse = new StoredResponse(Be.url);
 
@@ -725,12 +725,12 @@ new SavedDataStore(storedResponse), null
         /// </summary>
         public void zipFiles()
         {
-            compresseZip(myTELREVEXHelper.TELREVEX.BraraLinDir + "\\misc\\booking.zip",
-                        myTELREVEXHelper.TELREVEX.BraraLinDir + "\\misc\\booking"); ;
+            compresseZip(myTVTHelper.TVT.BraraLinDir + "\\misc\\booking.zip",
+                        myTVTHelper.TVT.BraraLinDir + "\\misc\\booking"); ;
 
 
 
-            StreamWriter bfiles12 = new StreamWriter(myTELREVEXHelper.TELREVEX.BraraLinDir + "\\misc\\bfiles.txt");
+            StreamWriter bfiles12 = new StreamWriter(myTVTHelper.TVT.BraraLinDir + "\\misc\\bfiles.txt");
             bfiles12.Write(DateTime.Now.Ticks.ToString());
             bfiles12.Flush();
             bfiles12.Close();
@@ -754,7 +754,7 @@ new SavedDataStore(storedResponse), null
                 // in WorkingDirectory, the misc folder. Paths are quoted so spaces survive.
                 p.FileName = "7za.exe";
                 p.Arguments = "a -tzip \"" + filename + "\" \"" + sourceDir + "\"";
-                p.WorkingDirectory = myTELREVEXHelper.TELREVEX.BraraLinDir + "\\misc";
+                p.WorkingDirectory = myTVTHelper.TVT.BraraLinDir + "\\misc";
 
                 // Process.Start can return null when no new process is started, and the wait and
                 // cleanup are then skipped.

@@ -30,8 +30,6 @@ using Google.Apis.Util.Store;
 using System.Threading;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using WinProps;
-using DevExpress.Pdf;
 
 namespace QuaviZo.booking
 {
@@ -43,7 +41,7 @@ namespace QuaviZo.booking
         /// signal, then the watch state, then elapsed time, and sets r.change = 1 whenever it
         /// returns true.
         /// </summary>
-        public bool verifieNotificationsG(TELREVEXBookingElt t,Batiment bat, Room r)
+        public bool verifieNotificationsG(TVTBookingElt t,Batiment bat, Room r)
         {
             int minutes = 1;
             DateTime date;
@@ -114,7 +112,7 @@ namespace QuaviZo.booking
         /// returns the event id, or "" on any failure. Only the first calendar whose summary equals
         /// the room name is used.
         /// </summary>
-        public string creeEventG(TELREVEXBookingElt Be, Batiment bat, Room r, TELREVEXRoomEventBDD rev, ref string debugMess)
+        public string creeEventG(TVTBookingElt Be, Batiment bat, Room r, TVTRoomEventBDD rev, ref string debugMess)
         {
             AjouteDebug("creeEventG" + rev.title+ " room="+r.name);
             try
@@ -357,7 +355,7 @@ namespace QuaviZo.booking
         /// Deletes event appID from the first calendar named like the room. It returns appID on
         /// success, otherwise "".
         /// </summary>
-        public string deleteEventG(TELREVEXBookingElt Be, Batiment bat, Room r, string appID, ref string debugMess)
+        public string deleteEventG(TVTBookingElt Be, Batiment bat, Room r, string appID, ref string debugMess)
         {
             AjouteDebug("deleteEventG room=" + r.name+" appID="+appID);
             try
@@ -509,11 +507,11 @@ namespace QuaviZo.booking
         /// the top. A parent with an empty name adds no folder. It returns "" when any item in the
         /// chain is missing.
         /// </summary>
-        public string getFullMediaItemName1(helper myTELREVEXHelper, int dirID, string file)
+        public string getFullMediaItemName1(helper myTVTHelper, int dirID, string file)
         {
             string name = "";
 
-            MediaItems mi = myTELREVEXHelper.TELREVEX.telrevexEVW.getMediaItemFromIdSQL(myTELREVEXHelper.TELREVEX.myCompanyID, dirID);
+            MediaItems mi = myTVTHelper.TVT.tvtEVW.getMediaItemFromIdSQL(myTVTHelper.TVT.myCompanyID, dirID);
 
             if (mi == null)
             {
@@ -533,7 +531,7 @@ namespace QuaviZo.booking
 
                 if (mi.level != 0)
                 {
-                    name = getFullMediaItemName1(myTELREVEXHelper, mi.level, name);
+                    name = getFullMediaItemName1(myTVTHelper, mi.level, name);
                 }
             }
             return name;
@@ -545,12 +543,12 @@ namespace QuaviZo.booking
         /// Sets the modification date on this folder and every ancestor. It stops at the first item
         /// that is not a directory of type 1.
         /// </summary>
-        private void updateLastModifiedDateForDirectory(helper myTELREVEXHelper, int dirID, DateTime newDate)
+        private void updateLastModifiedDateForDirectory(helper myTVTHelper, int dirID, DateTime newDate)
         {
             try
             {
                 AjouteDebug("updateLastModifiedDateForDirectory dirID=" + dirID.ToString());
-                MediaItems mi = myTELREVEXHelper.TELREVEX.telrevexEVW.getMediaItemFromIdSQL(myTELREVEXHelper.TELREVEX.myCompanyID, dirID);
+                MediaItems mi = myTVTHelper.TVT.tvtEVW.getMediaItemFromIdSQL(myTVTHelper.TVT.myCompanyID, dirID);
 
                 if (mi == null || mi.dirType != 1 || mi.type != 1)
                 {
@@ -560,10 +558,10 @@ namespace QuaviZo.booking
                 {
                     mi.lastModified = newDate;
 
-                    myTELREVEXHelper.TELREVEX.telrevexEVW.updateModifsMediaItems(mi, dirID);
+                    myTVTHelper.TVT.tvtEVW.updateModifsMediaItems(mi, dirID);
                     if (mi.level != 0)
                     {
-                        updateLastModifiedDateForDirectory(myTELREVEXHelper, mi.level, newDate);
+                        updateLastModifiedDateForDirectory(myTVTHelper, mi.level, newDate);
                     }
                 }
             }
@@ -635,7 +633,7 @@ namespace QuaviZo.booking
                     if (valNomDir)
                     {
                         // pas de bétise
-                        mei1 = myTELREVEXHelper.TELREVEX.telrevexEVW.createMediaItems(mi.compteur, 1, 0, myTELREVEXHelper.TELREVEX.myCompanyID, "", f.Title, 0, 0, "");
+                        mei1 = myTVTHelper.TVT.tvtEVW.createMediaItems(mi.compteur, 1, 0, myTVTHelper.TVT.myCompanyID, "", f.Title, 0, 0, "");
                         if (mei1 == null)
                         {
                             AjouteDebugGoogleSync("chercheGoogleSynchroFile1 mei is null!");
@@ -646,7 +644,7 @@ namespace QuaviZo.booking
                     else
                     {
                         // on change le nom
-                        mei1 = myTELREVEXHelper.TELREVEX.telrevexEVW.createMediaItems(mi.compteur, 1, 0, myTELREVEXHelper.TELREVEX.myCompanyID, "Nouveau Media", "", 0, 0, "");
+                        mei1 = myTVTHelper.TVT.tvtEVW.createMediaItems(mi.compteur, 1, 0, myTVTHelper.TVT.myCompanyID, "Nouveau Media", "", 0, 0, "");
                         if (mei1 == null) { AjouteDebugGoogleSync("chercheGoogleSynchroFile1 mei is null(1)!"); return; }
 
                         mei1.realName = f.Title;
@@ -671,17 +669,17 @@ namespace QuaviZo.booking
                     }
 
 
-                    string fullname = getFullMediaItemName1(myTELREVEXHelper, mi.compteur, mei1.name);
+                    string fullname = getFullMediaItemName1(myTVTHelper, mi.compteur, mei1.name);
                     if (fullname == "")
                     {
                         AjouteDebugGoogleSync("chercheGoogleSynchroFile1 getFullMediaItemName1 return null!");
                         return;
                     }
-                    fullname = myTELREVEXHelper.TELREVEX.BraraLinDir + @"\videos\" + fullname;
+                    fullname = myTVTHelper.TVT.BraraLinDir + @"\videos\" + fullname;
 
 
                     // On crée le media item, puis on télécharge le fichier
-                    myTELREVEXHelper.creeTousDirectory(fullname);
+                    myTVTHelper.creeTousDirectory(fullname);
                     if (System.IO.File.Exists(fullname))
                     {
                         try
@@ -697,30 +695,30 @@ namespace QuaviZo.booking
                     {
                         AjouteDebugGoogleSync("chercheGoogleSynchroFile1 file downloaded");
 
-                        myTELREVEXHelper.updateThumbnail(mei1, fullname, 0);
+                        myTVTHelper.updateThumbnail(mei1, fullname, 0);
 
 
-                        updateLastModifiedDateForDirectory(myTELREVEXHelper, mi.compteur, DateTime.Now);
+                        updateLastModifiedDateForDirectory(myTVTHelper, mi.compteur, DateTime.Now);
 
-                        myTELREVEXHelper.TELREVEX.telrevexEVW.finChangementPourMediaItem(0, 2, myTELREVEXHelper.TELREVEX.IDMachine, mei1.compteur, 4, "");
+                        myTVTHelper.TVT.tvtEVW.finChangementPourMediaItem(0, 2, myTVTHelper.TVT.IDMachine, mei1.compteur, 4, "");
                     }
                     else
                     {
                         AjouteDebugGoogleSync("chercheGoogleSynchroFile1 file NOT downloaded");
                         // on supprime le media item
-                        myTELREVEXHelper.TELREVEX.telrevexEVW.MediaItemsDelete(mei1.compteur,0,0,fullname);
+                        myTVTHelper.TVT.tvtEVW.MediaItemsDelete(mei1.compteur,0,0,fullname);
                     }
                 }
                 else
                 {
                     // on compare les dates de la derniere modification:
-                    string fullname = getFullMediaItemName1(myTELREVEXHelper, mei.level, mei.name);
+                    string fullname = getFullMediaItemName1(myTVTHelper, mei.level, mei.name);
                     if (fullname == "")
                     {
                         AjouteDebugGoogleSync("chercheGoogleSynchroFile1 getFullMediaItemName1 return null (2)!");
                         return;
                     }
-                    fullname = myTELREVEXHelper.TELREVEX.BraraLinDir + @"\videos\" + fullname;
+                    fullname = myTVTHelper.TVT.BraraLinDir + @"\videos\" + fullname;
 
                     bool bcd = true;
                     DateTime? dt;
@@ -756,12 +754,12 @@ namespace QuaviZo.booking
                             if (ret1)
                             {
                                 AjouteDebugGoogleSync("chercheGoogleSynchroFile1 file downloaded");
-                                myTELREVEXHelper.updateThumbnail(mei, fullname, 0);
+                                myTVTHelper.updateThumbnail(mei, fullname, 0);
 
                                 // on met à jour la date du directoire (metaD)
-                                updateLastModifiedDateForDirectory(myTELREVEXHelper, mi.compteur, DateTime.Now);
+                                updateLastModifiedDateForDirectory(myTVTHelper, mi.compteur, DateTime.Now);
 
-                                myTELREVEXHelper.TELREVEX.telrevexEVW.finChangementPourMediaItem(0, 2, myTELREVEXHelper.TELREVEX.IDMachine, mei.compteur, 4, "");
+                                myTVTHelper.TVT.tvtEVW.finChangementPourMediaItem(0, 2, myTVTHelper.TVT.IDMachine, mei.compteur, 4, "");
                             }
                             else
                             {
@@ -803,7 +801,7 @@ namespace QuaviZo.booking
                 // we look for this file on lc
 
 
-                MediaItems mi = myTELREVEXHelper.TELREVEX.telrevexEVW.getMediaItemFromIdSQL(myTELREVEXHelper.TELREVEX.myCompanyID, g.id);
+                MediaItems mi = myTVTHelper.TVT.tvtEVW.getMediaItemFromIdSQL(myTVTHelper.TVT.myCompanyID, g.id);
                 if (mi == null)
                 {
                     AjouteDebugGoogleSync("for " + g.name + " cannot found MediaItems!");
@@ -878,7 +876,7 @@ namespace QuaviZo.booking
                 if (files != null && files.Count > 0)
                 {
                     // The local list is loaded once and reused for every Drive file.
-                    List<MediaItems> mil = myTELREVEXHelper.TELREVEX.telrevexEVW.getMediaItemFromLevelSQL(myTELREVEXHelper.TELREVEX.myCompanyID, g.id, null, "", false, "");
+                    List<MediaItems> mil = myTVTHelper.TVT.tvtEVW.getMediaItemFromLevelSQL(myTVTHelper.TVT.myCompanyID, g.id, null, "", false, "");
 
                     for (int i = 0; i < files.Count; i++)
                     {
@@ -917,7 +915,7 @@ namespace QuaviZo.booking
             };
 
             // il faut extraire begin de url:
-            string begin = myTELREVEXHelper.TELREVEX.telrevex.tvto.bufSX[10].ToLower();// hard coded
+            string begin = myTVTHelper.TVT.tvt.tvto.bufSX[10].ToLower();// hard coded
             // The part after the last "/" is cut off, and the site page is appended to what
             // remains.
             int ind = begin.LastIndexOf('/');
@@ -925,7 +923,7 @@ namespace QuaviZo.booking
             {
                 begin = begin.Substring(0, ind);
             }
-            channelbody.Address = begin + "/TELREVEXSite/default.aspx";
+            channelbody.Address = begin + "/TVTSite/default.aspx";
 
 
 
@@ -954,7 +952,7 @@ namespace QuaviZo.booking
         /// booking t, plus the wider t1 when nbreJours1 is set. It then passes them to
         /// gereSaveEvents.
         /// </summary>
-        public void chercheEvenementsRoomGRR(TELREVEXBookingElt Be, Batiment bat, Room r, bool force, int mode)
+        public void chercheEvenementsRoomGRR(TVTBookingElt Be, Batiment bat, Room r, bool force, int mode)
         {
             try
             {
@@ -978,9 +976,9 @@ namespace QuaviZo.booking
 
                 // The room's event list is reset before the query. After a database error it stays
                 // empty.
-                r.tvtr = new List<TELREVEXRoomEvent>();
+                r.tvtr = new List<TVTRoomEvent>();
                 CultureInfo provider = new CultureInfo("fr-FR");
-                if (p.modeDebug) AjouteDebug("chercheEvenementsGRR");
+                if (BookingParams.modeDebug) AjouteDebug("chercheEvenementsGRR");
                 List<grrEvent> grrEs = new List<grrEvent>();
 
                 string connectionString = Be.url;   
@@ -1024,7 +1022,7 @@ namespace QuaviZo.booking
                 System.Data.Odbc.OdbcDataReader dr1 = cmd2.ExecuteReader();
                 int sz1 = dr1.FieldCount;
                 int idx = 0;
-                if (p.modeDebug)
+                if (BookingParams.modeDebug)
                 {
                     AjouteDebug("fields number=" + sz1.ToString());
                     for (int ii = 0; ii < sz1; ii++)
@@ -1073,7 +1071,7 @@ namespace QuaviZo.booking
                         g.room_name = dr1.GetString(9);
 
                         grrEs.Add(g);
-                        if (p.modeDebug)
+                        if (BookingParams.modeDebug)
                         {
                             idx++;
                             string mess = "number= " + idx.ToString() + " from " + g.startTime.ToString("yyyy-MM-dd HH:mm") + " to " + g.endTime.ToString("HH:mm") + " name=" + g.name + " room=" + g.room_name;
@@ -1093,10 +1091,10 @@ namespace QuaviZo.booking
                 cnn1.Close();
 
                 AjouteDebug("nombre d'événements: " + grrEs.Count.ToString());
-                TELREVEXBooking t = new TELREVEXBooking();
+                TVTBooking t = new TVTBooking();
 
       
-                // enfin on place les TELREVEXRoomInfos pour chaque room
+                // enfin on place les TVTRoomInfos pour chaque room
 
                 t.startDate = DateTime.Now;
                 t.startDate = new DateTime(t.startDate.Year, t.startDate.Month, t.startDate.Day, 0, 0, 0);
@@ -1112,10 +1110,10 @@ namespace QuaviZo.booking
 
 
 
-                TELREVEXBooking t1 = null;
+                TVTBooking t1 = null;
                 if (Be.nbreJours1 != 0)
                 {// in any case we have to include the t1 into t.
-                    t1 = new TELREVEXBooking();
+                    t1 = new TVTBooking();
                     t1.startDate = t.startDate;
                     t1.endDate = t.endDate;
 
@@ -1128,13 +1126,13 @@ namespace QuaviZo.booking
                 else t1 = null;
 
 
-                TELREVEXRoomInfo ri = r.copieRI(0);
+                TVTRoomInfo ri = r.copieRI(0);
                 ri.configId = r.id;
-                t.TELREVEXRoomInfos.Add(ri);
+                t.TVTRoomInfos.Add(ri);
 
                 // The same room-info object is added to both t and t1, so any change made through
                 // one booking shows in the other.
-                if (t1 != null) t1.TELREVEXRoomInfos.Add(ri);
+                if (t1 != null) t1.TVTRoomInfos.Add(ri);
 
                 // add rooms names in outgoings
  
@@ -1149,7 +1147,7 @@ namespace QuaviZo.booking
                         // matching.
                         if (String.Compare(grrEs[j].room_name, r.name, StringComparison.OrdinalIgnoreCase) == 0)
                         {
-                            TELREVEXRoomEvent ev1 = new TELREVEXRoomEvent();
+                            TVTRoomEvent ev1 = new TVTRoomEvent();
 
                             ev1.author = grrEs[j].create_by;
                             ev1.description = grrEs[j].description;
@@ -1180,10 +1178,10 @@ namespace QuaviZo.booking
                             // or changed before that cutoff, while t1 takes every matching event
                             // in the wider window.
                             if (grrEs[j].timestamp < nowa1)
-                                t.TELREVEXRoomEvents.Add(ev1);
+                                t.TVTRoomEvents.Add(ev1);
 
                             if (t1 != null)
-                                t1.TELREVEXRoomEvents.Add(ev1);
+                                t1.TVTRoomEvents.Add(ev1);
                         }
                     }
 
@@ -1195,7 +1193,7 @@ namespace QuaviZo.booking
                 gereSaveEvents(Be, r, t,t1, force, mode);
 
 
-                if (p.modeDebug) afficheGRREvents(grrEs);
+                if (BookingParams.modeDebug) afficheGRREvents(grrEs);
 
             }
             catch (Exception ex)

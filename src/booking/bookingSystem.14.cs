@@ -7,7 +7,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Data.SqlServerCe;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -23,7 +22,7 @@ using QuaviZo.sources;
 using System.Collections;
 using System.Security.Cryptography.X509Certificates;
 using QuaviZo.Helper;
-using TVTBooking2.everyWhereService;
+using TVTBooking2.BraraLinService;
 
 namespace QuaviZo.booking
 {

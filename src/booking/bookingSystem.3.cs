@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Chilkat;
 
-using DDay.iCal.Serialization.iCalendar;
 using DDay.iCal;
 
 namespace QuaviZo.booking

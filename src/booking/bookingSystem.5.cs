@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using QuaviZo.sources;
 using QuaviZo.Helper;
-using QuaviZo.Helper.comm;
 using System.Threading;
 
 using System.IO;
-using System.Data.SqlServerCe;
 using System.Data.SqlTypes;
 using System.Xml.Serialization;
-using WinProps;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Drive.v2;
@@ -19,10 +16,7 @@ using Google.Apis.Requests;
 using Google.Apis.Services;
 using DDay.iCal;
 using System.Net.Http;
-using DDay.iCal.Serialization.iCalendar;
-using TVDesktop;
 
-using ImageProcessor;
 
 using Microsoft.SharePoint.Client;
 
@@ -50,7 +44,7 @@ namespace QuaviZo.booking
                 // command and no log entry.
                 if (ca.occupancy == state) return false;
                 AjouteDebugCleode(bat.id, "traiteIPX800OneInput change state for capteur pour batId=" + batId + ", ipxId=" + ipxId + " entrée=" + numInput + " capteurId=" + ca.id + " state=" + state);
-                myTELREVEXHelper.TELREVEX.telrevexEVW.gereCapteurCommande(ca.id, 3, state, dt, "");
+                myTVTHelper.TVT.tvtEVW.gereCapteurCommande(ca.id, 3, state, dt, "");
 
                 bool foundRoom = false;
                 Room r = null;
@@ -103,7 +97,7 @@ namespace QuaviZo.booking
                 state++;
                 if (ca.occupancy == state) return false;
                 AjouteDebugCleode(bat.id, "traiteIPX800OneOutput change state for capteur batId=" + batId + ", ipxId=" + ipxId + " sortie=" + numInput + " capteurId=" + ca.id + " state=" + state);
-                myTELREVEXHelper.TELREVEX.telrevexEVW.gereCapteurCommande(ca.id, 3, state, dt, "");
+                myTVTHelper.TVT.tvtEVW.gereCapteurCommande(ca.id, 3, state, dt, "");
                 return true;
             }
             catch (Exception e)
@@ -134,7 +128,7 @@ namespace QuaviZo.booking
                     return;
                 }
 
-                myTELREVEXHelper.TELREVEX.telrevexEVW.IPX800ValsLastModified(ipxe.ipxId, ipxe.I1, ipxe.I2, ipxe.O1, ipxe.O2);
+                myTVTHelper.TVT.tvtEVW.IPX800ValsLastModified(ipxe.ipxId, ipxe.I1, ipxe.I2, ipxe.O1, ipxe.O2);
 
                 int batId = ipxe.ipxBatId;
                 Batiment bat = findBatiment(batId);
@@ -184,7 +178,7 @@ namespace QuaviZo.booking
                     for (int i = 0; i < 30; i++)
                     {
                         int state = 0;
-                        bool v2 = myTELREVEXHelper.getBitFromValue(ipxe.I1, i);
+                        bool v2 = myTVTHelper.getBitFromValue(ipxe.I1, i);
                         if (v2) state = 1;
                         bool newv;
                         newv = traiteIPX800OneInput(bat, ipxe.ipxBatId, ipxe.ipxId, i + 1, dt, state);
@@ -195,7 +189,7 @@ namespace QuaviZo.booking
                     for (int i = 0; i < 24; i++)
                     {
                         int state = 0;
-                        bool v2 = myTELREVEXHelper.getBitFromValue(ipxe.I2, i);
+                        bool v2 = myTVTHelper.getBitFromValue(ipxe.I2, i);
                         if (v2) state = 1;
                         bool newv;
                         newv = traiteIPX800OneInput(bat, ipxe.ipxBatId, ipxe.ipxId, i + 31, dt, state);
@@ -206,7 +200,7 @@ namespace QuaviZo.booking
                     for (int i = 0; i < 30; i++)
                     {
                         int state = 0;
-                        bool v2 = myTELREVEXHelper.getBitFromValue(ipxe.O1, i);
+                        bool v2 = myTVTHelper.getBitFromValue(ipxe.O1, i);
                         if (v2) state = 1;
                         bool newv;
                         newv = traiteIPX800OneOutput(bat, ipxe.ipxBatId, ipxe.ipxId, i + 1, dt, state);
@@ -215,7 +209,7 @@ namespace QuaviZo.booking
                     for (int i = 0; i < 24; i++)
                     {
                         int state = 0;
-                        bool v2 = myTELREVEXHelper.getBitFromValue(ipxe.O2, i);
+                        bool v2 = myTVTHelper.getBitFromValue(ipxe.O2, i);
                         if (v2) state = 1;
                         bool newv;
                         newv = traiteIPX800OneOutput(bat, ipxe.ipxBatId, ipxe.ipxId, i + 31, dt, state);
@@ -268,7 +262,7 @@ namespace QuaviZo.booking
                     AjouteDebug("!!!! traiteGoogleNotifRoom name=" + r.name + " update date");
                     r.googleWatchEventDate = dtExpiration;
                     r.faitArgument();
-                    myTELREVEXHelper.TELREVEX.telrevexEVW.RoomUpdateSQL(r);
+                    myTVTHelper.TVT.tvtEVW.RoomUpdateSQL(r);
                 }
             }
             catch (Exception e)
@@ -282,7 +276,7 @@ namespace QuaviZo.booking
                 AjouteDebug("!!!! traiteGoogleNotifRoom save DATE for name=" + r.name);
                 r.googleWatchEventDate = DateTime.Now;
                 r.faitArgument();
-                myTELREVEXHelper.TELREVEX.telrevexEVW.RoomUpdateSQL(r);
+                myTVTHelper.TVT.tvtEVW.RoomUpdateSQL(r);
             }
             // Watch states 0 and 1 are promoted to 2. Any other value is left untouched.
             if (r.googleWatchEvent == 1 || r.googleWatchEvent == 0)
@@ -362,11 +356,11 @@ namespace QuaviZo.booking
                         // command1 is cut down to the calendar id in place, so the caller's object
                         // no longer holds the full value.
                         gp.command1 = gp.command1.Substring(0, p1);
-                        if (p != null && p.TELREVEXBookingElts != null && p.TELREVEXBookingElts.Count > 0)
+                        if (BookingParams != null && BookingParams.TVTBookingElts != null && BookingParams.TVTBookingElts.Count > 0)
                         {
-                            for (int j = 0; j < p.TELREVEXBookingElts.Count; j++)
+                            for (int j = 0; j < BookingParams.TVTBookingElts.Count; j++)
                             {
-                                TELREVEXBookingElt e = p.TELREVEXBookingElts[j];
+                                TVTBookingElt e = BookingParams.TVTBookingElts[j];
                                 // Each booking element has its own catch, so a failure in one does
                                 // not stop matching in the others.
                                 try
@@ -508,7 +502,7 @@ namespace QuaviZo.booking
                         gs.Elts[i].done = false;
                     }
                 }
-                string dir1 = myTELREVEXHelper.TELREVEX.BraraLinLocalDirectory + "\\prive\\dotnet\\TELREVEXBooking\\googleSync";
+                string dir1 = myTVTHelper.TVT.BraraLinLocalDirectory + "\\prive\\dotnet\\TVTBooking\\googleSync";
                 foreach (string s in System.IO.Directory.GetFiles(dir1, "sync_*.xml"))
                 {
                     traiteGoogleSynchroFile(ref gs, s);
@@ -542,7 +536,7 @@ namespace QuaviZo.booking
                 // Deletion is deferred until every file has been read. A file that cannot be
                 // deleted stays and is processed again on the next call.
                 List<string> fToBeDeleteds = new List<string>();
-                string dir1 = myTELREVEXHelper.TELREVEX.BraraLinLocalDirectory + "\\prive\\dotnet\\TELREVEXBooking\\googleNotifs";
+                string dir1 = myTVTHelper.TVT.BraraLinLocalDirectory + "\\prive\\dotnet\\TVTBooking\\googleNotifs";
                 foreach (string s in System.IO.Directory.GetFiles(dir1, "notif_*.xml"))
                 {
                     // The file is queued for deletion before it is parsed, so a file that fails to
@@ -579,7 +573,7 @@ namespace QuaviZo.booking
             try
             {
                 List<string> fToBeDeleteds = new List<string>();
-                string dir1 = myTELREVEXHelper.TELREVEX.BraraLinLocalDirectory + "\\prive\\dotnet\\TELREVEXBooking\\Cleode\\files";
+                string dir1 = myTVTHelper.TVT.BraraLinLocalDirectory + "\\prive\\dotnet\\TVTBooking\\Cleode\\files";
                 foreach (string s in System.IO.Directory.GetFiles(dir1, "F_*.txt"))
                 {
                     // The file is queued for deletion only after it has been read. If reading
@@ -616,7 +610,7 @@ namespace QuaviZo.booking
             try
             {
                 List<string> fToBeDeleteds = new List<string>();
-                string dir1 = myTELREVEXHelper.TELREVEX.BraraLinLocalDirectory + "\\prive\\dotnet\\TELREVEXBooking\\IPX800\\files";
+                string dir1 = myTVTHelper.TVT.BraraLinLocalDirectory + "\\prive\\dotnet\\TVTBooking\\IPX800\\files";
                 // Each file has its own catch, so one bad file does not stop the others. A file
                 // that cannot be read is not queued and is retried on the next call.
                 foreach (string s in System.IO.Directory.GetFiles(dir1, "F_ID_*.xml"))
@@ -630,7 +624,7 @@ namespace QuaviZo.booking
                         file.Dispose();
                         fToBeDeleteds.Add(s);
                         nsDataExchange ipxe = new nsDataExchange();
-                        ipxe = (nsDataExchange)myTELREVEXHelper.DeserializeObjectString(text, ipxe);
+                        ipxe = (nsDataExchange)myTVTHelper.DeserializeObjectString(text, ipxe);
                         if (ipxe != null)
                         {
                             // The file's last write time is used as the event time for the state

@@ -16,7 +16,7 @@ namespace QuaviZo.booking
         /// jobs in gpl to the calendar. It then reads the events between _StartDate and _EndDate
         /// into r.tvtr. The writes come first so the read in the same pass already reflects them.
         /// </summary>
-        public void getAppointments2(ExchangeService myService, FolderId fId, Room r, Batiment bat, TELREVEXBookingElt Be, bool doNotSaveID, List<GeneralParams> gpl, DateTime _StartDate, DateTime _EndDate, bool modeStats, ref String debugMess, ref String error)
+        public void getAppointments2(ExchangeService myService, FolderId fId, Room r, Batiment bat, TVTBookingElt Be, bool doNotSaveID, List<GeneralParams> gpl, DateTime _StartDate, DateTime _EndDate, bool modeStats, ref String debugMess, ref String error)
         {
             debugMess = debugMess + "getAppointments2E from " + _StartDate.ToLongDateString() + " to " + _EndDate.ToLongDateString() + "\r\n";
 
@@ -400,7 +400,7 @@ namespace QuaviZo.booking
                                                             }
                                                             if (extended != "")
                                                             {
-                                                                TELREVEXRoomEventBDD rev = new TELREVEXRoomEventBDD();
+                                                                TVTRoomEventBDD rev = new TVTRoomEventBDD();
                                                                 rev.Param1 = extended;
                                                                 rev.putArgument1();
                                                                 AjouteDebug("room:" + r.name + " extended=" + extended + " confCode=" + rev.confCode);
@@ -473,8 +473,8 @@ namespace QuaviZo.booking
                                                                         {
                                                                             guid1 = guid1.Substring(pos4 + 1);
                                                                         }
-                                                                        string doFile = myTELREVEXHelper.BraraLinOptionsDir + @"\prive\dotNET\QuaviZoScanner\jobs\mail_" + guid1 + ".xml";
-                                                                        myTELREVEXHelper.creeTousDirectory(doFile);
+                                                                        string doFile = myTVTHelper.BraraLinOptionsDir + @"\prive\dotNET\QuaviZoScanner\jobs\mail_" + guid1 + ".xml";
+                                                                        myTVTHelper.creeTousDirectory(doFile);
 
                                                                         wpar.command3 = organizerEMail;
                                                                         string roomLabel = r.signageName;
@@ -687,7 +687,7 @@ namespace QuaviZo.booking
 
                                             case 7:
                                                 // envoyer un message de confirmation
-                                                ajouteConfirmation(r.id, gp.command4, myTELREVEXHelper.TELREVEX.BraraLinDir);
+                                                ajouteConfirmation(r.id, gp.command4, myTVTHelper.TVT.BraraLinDir);
                                                 break;
                                         }
                                     }
@@ -768,7 +768,7 @@ namespace QuaviZo.booking
 
             foreach (Appointment app in AK_appointments)
             {
-                TELREVEXRoomEvent oneRes = new TELREVEXRoomEvent();
+                TVTRoomEvent oneRes = new TVTRoomEvent();
                 oneRes.room_name = r.name;
                 oneRes.signage_name = r.signageName;
                 if (oneRes.signage_name == "")
@@ -1044,7 +1044,7 @@ namespace QuaviZo.booking
                     {
                         bool isLogo = false;
                         // check if no image (logo) in these attachments
-                        String logoFile = myTELREVEXHelper.TELREVEX.BraraLinDir + @"\misc\booking\logo_" + Be.idBElt.ToString() + ".txt";
+                        String logoFile = myTVTHelper.TVT.BraraLinDir + @"\misc\booking\logo_" + Be.idBElt.ToString() + ".txt";
                         if (File.Exists(logoFile))
                         {
                             AjouteDebug("logoFile detected");
@@ -1127,7 +1127,7 @@ namespace QuaviZo.booking
                 // si event cree par BraraLin/cleode, recupere les infos
                 if (extended != "")
                 {
-                    TELREVEXRoomEventBDD rev = new TELREVEXRoomEventBDD();
+                    TVTRoomEventBDD rev = new TVTRoomEventBDD();
                     rev.Param1 = extended;
                     rev.putArgument1();
                     oneRes.status = rev.status;
@@ -1172,7 +1172,7 @@ namespace QuaviZo.booking
                         {
                             // il faut ajouter le code quelque part...
                             int user = 100000000;
-                            int uniqueID = myTELREVEXHelper.TELREVEX.telrevexEVW.createUniqueIDSQL(user);
+                            int uniqueID = myTVTHelper.TVT.tvtEVW.createUniqueIDSQL(user);
                             AjouteDebug("uniqueID:" + uniqueID.ToString() + " for user:" + user.ToString());
                             oneRes.confCode = uniqueID.ToString();
 
@@ -1180,7 +1180,7 @@ namespace QuaviZo.booking
                             // rev is parsed from the current value, only confCode is replaced, and
                             // faitArgument rebuilds Param1, so status, linked, synchro and author
                             // are kept.
-                            TELREVEXRoomEventBDD rev = new TELREVEXRoomEventBDD();
+                            TVTRoomEventBDD rev = new TVTRoomEventBDD();
                             rev.Param1 = extended;
                             rev.putArgument1();
                             rev.confCode = oneRes.confCode;
@@ -1211,8 +1211,8 @@ namespace QuaviZo.booking
                                 if (pos4 != -1)
                                 {
                                     guid1 = guid1.Substring(pos4 + 1);
-                                    String doFile = myTELREVEXHelper.BraraLinOptionsDir + @"\prive\dotNET\QuaviZoScanner\jobs\mail_" + guid1 + ".xml";
-                                    myTELREVEXHelper.creeTousDirectory(doFile);
+                                    String doFile = myTVTHelper.BraraLinOptionsDir + @"\prive\dotNET\QuaviZoScanner\jobs\mail_" + guid1 + ".xml";
+                                    myTVTHelper.creeTousDirectory(doFile);
                                     AjouteDebug("uniqueID configFile=" + doFile);
 
                                     GeneralParams wpar = new GeneralParams();
@@ -1352,7 +1352,7 @@ namespace QuaviZo.booking
                             {
                                 r.occupied = false;
                                 // MAJ BDD
-                                myTELREVEXHelper.TELREVEX.telrevexEVW.RoomUpdateOccupiedSQL(r.id, r.occupied);
+                                myTVTHelper.TVT.tvtEVW.RoomUpdateOccupiedSQL(r.id, r.occupied);
                             }
 
                             SendInvitationsOrCancellationsMode sendmode = app.IsMeeting ? SendInvitationsOrCancellationsMode.SendToAllAndSaveCopy : SendInvitationsOrCancellationsMode.SendToNone;

@@ -117,10 +117,10 @@ namespace QuaviZo.booking
         dd = BraraLinDir + "\\prive\\dotnet\\TVTBooking\\errorJobs\\test.txt";
         this.myTVTHelper.creeTousDirectory(dd);
      
-        dd = BraraLinDir + "\\prive\\dotnet\\TVTBooking\\googleNotifs\\test.txt";
+        dd = myTVTHelper.TVT.BraraLinLocalDirectory + "\\prive\\dotnet\\TVTBooking\\googleNotifs\\test.txt";
         this.myTVTHelper.creeTousDirectory(dd);
      
-        dd = BraraLinDir + "\\prive\\dotnet\\TVTBooking\\IPX800\\files\\test.txt";
+        dd = myTVTHelper.TVT.BraraLinLocalDirectory + "\\prive\\dotnet\\TVTBooking\\IPX800\\files\\test.txt";
         this.myTVTHelper.creeTousDirectory(dd);
         
         try
@@ -501,7 +501,7 @@ namespace QuaviZo.booking
       List<string> fileListToDelete = null;
       try
       {
-        String dossier = "jobsV2";
+        String dossier = BraraLinDir + "\\prive\\dotnet\\TVTBooking\\jobsV2";
         int isFile = 0;
         String s1 = "config_" + id.ToString() + "_";
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using QuaviZo.sources;
 using Microsoft.SharePoint.Client;
 using System.Security;
-using System.Data.SqlServerCe;
 using QuaviZo.Helper;
 using Google.Apis.Drive.v2.Data;
 using Google.Apis.Drive.v2;
@@ -21,7 +20,7 @@ namespace QuaviZo.booking
         //*******************************
         //   refaitEvenementsFloor
 
-        public void refaitEvenementsFloor(TELREVEXBookingElt t, Batiment bat, Floor f)
+        public void refaitEvenementsFloor(TVTBookingElt t, Batiment bat, Floor f)
         {
             // Builds the schedule file for one floor from the events already cached on each room
             // (tvtr). The file holds every room on the floor and the plans of every floor of the
@@ -31,7 +30,7 @@ namespace QuaviZo.booking
             AjouteDebug("refaitEvenementsFloor for " + t.filename + " id=" + fID.ToString());
             try
             {
-                TELREVEXBooking oB = new TELREVEXBooking();
+                TVTBooking oB = new TVTBooking();
                 DateTime dt = DateTime.Now;
                 oB.startDate = new DateTime(dt.Year, dt.Month, dt.Day, 0, 0, 0);
                 int nb = t.nbreJours;
@@ -78,16 +77,16 @@ namespace QuaviZo.booking
 
                     if (oR != null)
                     {
-                        TELREVEXRoomInfo oRTI = oR.copieRI(0);
+                        TVTRoomInfo oRTI = oR.copieRI(0);
 
                         // Plan paths are built by adding the prefix first and then turning every
                         // backslash into a slash, so the prefix is converted as well. Spaces
                         // become %20. Example: "plan 2.png" becomes
-                        // "TELREVEXCloud:/Medias/videos/plan%202.png". An empty plan name leaves
+                        // "TVTCloud:/Medias/videos/plan%202.png". An empty plan name leaves
                         // the field as copieRI returned it.
                         if (f.planName != "")
                         {
-                            oRTI.floorPlan = "TELREVEXCloud:\\Medias\\videos\\" + f.planName;
+                            oRTI.floorPlan = "TVTCloud:\\Medias\\videos\\" + f.planName;
 
                             oRTI.floorPlan = oRTI.floorPlan.Replace('\\', '/');
                             oRTI.floorPlan = oRTI.floorPlan.Replace(" ", "%20");
@@ -96,14 +95,14 @@ namespace QuaviZo.booking
 
                         if (f.planName2 != "")
                         {
-                            oRTI.floorPlan2 = "TELREVEXCloud:\\Medias\\videos\\" + f.planName2;
+                            oRTI.floorPlan2 = "TVTCloud:\\Medias\\videos\\" + f.planName2;
 
                             oRTI.floorPlan2 = oRTI.floorPlan2.Replace('\\', '/');
                             oRTI.floorPlan2 = oRTI.floorPlan2.Replace(" ", "%20");
 
                         }
 
-                        oB.TELREVEXRoomInfos.Add(oRTI);
+                        oB.TVTRoomInfos.Add(oRTI);
 
 
                         if (oR.tvtr.Count > 0)
@@ -138,7 +137,7 @@ namespace QuaviZo.booking
                                 // Only the start time is tested. There is no lower bound, so an
                                 // event is kept if it starts before the cut-off, whenever it ends.
                                 if (oR.tvtr[j].startTime < dt)
-                                    oB.TELREVEXRoomEvents.Add(oR.tvtr[j]);
+                                    oB.TVTRoomEvents.Add(oR.tvtr[j]);
                             }
                         }
                         else
@@ -159,7 +158,7 @@ namespace QuaviZo.booking
 
                     if (oF.planName != "")
                     {
-                        oF.planName = "TELREVEXCloud:\\Medias\\videos\\" + oF.planName;
+                        oF.planName = "TVTCloud:\\Medias\\videos\\" + oF.planName;
 
                         oF.planName = oF.planName.Replace('\\', '/');
                         oF.planName = oF.planName.Replace(" ", "%20");
@@ -167,7 +166,7 @@ namespace QuaviZo.booking
 
                     if (oF.planName2 != "")
                     {
-                        oF.planName2 = "TELREVEXCloud:\\Medias\\videos\\" + oF.planName2;
+                        oF.planName2 = "TVTCloud:\\Medias\\videos\\" + oF.planName2;
 
                         oF.planName2 = oF.planName2.Replace('\\', '/');
                         oF.planName2 = oF.planName2.Replace(" ", "%20");
@@ -176,7 +175,7 @@ namespace QuaviZo.booking
                     // planMask gets the same prefix and escaping as the two plan names.
                     if(oF.planMask != "")
                     {
-                        oF.planMask = "TELREVEXCloud:\\Medias\\videos\\" + oF.planMask;
+                        oF.planMask = "TVTCloud:\\Medias\\videos\\" + oF.planMask;
                         oF.planMask = oF.planMask.Replace('\\', '/');
                         oF.planMask = oF.planMask.Replace(" ", "%20");
                     }
@@ -196,7 +195,7 @@ namespace QuaviZo.booking
                 oB.calendarNum = t.calendarNum;
 
                 // The IPX800 URL, user and password are encrypted only when a URL is set.
-                // Otherwise the three fields keep the values a new TELREVEXBooking starts with.
+                // Otherwise the three fields keep the values a new TVTBooking starts with.
                 if (bat.IPX800URL != "")
                 {
                     oB.IPX800URL = encryptStringAndroid(bat.IPX800URL);
@@ -204,9 +203,9 @@ namespace QuaviZo.booking
                     oB.IPX800Password = encryptStringAndroid(bat.IPX800Password);
                 }
 
-                string sfullname = myTELREVEXHelper.TELREVEX.BraraLinDir + "\\misc\\booking\\" + n;
+                string sfullname = myTVTHelper.TVT.BraraLinDir + "\\misc\\booking\\" + n;
                 // The directories on the path are created before the write.
-                myTELREVEXHelper.creeTousDirectory(sfullname);
+                myTVTHelper.creeTousDirectory(sfullname);
                 t.metArgument();
                 AjouteDebug("name1=" + t.filename + " param1=" + t.Param1);
                 oB.timeZone2 = t.btimezone;
@@ -231,7 +230,7 @@ namespace QuaviZo.booking
         //*******************************
         //   refaitEvenementsFloors
 
-        public void refaitEvenementsFloors(TELREVEXBookingElt t, Batiment bat, bool mode)
+        public void refaitEvenementsFloors(TVTBookingElt t, Batiment bat, bool mode)
         {
             try
             {
@@ -269,7 +268,7 @@ namespace QuaviZo.booking
         //*******************************
         //   refaitEvenementsFloorsBraraLin
 
-        void refaitEvenementsFloorsBraraLin(TELREVEXBookingElt t, Batiment bat, Room r)
+        void refaitEvenementsFloorsBraraLin(TVTBookingElt t, Batiment bat, Room r)
         {
             try
             {
@@ -307,17 +306,17 @@ namespace QuaviZo.booking
         //*******************************
         //   refaitEvenementsFloorBraraLin
 
-        void refaitEvenementsFloorBraraLin(TELREVEXBookingElt t, Batiment bat, Floor f)
+        void refaitEvenementsFloorBraraLin(TVTBookingElt t, Batiment bat, Floor f)
         {
             // Same output as refaitEvenementsFloor, but the events are read from the SQL store,
             // recurring occurrences are expanded, and each event is converted through
-            // getTELREVEXRoomEvent.
+            // getTVTRoomEvent.
             int fID = f.id;
 
             AjouteDebug("refaitEvenementsFloor pour Batiment " + bat.name + " id=" + fID.ToString());
             try
             {
-                TELREVEXBooking oB = new TELREVEXBooking();
+                TVTBooking oB = new TVTBooking();
 
                 DateTime dt = DateTime.Now;
                 oB.startDate = new DateTime(dt.Year, dt.Month, dt.Day, 0, 0, 0);
@@ -331,7 +330,7 @@ namespace QuaviZo.booking
                 oB.endDate = oB.startDate.AddDays(nb);
                 oB.rlu = t.rlu;
 
-                // Bits 17 and 21 of Flags1 are passed through unchanged to getTELREVEXRoomEvent.
+                // Bits 17 and 21 of Flags1 are passed through unchanged to getTVTRoomEvent.
                 bool demBlue = getBitFromValue(t.Flags1, 17);
 
                 bool showName = getBitFromValue(t.Flags1, 21);
@@ -374,11 +373,11 @@ namespace QuaviZo.booking
 
                     if (oR != null)
                     {
-                        TELREVEXRoomInfo oRTI = oR.copieRI(0);
+                        TVTRoomInfo oRTI = oR.copieRI(0);
 
                         if (f.planName != "")
                         {
-                            oRTI.floorPlan = "TELREVEXCloud:\\Medias\\videos\\" + f.planName;
+                            oRTI.floorPlan = "TVTCloud:\\Medias\\videos\\" + f.planName;
 
                             oRTI.floorPlan = oRTI.floorPlan.Replace('\\', '/');
                             oRTI.floorPlan = oRTI.floorPlan.Replace(" ", "%20");
@@ -387,24 +386,24 @@ namespace QuaviZo.booking
 
                         if (f.planName2 != "")
                         {
-                            oRTI.floorPlan2 = "TELREVEXCloud:\\Medias\\videos\\" + f.planName2;
+                            oRTI.floorPlan2 = "TVTCloud:\\Medias\\videos\\" + f.planName2;
 
                             oRTI.floorPlan2 = oRTI.floorPlan2.Replace('\\', '/');
                             oRTI.floorPlan2 = oRTI.floorPlan2.Replace(" ", "%20");
 
                         }
 
-                        oB.TELREVEXRoomInfos.Add(oRTI);
+                        oB.TVTRoomInfos.Add(oRTI);
 
                         // The one-off query is based on today's midnight without the nbreJours2
                         // shift. The recurrence query uses the shifted oB.startDate.
                         dt = DateTime.Now;
                         dt = new DateTime(dt.Year, dt.Month, dt.Day, 0, 0, 0);
                         //SQL
-                        List<TELREVEXRoomBraraLinEventBDD> events = myTELREVEXHelper.TELREVEX.telrevexEVW.getTELREVEXRoomBraraLinEventsSQL(oR.id, "", 6, dt, 2);
+                        List<TVTRoomBraraLinEventBDD> events = myTVTHelper.TVT.tvtEVW.getTVTRoomBraraLinEventsSQL(oR.id, "", 6, dt, 2);
 
                         //recurring events
-                        List<TELREVEXRoomBraraLinEventRecurBDD> resRE = myTELREVEXHelper.TELREVEX.telrevexEVW.getTELREVEXRoomBraraLinEventsRecurSQL(oR.id, 4, oB.startDate, 2);
+                        List<TVTRoomBraraLinEventRecurBDD> resRE = myTVTHelper.TVT.tvtEVW.getTVTRoomBraraLinEventsRecurSQL(oR.id, 4, oB.startDate, 2);
 
                         // Each occurrence copies its parent event, found by eventId. The copy
                         // keeps the parent's stored row unchanged. If the parent is not found, the
@@ -414,15 +413,15 @@ namespace QuaviZo.booking
 
                             // The one-off query can return null. An empty list is created so
                             // occurrences still have somewhere to go.
-                            if (events == null) events = new List<TELREVEXRoomBraraLinEventBDD>();
+                            if (events == null) events = new List<TVTRoomBraraLinEventBDD>();
 
                             for (int j = 0; j < resRE.Count; j++)
                             {
-                                List<TELREVEXRoomBraraLinEventBDD> resSQL = myTELREVEXHelper.TELREVEX.telrevexEVW.getTELREVEXRoomBraraLinEventsSQL(resRE[j].eventId, "", 0, dt, 1);
+                                List<TVTRoomBraraLinEventBDD> resSQL = myTVTHelper.TVT.tvtEVW.getTVTRoomBraraLinEventsSQL(resRE[j].eventId, "", 0, dt, 1);
 
                                 if (resSQL != null && resSQL.Count > 0)
                                 {
-                                    TELREVEXRoomBraraLinEventBDD oTEBDD = resSQL[0].copie();
+                                    TVTRoomBraraLinEventBDD oTEBDD = resSQL[0].copie();
                                     oTEBDD.StartDate = resRE[j].StartDate;
                                     oTEBDD.EndDate = resRE[j].EndDate;
 
@@ -451,9 +450,9 @@ namespace QuaviZo.booking
 
                             for (int j = 0; j < events.Count; j++)
                             {
-                                TELREVEXRoomEvent evt = getTELREVEXRoomEvent(oR, events[j], demBlue, showName,
+                                TVTRoomEvent evt = getTVTRoomEvent(oR, events[j], demBlue, showName,
                                                                     oSourceZone, oDestinationZone);
-                                oB.TELREVEXRoomEvents.Add(evt);
+                                oB.TVTRoomEvents.Add(evt);
                             }
                         }
                         else
@@ -473,7 +472,7 @@ namespace QuaviZo.booking
 
                     if (oF.planName != "")
                     {
-                        oF.planName = "TELREVEXCloud:\\Medias\\videos\\" + oF.planName;
+                        oF.planName = "TVTCloud:\\Medias\\videos\\" + oF.planName;
 
                         oF.planName = oF.planName.Replace('\\', '/');
                         oF.planName = oF.planName.Replace(" ", "%20");
@@ -481,7 +480,7 @@ namespace QuaviZo.booking
 
                     if (oF.planName2 != "")
                     {
-                        oF.planName2 = "TELREVEXCloud:\\Medias\\videos\\" + oF.planName2;
+                        oF.planName2 = "TVTCloud:\\Medias\\videos\\" + oF.planName2;
 
                         oF.planName2 = oF.planName2.Replace('\\', '/');
                         oF.planName2 = oF.planName2.Replace(" ", "%20");
@@ -489,7 +488,7 @@ namespace QuaviZo.booking
 
                     if (oF.planMask != "")
                     {
-                        oF.planMask = "TELREVEXCloud:\\Medias\\videos\\" + oF.planMask;
+                        oF.planMask = "TVTCloud:\\Medias\\videos\\" + oF.planMask;
                         oF.planMask = oF.planMask.Replace('\\', '/');
                         oF.planMask = oF.planMask.Replace(" ", "%20");
                     }
@@ -512,8 +511,8 @@ namespace QuaviZo.booking
                     oB.IPX800Password = encryptStringAndroid(bat.IPX800Password);
                 }
 
-                string sfullname = myTELREVEXHelper.TELREVEX.BraraLinDir + "\\misc\\booking\\" + n;
-                myTELREVEXHelper.creeTousDirectory(sfullname);
+                string sfullname = myTVTHelper.TVT.BraraLinDir + "\\misc\\booking\\" + n;
+                myTVTHelper.creeTousDirectory(sfullname);
                 t.metArgument();
                 AjouteDebug("refaitEvenementsFloor save" + t.filename + " param1=" + t.Param1);
                 oB.timeZone2 = t.btimezone;
@@ -533,7 +532,7 @@ namespace QuaviZo.booking
             // Like lastSaved in the cached path, these run after the catch, so the floor is marked
             // modified in memory and in SQL even when the write failed.
             f.lastModified = DateTime.Now;
-            myTELREVEXHelper.TELREVEX.telrevexEVW.updateLastModifFloorSQL(f.id, 0);
+            myTVTHelper.TVT.tvtEVW.updateLastModifFloorSQL(f.id, 0);
         }
 
         #endregion
@@ -542,7 +541,7 @@ namespace QuaviZo.booking
         //*******************************
         //   chercheEvenementsBatiment1
 
-        public void chercheEvenementsBatiment1(TELREVEXBookingElt t, Batiment bat, int delay, bool force)
+        public void chercheEvenementsBatiment1(TVTBookingElt t, Batiment bat, int delay, bool force)
         {
             try
             {

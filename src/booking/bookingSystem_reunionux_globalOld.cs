@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Net;
 using System.Net.Mail;
 using System.Xml.Serialization;
-using System.Data.SqlServerCe;
 using System.Globalization;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
@@ -13,7 +12,6 @@ using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Auth.OAuth2.Requests;
 using Google.Apis.Auth.OAuth2;
 
-using ImageProcessor;
 
 using Google.Apis.Drive.v2.Data;
 using Google.Apis.Drive.v2;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace QuaviZo.sources
 {
@@ -10,12 +11,28 @@ namespace QuaviZo.sources
     {
         public bool traceDuration;
         public string logFile;
+        public string BraraLinDir, BraraLinLocalDirectory;
+        public BraraLinLocalDatabase tvtEVW;
+        public TVTObjects tvt = new TVTObjects();
+        public int selectedCompaniesLevel, myCompanyID, IDMachine;
+
+        public void creeTousDirectory(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar))));
+        }
 
         public void AjouteDebug(string s)
         {
             if (logFile == null) return;
-            lock (this) System.IO.File.AppendAllText(logFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + s + Environment.NewLine);
+            lock (this) File.AppendAllText(logFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + s + Environment.NewLine);
         }
+    }
+
+    /// <summary>The users and the everyWhere database (company options) of the running service.</summary>
+    public class TVTObjects
+    {
+        public List<TVTUser> TVTUserL = new List<TVTUser>();
+        public everyWhereDatabase.BraraLinEveryWhereDatabase tvto;
     }
 
     public class logs
@@ -64,6 +81,25 @@ namespace QuaviZo.sources
         public DateTime occupancyDate, lastMessage;
         public string Param1 = "", Param2 = "", Param3 = "", Param4 = "", Param5 = "";
         public int Flags, ctype, ipx800ID, ipx800Port;
+        public int alarmSentValue;
+        public DateTime alarmSentDate;
+
+        /// <summary>Param1 keeps the battery alarm sent: 1 its value, 2 its date.</summary>
+        public void metArgument()
+        {
+            int.TryParse(argument.get(Param1, 1), out alarmSentValue);
+            DateTime.TryParse(argument.get(Param1, 2), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out alarmSentDate);
+        }
+
+        public void faitArgument()
+        {
+            Param1 = argument.make(alarmSentValue.ToString(), alarmSentDate.ToString("yyyy-MM-dd HH:mm:ss"));
+        }
+
+        public capteur copie()
+        {
+            return (capteur)MemberwiseClone();
+        }
     }
 
     public class IPX800
@@ -76,6 +112,8 @@ namespace QuaviZo.sources
         public DateTime stateLastModified;
         public int output1, output2, input1, input2;
         public DateTime valsLastModified;
+        public bool generalLumFL;
+        public int generalLumOutput;
     }
 
     public class ScheduledJobs
@@ -138,8 +176,9 @@ namespace QuaviZo.sources
 
     public class MediaItems
     {
-        public int compteur, tempId;
-        public string name;
+        public int compteur, tempId, level, dirType, type;
+        public string name = "", title = "", realName = "";
+        public DateTime lastModified;
     }
 
     public class exportDatabaseParameters

@@ -250,3 +250,176 @@ CREATE TABLE [ScheduleElementItems] (
   [scheduleLevel] int NULL
 )
 GO
+CREATE TABLE [users] (
+  [compteur] int IDENTITY(1,1) PRIMARY KEY,
+  [name] nvarchar(255) NULL,
+  [level] int NULL
+)
+GO
+CREATE TABLE [TVTRoomBookingElts] (
+  [idBElt] int IDENTITY(1,1) PRIMARY KEY,
+  [level] int NULL,
+  [mode] int NULL,
+  [flags] int NULL,
+  [Flags1] int NULL,
+  [filename] nvarchar(255) NULL,
+  [nbreJours] int NULL,
+  [nbreJours1] int NULL,
+  [nbreJours2] int NULL,
+  [url] nvarchar(4000) NULL,
+  [user] nvarchar(255) NULL,
+  [password] nvarchar(4000) NULL,
+  [cryptedPassword] nvarchar(4000) NULL,
+  [exchange2007URL] nvarchar(4000) NULL,
+  [exchange2010URL] nvarchar(4000) NULL,
+  [btimezone] nvarchar(255) NULL,
+  [btimezoneStd] nvarchar(255) NULL,
+  [btimezoneIANA] nvarchar(255) NULL,
+  [logo] nvarchar(255) NULL,
+  [calendarNum] int NULL,
+  [office365Token] int NULL,
+  [Param1] nvarchar(4000) NULL
+)
+GO
+CREATE TABLE [Batiments] (
+  [id] int IDENTITY(1,1) PRIMARY KEY,
+  [bookingElt] int NULL,
+  [name] nvarchar(255) NULL,
+  [IPX800URL] nvarchar(4000) NULL,
+  [IPX800User] nvarchar(255) NULL,
+  [IPX800Password] nvarchar(4000) NULL,
+  [cleodeFlags] int NULL,
+  [cleodeLiberation] int NULL,
+  [cleodeReservation] int NULL,
+  [cleodeEventDuration1] int NULL,
+  [capteurLumDays] int NULL,
+  [capteurLumStart] int NULL,
+  [capteurLumEnd] int NULL,
+  [domoticServerID] int NULL,
+  [capteur] int NULL,
+  [capteurLum] int NULL,
+  [Param1] nvarchar(4000) NULL,
+  [lastModified] datetime NULL,
+  [ubeeState] int NULL,
+  [ubeeLastModified] datetime NULL,
+  [lastModifiedConfig] datetime NULL
+)
+GO
+CREATE TABLE [floors] (
+  [id] int IDENTITY(1,1) PRIMARY KEY,
+  [batId] int NULL,
+  [name] nvarchar(255) NULL,
+  [planName] nvarchar(255) NULL,
+  [planName2] nvarchar(255) NULL,
+  [planMask] nvarchar(255) NULL,
+  [lastModified] datetime NULL
+)
+GO
+CREATE TABLE [rooms] (
+  [id] int IDENTITY(1,1) PRIMARY KEY,
+  [site] int NULL,
+  [level] int NULL,
+  [name] nvarchar(255) NULL,
+  [signageName] nvarchar(255) NULL,
+  [calendarName] nvarchar(4000) NULL,
+  [calendarId] nvarchar(4000) NULL,
+  [Flags1] int NULL,
+  [floorID] int NULL,
+  [floorIDs] nvarchar(255) NULL,
+  [nbreJour] int NULL,
+  [nbreJour1] int NULL,
+  [nbreJour2] int NULL,
+  [idCapteur] int NULL,
+  [idCapteurLum] int NULL,
+  [capacity] int NULL,
+  [exchange2007Mode] bit NULL,
+  [bookinPolicy] bit NULL,
+  [codeConfirmation] bit NULL,
+  [parfs] bit NULL,
+  [parfsNot] bit NULL,
+  [parfsMonCul] bit NULL,
+  [occupied] bit NULL,
+  [lastError] datetime NULL,
+  [lastModified] datetime NULL,
+  [Param1] nvarchar(4000) NULL
+)
+GO
+CREATE TABLE [TVTRoomBraraLinEvents] (
+  [compteur] int IDENTITY(1,1) PRIMARY KEY,
+  [batId] int NULL,
+  [solId] int NULL,
+  [roomId] int NULL,
+  [eventId] nvarchar(255) NULL,
+  [StartDate] datetime NULL,
+  [EndDate] datetime NULL,
+  [title] nvarchar(255) NULL,
+  [author] nvarchar(255) NULL,
+  [lastModifiedBy] nvarchar(255) NULL,
+  [authorMail] nvarchar(255) NULL,
+  [description] nvarchar(4000) NULL,
+  [location] nvarchar(255) NULL,
+  [participants] nvarchar(4000) NULL,
+  [categories] nvarchar(255) NULL,
+  [confCode] nvarchar(255) NULL,
+  [status] nvarchar(255) NULL,
+  [synchro] nvarchar(255) NULL,
+  [colorID] nvarchar(255) NULL,
+  [alterName] nvarchar(255) NULL,
+  [recurrence] nvarchar(4000) NULL,
+  [exception] nvarchar(4000) NULL,
+  [placeN] nvarchar(255) NULL,
+  [placeT] nvarchar(255) NULL,
+  [attachment1] nvarchar(4000) NULL,
+  [attachment2] nvarchar(4000) NULL,
+  [attachment3] nvarchar(4000) NULL,
+  [recurrenceType] int NULL,
+  [recurringEventId] int NULL,
+  [linked] int NULL,
+  [lastModified] datetime NULL
+)
+GO
+CREATE TABLE [TVTRoomBraraLinEventsRecur] (
+  [compteur] int IDENTITY(1,1) PRIMARY KEY,
+  [eventId] int NULL,
+  [roomId] int NULL,
+  [StartDate] datetime NULL,
+  [EndDate] datetime NULL
+)
+GO
+CREATE TABLE [TVTRoomEvents] (
+  [compteur] int IDENTITY(1,1) PRIMARY KEY,
+  [eventId] nvarchar(255) NULL,
+  [roomId] int NULL,
+  [title] nvarchar(255) NULL,
+  [StartDate] datetime NULL,
+  [EndDate] datetime NULL,
+  [author] nvarchar(255) NULL,
+  [description] nvarchar(4000) NULL
+)
+GO
+CREATE TABLE [uniqueIDs] (
+  [compteur] int IDENTITY(1,1) PRIMARY KEY,
+  [userId] int NULL,
+  [dt] datetime NULL
+)
+GO
+CREATE TABLE [MediaItems] (
+  [compteur] int IDENTITY(1,1) PRIMARY KEY,
+  [company_ID] int NULL,
+  [level] int NULL,
+  [dirType] int NULL,
+  [type] int NULL,
+  [name] nvarchar(255) NULL,
+  [title] nvarchar(255) NULL,
+  [realName] nvarchar(255) NULL,
+  [lastModified] datetime NULL
+)
+GO
+CREATE TABLE [MediaItemChanges] (
+  [compteur] int IDENTITY(1,1) PRIMARY KEY,
+  [itemId] int NULL,
+  [idMachine] int NULL,
+  [changeType] int NULL,
+  [dt] datetime NULL
+)
+GO

@@ -53,11 +53,39 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         internal ExchangeService Service;
         public FolderId Id { get; internal set; }
+        public string DisplayName { get { return Path.GetFileName(Id.UniqueId); } }
 
         public static Folder Bind(ExchangeService service, WellKnownFolderName name)
         {
             return new Folder { Service = service, Id = new FolderId(Store.WellKnownPath(name, service.Mailbox)) };
         }
+
+        public static Folder Bind(ExchangeService service, FolderId id)
+        {
+            if (!Directory.Exists(Path.Combine(Store.Root, id.UniqueId))) throw new ServiceResponseException("The specified folder could not be found in the store.");
+            return new Folder { Service = service, Id = id };
+        }
+
+        /// <summary>The subfolders, the folders of the store's directory.</summary>
+        public FindFoldersResults FindFolders(FolderView view)
+        {
+            return new FindFoldersResults
+            {
+                Folders = Directory.GetDirectories(Store.Dir(Id.UniqueId)).OrderBy(d => d).Take(view.PageSize)
+                    .Select(d => new Folder { Service = Service, Id = new FolderId(Id.UniqueId + "/" + Path.GetFileName(d)) }).ToList()
+            };
+        }
+    }
+
+    public class FolderView
+    {
+        public FolderView(int pageSize) { PageSize = pageSize; }
+        public int PageSize { get; set; }
+    }
+
+    public class FindFoldersResults
+    {
+        public List<Folder> Folders { get; internal set; }
     }
 
     public class CalendarFolder : Folder
