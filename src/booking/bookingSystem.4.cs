@@ -296,6 +296,7 @@ namespace QuaviZo.booking
                                 // connections can no longer be reached for closing.
                                 closeConnections(bat);
                                 bat = lb[0];
+                                t.Batiments[j] = bat;
                                 AjouteDebug("chercheEvenementsBatiment must reload " + bat.name);
                                 bat.metArgument();
                                 bat.mustCleode = chercheSiDoitTraiterCapteurs(bat);

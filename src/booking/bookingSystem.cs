@@ -235,6 +235,7 @@ namespace QuaviZo.booking
               break;
 
             default:
+              success = false;
               error = "not a SQL Server Database!";
               AjouteDebug(error);
               break;

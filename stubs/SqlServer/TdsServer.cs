@@ -4,6 +4,7 @@
 // its declared SQL type.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -46,11 +47,32 @@ namespace SqlServerStandIn
 
         public void Stop() { listener.Stop(); }
 
-        // SqlServerStandIn <port> [data folder]; the folder defaults to $STANDIN_DATA/sqlserver.
+        /// <summary>Runs T-SQL script files (batches separated by GO lines) on a database, as sqlcmd -i does.</summary>
+        public void RunScripts(string database, IEnumerable<string> files)
+        {
+            using (SqliteConnection db = new SqliteConnection("Data Source=" + Path.Combine(DataDir, database + ".db") + ";Version=3"))
+            {
+                db.Open();
+                foreach (string file in files)
+                    foreach (string batch in Regex.Split(File.ReadAllText(file), @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+                        if (batch.Trim() != "")
+                            using (SqliteCommand c = new SqliteCommand(TdsSession.Rewrite(batch, new Dictionary<string, object>(), out var bound), db))
+                                c.ExecuteNonQuery();
+            }
+        }
+
+        // SqlServerStandIn <port> [data folder] [--script <database> <file>...]; the folder defaults
+        // to $STANDIN_DATA/sqlserver. With --script it runs the files and exits.
         static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 1433;
-            string dir = args.Length > 1 ? args[1] : Path.Combine(Environment.GetEnvironmentVariable("STANDIN_DATA") ?? ".", "sqlserver");
+            string dir = args.Length > 1 && args[1] != "--script" ? args[1] : Path.Combine(Environment.GetEnvironmentVariable("STANDIN_DATA") ?? ".", "sqlserver");
+            int script = Array.IndexOf(args, "--script");
+            if (script >= 0)
+            {
+                new TdsServer(dir, port).RunScripts(args[script + 1], args.Skip(script + 2));
+                return;
+            }
             TdsServer server = new TdsServer(dir, port);
             server.Start();
             Console.WriteLine("SQL Server stand-in on 127.0.0.1," + server.Port + ", data in " + dir);
@@ -270,7 +292,7 @@ namespace SqlServerStandIn
 
         static readonly Regex paramRegex = new Regex(@"(?<!@)@(\w+)");
 
-        static string Rewrite(string sql, Dictionary<string, object> parameters, out List<KeyValuePair<string, object>> bound)
+        internal static string Rewrite(string sql, Dictionary<string, object> parameters, out List<KeyValuePair<string, object>> bound)
         {
             sql = Regex.Replace(sql, @"@@identity", "last_insert_rowid()", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\[\s*([^\]]*?)\s*\]", "[$1]");

@@ -32,6 +32,26 @@ namespace TVTBooking2.Tests
             return "127.0.0.1," + server.Port;
         }
 
+        /// <summary>
+        /// A data folder and a local folder holding README's example settings, pointed at a new
+        /// database seeded with README's example data and then the given statements.
+        /// </summary>
+        public static void NewExample(out string dataDir, out string localDir, params string[] statements)
+        {
+            string example = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "example"), root = Path.Combine(Folder, Guid.NewGuid().ToString("N"));
+            dataDir = Path.Combine(root, "data");
+            localDir = Path.Combine(root, "local");
+            Directory.CreateDirectory(dataDir);
+            Directory.CreateDirectory(localDir);
+            string database = "booking" + Guid.NewGuid().ToString("N");
+            ConnectionString(database);
+            string extra = Path.Combine(root, "extra.sql");
+            File.WriteAllText(extra, string.Join("\nGO\n", statements));
+            sql.RunScripts(database, new[] { Path.Combine(example, "schema.sql"), Path.Combine(example, "seed.sql"), extra });
+            File.WriteAllText(Path.Combine(localDir, "QuaviZoOptions.xml"), File.ReadAllText(Path.Combine(example, "QuaviZoOptions.xml"))
+                .Replace("127.0.0.1,14330", "127.0.0.1," + sql.Port).Replace("<database>booking<", "<database>" + database + "<"));
+        }
+
         /// <summary>A data layer over a new, empty database with the schema created.</summary>
         public static BraraLinLocalDatabase NewLocalDatabase(masterTELREVEXClass logger = null)
         {

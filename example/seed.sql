@@ -1,0 +1,22 @@
+-- Example data: one booking element of the built-in calendar (mode 6), one building, two floors, three rooms.
+INSERT INTO TVTRoomBookingElts([level],[mode],[flags],[Flags1],[filename],[nbreJours],[nbreJours1],[nbreJours2],[btimezoneStd],[Param1])
+VALUES (1, 6, 0, 0, 'headquarters.xml', 2, 7, 0, '', '')
+GO
+INSERT INTO Batiments([bookingElt],[name],[IPX800URL],[IPX800User],[IPX800Password],[cleodeFlags],[domoticServerID],[Param1])
+VALUES (1, 'Headquarters', 'http://127.0.0.1:8080/ipx', 'admin', 'A007384476EAF191AD9809F826659B18', 0, 0, '1,Reserved by sensor')
+GO
+INSERT INTO floors([batId],[name],[planName],[planName2],[planMask]) VALUES (1, 'Ground floor', 'ground.png', '', '')
+GO
+INSERT INTO floors([batId],[name],[planName],[planName2],[planMask]) VALUES (1, 'First floor', 'first.png', '', '')
+GO
+INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[floorID],[floorIDs],[nbreJour],[capacity],[Param1])
+VALUES (1, 1, 'Lovelace', 'Lovelace room', 'Lovelace', 0, 1, '', 2, 8, '')
+GO
+INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[floorID],[floorIDs],[nbreJour],[capacity],[Param1])
+VALUES (1, 1, 'Turing', 'Turing room', 'Turing', 0, 1, '', 2, 12, '')
+GO
+INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[floorID],[floorIDs],[nbreJour],[capacity],[Param1])
+VALUES (1, 1, 'Hopper', 'Hopper room', 'Hopper', 0, 2, '', 2, 20, '')
+GO
+INSERT INTO IPX800([batimentId],[name],[Description],[Flags1],[Flags2],[Param1],[Param2],[Param3],[Param4],[Param5]) VALUES (1, 'ipx-ground', 'lights', 1, 0, '', '', '', '', '')
+GO
