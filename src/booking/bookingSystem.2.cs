@@ -502,8 +502,8 @@ namespace QuaviZo.booking
                                                             timeZoneLocal = TimeZoneInfo.Local;
                                                             if ((timeZoneOptions != null) && (timeZoneLocal != null))
                                                             {
-                                                                ev1.StartDate = DateTime.SpecifyKind(ev1.StartDate, DateTimeKind.Local);
-                                                                ev1.EndDate = DateTime.SpecifyKind(ev1.EndDate, DateTimeKind.Local);
+                                                                ev1.StartDate = DateTime.SpecifyKind(ev1.StartDate, DateTimeKind.Unspecified);
+                                                                ev1.EndDate = DateTime.SpecifyKind(ev1.EndDate, DateTimeKind.Unspecified);
 
                                                                 System.DateTime dt3 = System.TimeZoneInfo.ConvertTimeToUtc(ev1.StartDate, timeZoneOptions);
                                                                 ev1.StartDate = System.TimeZoneInfo.ConvertTimeFromUtc(dt3, timeZoneLocal);

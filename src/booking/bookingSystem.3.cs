@@ -160,7 +160,7 @@ namespace QuaviZo.booking
                         // itself because it bypasses the shared reset at the end.
                         if ((int)ts.TotalMinutes < 15)
                         {
-                            int reste = 60 - (int)ts.TotalMinutes;
+                            int reste = 15 - (int)ts.TotalMinutes;
                             if (BookingParams.modeDebug) AjouteDebug("cannot work on room name=" + r.name + " , due to lastError= " + r.lastError.ToShortDateString() + " " + r.lastError.ToShortTimeString() + ". restart in " + reste.ToString() + " min");
                             r.change = 0;
                             r.lastEWSDate = DateTime.Now;
@@ -239,7 +239,7 @@ namespace QuaviZo.booking
                         TimeSpan ts = dtNow.Subtract(r.lastError);
                         if ((int)ts.TotalMinutes < 15)
                         {
-                            int reste = 60 - (int)ts.TotalMinutes;
+                            int reste = 15 - (int)ts.TotalMinutes;
                             if (BookingParams.modeDebug) AjouteDebug("cannot work on room name=" + r.name + " , due to lastError= " + r.lastError.ToShortDateString() + " " + r.lastError.ToShortTimeString() + ". restart in " + reste.ToString() + " min");
                             r.change = 0;
                             r.lastEWSDate = DateTime.Now;

@@ -254,11 +254,14 @@ namespace QuaviZo.sources
             executeSQL("TVTRoomBraraLinEventDeleteSQL", "DELETE FROM TVTRoomBraraLinEvents WHERE compteur=@id;", "@id", id);
         }
 
-        /// <summary>Mode 0: event id; mode 6: the single events of room id that overlap the days from dt.</summary>
+        /// <summary>Mode 0: event id (null when there is none); mode 6: the single events of room id that overlap the days from dt.</summary>
         public List<TVTRoomBraraLinEventBDD> getTVTRoomBraraLinEventsSQL(int id, string eventId, int mode, DateTime dt, int days)
         {
             if (mode == 0)
-                return readListSQL("getTVTRoomBraraLinEventsSQL", readEvent, "SELECT * FROM TVTRoomBraraLinEvents WHERE compteur=@id;", "@id", id);
+            {
+                List<TVTRoomBraraLinEventBDD> found = readListSQL("getTVTRoomBraraLinEventsSQL", readEvent, "SELECT * FROM TVTRoomBraraLinEvents WHERE compteur=@id;", "@id", id);
+                return found.Count == 0 ? null : found;
+            }
             return readListSQL("getTVTRoomBraraLinEventsSQL", readEvent,
                 "SELECT * FROM TVTRoomBraraLinEvents WHERE roomId=@id AND recurrenceType=0 AND EndDate>@start AND StartDate<@end ORDER BY StartDate;",
                 "@id", id, "@start", dt, "@end", dt.AddDays(days));

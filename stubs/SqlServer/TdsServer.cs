@@ -290,7 +290,8 @@ namespace SqlServerStandIn
 
         // ---- T-SQL to SQLite ----
 
-        static readonly Regex paramRegex = new Regex(@"(?<!@)@(\w+)");
+        // Parameters outside string literals; a literal is matched whole and kept as it is.
+        static readonly Regex paramRegex = new Regex(@"'(?:[^']|'')*'|(?<!@)@(\w+)");
 
         internal static string Rewrite(string sql, Dictionary<string, object> parameters, out List<KeyValuePair<string, object>> bound)
         {
@@ -310,6 +311,7 @@ namespace SqlServerStandIn
             var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             sql = paramRegex.Replace(sql, m =>
             {
+                if (!m.Groups[1].Success) return m.Value;
                 string name = "@" + m.Groups[1].Value;
                 if (!parameters.ContainsKey(name)) throw new Exception("Must declare the scalar variable \"" + name + "\".");
                 if (!names.ContainsKey(name))
