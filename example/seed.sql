@@ -20,3 +20,19 @@ VALUES (1, 1, 'Hopper', 'Hopper room', 'Hopper', 0, 2, '', 2, 20, '')
 GO
 INSERT INTO IPX800([batimentId],[name],[Description],[Flags1],[Flags2],[Param1],[Param2],[Param3],[Param4],[Param5]) VALUES (1, 'ipx-ground', 'lights', 1, 0, '', '', '', '', '')
 GO
+-- An Exchange element (mode 1) signed in as svc@example.org (password svcpw), impersonating "mail:" rooms
+-- (Flags1 bit 8), with a building of three rooms: a room mailbox, a public folder by name, a folder by id.
+INSERT INTO TVTRoomBookingElts([level],[mode],[flags],[Flags1],[filename],[nbreJours],[nbreJours1],[nbreJours2],[url],[user],[password],[btimezoneStd],[Param1])
+VALUES (1, 1, 0, 256, 'exchange.xml', 2, 7, 0, 'https://127.0.0.1/EWS/Exchange.asmx', 'svc@example.org', '276B1F6E207E517A774803FFD0DA5E0C', '', '')
+GO
+INSERT INTO Batiments([bookingElt],[name],[cleodeFlags],[domoticServerID],[Param1]) VALUES (2, 'Tower', 0, 0, '1,Reserved by sensor')
+GO
+INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[floorID],[floorIDs],[nbreJour],[capacity],[Param1])
+VALUES (2, 1, 'Everest', 'Everest', 'mail:everest@example.org', 0, 0, '', 2, 10, '')
+GO
+INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[floorID],[floorIDs],[nbreJour],[capacity],[Param1])
+VALUES (2, 1, 'Board', 'Board room', 'Board', 0, 0, '', 2, 16, '')
+GO
+INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[floorID],[floorIDs],[nbreJour],[capacity],[Param1])
+VALUES (2, 1, 'Annex', 'Annex', 'ID:public/Annex', 0, 0, '', 2, 4, '')
+GO

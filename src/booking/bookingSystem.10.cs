@@ -45,11 +45,13 @@ namespace QuaviZo.booking
                     FolderId fId = null;
                     if (r.calendarId != "")
                     {
+                        fId = r.calendarId;
                     }
 
                     else
                         if (PublicFolder == "")
                     {
+                        fId = CalendarFolder.Bind(r.myService, WellKnownFolderName.Calendar, new PropertySet()).Id;
                     }
                     else
                     { // multi path...
@@ -304,12 +306,7 @@ namespace QuaviZo.booking
                                     {
                                         if (rev.myRecurBooking.monthlyEveryMonth == 0)
                                             rev.myRecurBooking.monthlyEveryMonth = 1;
-                                        if (rev.myRecurBooking.monthlyThe == 0)
-                                            rev.myRecurBooking.monthlyThe = 1;
-                                        // A stored 0 becomes 1 before the cast to DayOfTheWeek, so
-                                        // 0 never reaches the pattern.
-                                        if (rev.myRecurBooking.monthlyTheDay == 0)
-                                            rev.myRecurBooking.monthlyTheDay = 1;
+                                        // monthlyThe and monthlyTheDay keep 0: it is First and Sunday.
 
                                         appointment.Recurrence = new Recurrence.RelativeMonthlyPattern(dtr, rev.myRecurBooking.monthlyEveryMonth, (DayOfTheWeek)rev.myRecurBooking.monthlyTheDay,
                                        (DayOfTheWeekIndex)rev.myRecurBooking.monthlyThe);

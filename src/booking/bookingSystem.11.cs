@@ -186,12 +186,11 @@ namespace QuaviZo.booking
                                     for (int di = 0; di < b.DaysOfTheWeek.Count; di++)
                                     {
                                         // EWS numbers DayOfTheWeek from Sunday as 0 to Saturday as
-                                        // 6, so the shift by one stores Sunday at bit position 1
-                                        // and Saturday at bit position 7 of weeklyDays. Each
-                                        // listed day sets one bit and repeated days leave the mask
-                                        // unchanged.
+                                        // 6, the bit positions of weeklyDays that creeEventE reads.
+                                        // Each listed day sets one bit and repeated days leave the
+                                        // mask unchanged.
                                         int dw = (int)b.DaysOfTheWeek[di];
-                                        e.myRecurBooking.weeklyDays = setValueFromBit (e.myRecurBooking.weeklyDays, dw+1, true);
+                                        e.myRecurBooking.weeklyDays = setValueFromBit (e.myRecurBooking.weeklyDays, dw, true);
                                     }
                                 }
                                 e.myRecurBooking.weeklyEvery = b.Interval;
@@ -383,6 +382,7 @@ namespace QuaviZo.booking
                                 // author holds only the organizer's display name, and it stays
                                 // empty when no organizer is returned.
                                 e.author = organizer;
+                                e.authorEmail = organizerEMail;
 
                     string categories = "";
                     try
@@ -418,7 +418,6 @@ namespace QuaviZo.booking
                     }
 
                     
-                    resources = "";
                     try
                     {
                         if (appointment.RequiredAttendees != null && appointment.RequiredAttendees.Count > 0)
@@ -437,7 +436,6 @@ namespace QuaviZo.booking
                     {
                     }
 
-                    resources = "";
                     try
                      {
 
@@ -460,6 +458,7 @@ namespace QuaviZo.booking
                     catch
                     {
                     }
+                    e.participants = resources;
 
 
                     string description = "";

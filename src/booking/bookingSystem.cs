@@ -569,7 +569,14 @@ namespace QuaviZo.booking
     public void createMeeting(TVTBookingElt t,int roomID, string subject, string description,
         string attendees, string emails, DateTime start , DateTime end)
     {
-      
+      foreach (Batiment bat in t.Batiments)
+        foreach (Room r in bat.Rooms)
+          if (r.id == roomID)
+          {
+            TVTRoomEventBDD rev = new TVTRoomEventBDD { title = subject, description = description, participants = attendees, authorEmail = emails, StartDate = start, EndDate = end, roomId = roomID, roomName = r.name };
+            AjouteDebug("createMeeting room=" + r.name + " id=" + creeEvent(t, bat, r, rev).GetAwaiter().GetResult());
+            return;
+          }
     }
 
     [Obfuscation(Feature = "virtualization", Exclude = false)]

@@ -280,7 +280,7 @@ namespace QuaviZo.sources
     {
         public int roomId, linked, limitedUpdate, recurrenceType;
         public string eventId = "", title = "", description = "", author = "", authorEmail = "", status = "", synchro = "", reason = "";
-        public string confCode = "", recurringEventId = "", roomName = "", categories = "", location = "", recurrence = "", exception = "", colorID = "";
+        public string confCode = "", recurringEventId = "", roomName = "", categories = "", location = "", recurrence = "", exception = "", colorID = "", participants = "";
         public string attachment1 = "", attachment2 = "", attachment3 = "", attName1 = "", attName2 = "", attName3 = "", Param1 = "";
         public DateTime StartDate, EndDate, CreatedDate, lastModifiedDate;
         public recurBooking myRecurBooking;

@@ -55,9 +55,12 @@ namespace Microsoft.Exchange.WebServices.Data
         public FolderId Id { get; internal set; }
         public string DisplayName { get { return Path.GetFileName(Id.UniqueId); } }
 
+        /// <summary>A mailbox always has its well-known folders, so they are made on first use.</summary>
         public static Folder Bind(ExchangeService service, WellKnownFolderName name)
         {
-            return new Folder { Service = service, Id = new FolderId(Store.WellKnownPath(name, service.Mailbox)) };
+            string path = Store.WellKnownPath(name, service.Mailbox);
+            Store.Dir(path);
+            return new Folder { Service = service, Id = new FolderId(path) };
         }
 
         public static Folder Bind(ExchangeService service, FolderId id)

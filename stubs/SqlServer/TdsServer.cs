@@ -290,8 +290,8 @@ namespace SqlServerStandIn
 
         // ---- T-SQL to SQLite ----
 
-        // Parameters outside string literals; a literal is matched whole and kept as it is.
-        static readonly Regex paramRegex = new Regex(@"'(?:[^']|'')*'|(?<!@)@(\w+)");
+        // Parameters outside string literals and comments; those are matched whole and kept as they are.
+        static readonly Regex paramRegex = new Regex(@"'(?:[^']|'')*'|--[^\n]*|(?<!@)@(\w+)");
 
         internal static string Rewrite(string sql, Dictionary<string, object> parameters, out List<KeyValuePair<string, object>> bound)
         {

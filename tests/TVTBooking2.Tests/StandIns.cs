@@ -11,6 +11,28 @@ namespace TVTBooking2.Tests
         public static readonly string Folder = Path.Combine(Path.GetTempPath(), "tvtbooking2-tests-" + Guid.NewGuid().ToString("N"));
         static TdsServer sql;
 
+        /// <summary>The stand-ins' data folder; it starts with README's example Exchange store.</summary>
+        public static readonly string Data = Path.Combine(Folder, "standin");
+
+        static StandIns()
+        {
+            Environment.SetEnvironmentVariable("STANDIN_DATA", Data);
+            ResetExchange();
+        }
+
+        public static void ResetExchange()
+        {
+            string store = Path.Combine(Data, "exchange");
+            if (Directory.Exists(store)) Directory.Delete(store, true);
+            string example = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "example", "exchange");
+            foreach (string file in Directory.GetFiles(example, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(store, file.Substring(example.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+        }
+
         public static string ConnectionString(string database)
         {
             lock (Folder)
