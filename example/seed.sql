@@ -36,3 +36,12 @@ GO
 INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[floorID],[floorIDs],[nbreJour],[capacity],[Param1])
 VALUES (2, 1, 'Annex', 'Annex', 'ID:public/Annex', 0, 0, '', 2, 4, '')
 GO
+-- A Google element (mode 0); its url is the stored refresh token. Building "Garden": rooms named like their calendars.
+INSERT INTO TVTRoomBookingElts([level],[mode],[flags],[Flags1],[filename],[nbreJours],[nbreJours1],[nbreJours2],[url],[btimezoneStd],[Param1])
+VALUES (1, 0, 0, 0, 'google.xml', 2, 7, 0, '1//example-refresh-token', '', '')
+GO
+INSERT INTO Batiments([bookingElt],[name],[cleodeFlags],[domoticServerID],[Param1]) VALUES (3, 'Garden', 0, 0, '')
+GO
+INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[floorID],[floorIDs],[nbreJour],[capacity],[Param1])
+VALUES (3, 1, 'Orchard', 'Orchard', 'Orchard', 0, 0, '', 2, 6, '')
+GO

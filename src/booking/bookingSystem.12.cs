@@ -679,6 +679,7 @@ new SavedDataStore(storedResponse), null
 
                                     retrieveElement(e, r, service, null, null, fileListeGoogle, startTime, endTime1, endTime);
                                 }
+                                j = r.tvtr.Count;
 
                           
 

@@ -563,8 +563,8 @@ namespace QuaviZo.booking
             return fileP2;
         }
         /// <summary>
-        /// This does the same as downloadFileMain but to a path the caller chooses. True only means
-        /// file was non-null and nothing threw; downloadFile's own result is not part of it.
+        /// This does the same as downloadFileMain but to a path the caller chooses. True means the
+        /// file is there: already current, or downloaded without error.
         /// </summary>
         public bool downloadFileMain2(DriveService _service, Google.Apis.Drive.v2.Data.File file, string res)
         {
@@ -599,7 +599,7 @@ namespace QuaviZo.booking
 
 
 
-                        downloadFile(_service, file, res);
+                        if (!downloadFile(_service, file, res)) return false;
 
 
                         // set time
@@ -915,7 +915,7 @@ namespace QuaviZo.booking
                 {
                     string t = res.Status;
                     // has it been deleted ???
-                    if (!t.Contains("event.canceled"))
+                    if (!t.Contains("cancelled"))
                     {
                         int add = 0;
 
@@ -1306,7 +1306,7 @@ namespace QuaviZo.booking
                     string t = res.Status;
                     AjouteDebug(" res.Status=" + res.Status);
                     // has it been deleted ???
-                    if (!t.Contains("event.canceled"))
+                    if (!t.Contains("cancelled"))
                     {
 
                         AjouteDebug(" res.Summary=" + res.Summary);

@@ -24,7 +24,7 @@ namespace TVTBooking2.Tests
 
         public ExchangeTests()
         {
-            StandIns.ResetExchange();
+            StandIns.ResetStore("exchange");
             string localDir;
             StandIns.NewExample(out dataDir, out localDir);
             service = new bookingSystem(dataDir, localDir, 0, "");

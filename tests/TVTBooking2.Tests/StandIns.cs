@@ -17,14 +17,36 @@ namespace TVTBooking2.Tests
         static StandIns()
         {
             Environment.SetEnvironmentVariable("STANDIN_DATA", Data);
-            ResetExchange();
+            ResetStore("exchange");
+            ResetStore("google");
         }
 
-        public static void ResetExchange()
+        static WebStandIn.WebServer web;
+
+        /// <summary>The web stand-in over the stand-ins' data folder, started on a free port.</summary>
+        public static WebStandIn.WebServer Web()
         {
-            string store = Path.Combine(Data, "exchange");
+            lock (Data)
+            {
+                if (web == null)
+                {
+                    System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                    free.Start();
+                    int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+                    free.Stop();
+                    web = new WebStandIn.WebServer(Data, port);
+                    web.Start();
+                }
+                return web;
+            }
+        }
+
+        /// <summary>Puts back README's example store of a stand-in ("exchange", "google").</summary>
+        public static void ResetStore(string name)
+        {
+            string store = Path.Combine(Data, name);
             if (Directory.Exists(store)) Directory.Delete(store, true);
-            string example = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "example", "exchange");
+            string example = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "example", name);
             foreach (string file in Directory.GetFiles(example, "*", SearchOption.AllDirectories))
             {
                 string target = Path.Combine(store, file.Substring(example.Length + 1));
@@ -41,6 +63,8 @@ namespace TVTBooking2.Tests
                 {
                     sql = new TdsServer(Path.Combine(Folder, "sqlserver"), 0);
                     sql.Start();
+                    string example = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "example");
+                    sql.RunScripts("braralinEVW", new[] { Path.Combine(example, "everyWhere.sql"), Path.Combine(example, "everywhere-options.sql") });
                 }
             }
             return "Data Source=127.0.0.1," + sql.Port + ";Initial Catalog=" + database + ";User ID=sa;Password=standin;";
