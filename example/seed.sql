@@ -45,3 +45,26 @@ GO
 INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[floorID],[floorIDs],[nbreJour],[capacity],[Param1])
 VALUES (3, 1, 'Orchard', 'Orchard', 'Orchard', 0, 0, '', 2, 6, '')
 GO
+-- A GRR element (mode 4): its url is the ODBC connection string of the GRR database (MariaDB).
+INSERT INTO TVTRoomBookingElts([level],[mode],[flags],[Flags1],[filename],[nbreJours],[nbreJours1],[url],[btimezoneStd],[Param1])
+VALUES (1, 4, 0, 0, 'grr.xml', 2, 7, 'Driver={MariaDB Unicode};Server=127.0.0.1;Port=3306;Database=grr;User=grr;Password=grr;', '', '')
+GO
+INSERT INTO Batiments([bookingElt],[name],[Param1]) VALUES (4, 'Library', '')
+GO
+INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[nbreJour],[Param1]) VALUES (4, 1, 'Reading Room', 'Reading room', '', 0, 2, '')
+GO
+-- An iCal element (mode 5) reading a feed of the web stand-in, and a Requea element (mode 2).
+INSERT INTO TVTRoomBookingElts([level],[mode],[flags],[Flags1],[filename],[nbreJours],[nbreJours1],[url],[btimezoneStd],[Param1])
+VALUES (1, 5, 0, 0, 'ical.xml', 2, 7, 'http://127.0.0.1:8090/ical/lab.ics', '', '')
+GO
+INSERT INTO Batiments([bookingElt],[name],[Param1]) VALUES (5, 'Lab', '')
+GO
+INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[nbreJour],[Param1]) VALUES (5, 1, 'Lab', 'Lab', '', 0, 2, '')
+GO
+INSERT INTO TVTRoomBookingElts([level],[mode],[flags],[Flags1],[filename],[nbreJours],[nbreJours1],[url],[user],[password],[btimezoneStd],[Param1])
+VALUES (1, 2, 0, 0, 'requea.xml', 2, 7, 'http://127.0.0.1:8090/requea', 'requea', 'requea', '', '')
+GO
+INSERT INTO Batiments([bookingElt],[name],[Param1]) VALUES (6, 'Hall', '')
+GO
+INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[nbreJour],[Param1]) VALUES (6, 1, 'Hall', 'Hall', '', 0, 2, '')
+GO

@@ -1173,11 +1173,9 @@ namespace QuaviZo.booking
 
                             ev1.categories = grrEs[j].type;
 
-                            // The timestamp filter compares the row timestamp, not the start time,
-                            // against midnight plus nbreJours. So t only receives events created
-                            // or changed before that cutoff, while t1 takes every matching event
-                            // in the wider window.
-                            if (grrEs[j].timestamp < nowa1)
+                            // t only receives events starting before midnight plus nbreJours,
+                            // while t1 takes every matching event in the wider window.
+                            if (grrEs[j].startTime < nowa1)
                                 t.TVTRoomEvents.Add(ev1);
 
                             if (t1 != null)

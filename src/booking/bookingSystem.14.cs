@@ -138,8 +138,8 @@ namespace QuaviZo.booking
                 {
                     DateTime now = System.DateTime.Now;
                     DateTime startOfDay = new DateTime(now.Year, now.Month, now.Day, 0, 0, 0);
-                    // The window runs from local midnight today to midnight two days later.
-                    DateTime endOfDay = startOfDay.AddDays(2);
+                    // The window runs from local midnight today for nbrejours days.
+                    DateTime endOfDay = startOfDay.AddDays(nbrejours);
                     TVTBooking tb = new TVTBooking();
                     TVTBooking tb1 = null;
                     now = System.DateTime.Now;
@@ -150,8 +150,8 @@ namespace QuaviZo.booking
                         tb1 = new TVTBooking();
                         tb1.startDate = tb.startDate;
                         tb1.endDate = tb.endDate;
-                        // tb1 ends nbreJours1 days after midnight, so 7 gives a seven-day span.
-                        tb1.endDate = tb.startDate.AddDays(Be.nbreJours1);
+                        // tb1 ends nbrejours1 days after midnight, so 7 gives a seven-day span.
+                        tb1.endDate = tb.startDate.AddDays(nbrejours1);
                     }
                     else
                         tb1 = null;
@@ -163,7 +163,7 @@ namespace QuaviZo.booking
                     if (tb1 != null)
                         tb1.TVTRoomInfos.Add(ri);
       
-                    IList<DDay.iCal.Occurrence> o = calendars.GetOccurrences(startOfDay, endOfDay);
+                    IList<DDay.iCal.Occurrence> o = calendars.GetOccurrences(startOfDay, tb1 != null ? tb1.endDate : endOfDay);
                     if (o == null)
                     {
                         AjouteDebug("chercheEvenementsRoomICal: occurrence is null!");
@@ -340,7 +340,7 @@ namespace QuaviZo.booking
                 // start is sent as T00:00:00.000Z.
                 string startd = startOfDay.ToString("yyyy-MM-ddTHH:mm:ss.000Z", culture);
                 string endd = endOfDay.ToString("yyyy-MM-ddTHH:mm:ss.000Z", culture);
-                string postData = "{\"rqFromDate\": \"" + startd + "\",\"rqToDate\": \"" + endd + "\",}";
+                string postData = "{\"rqFromDate\": \"" + startd + "\",\"rqToDate\": \"" + endd + "\"}";
                 AjouteDebug("posted datas= " + postData);
 
 
@@ -828,6 +828,8 @@ namespace QuaviZo.booking
                                     break;
                                 }
                                 string valeur = desc.Substring(0, i);
+                                // 6 is the length of "</div>": what follows the field.
+                                string rest = desc.Substring(i + 6);
                                 tag = "<a href=";
                                 // For a link only the anchor text is kept, so <a
                                 // href="x">Report</a> yields Report.
@@ -849,7 +851,7 @@ namespace QuaviZo.booking
                                     }
                                     valeur = valeur.Substring(0, i);
                                 }
-                                desc = desc.Substring(i + 6);
+                                desc = rest;
                                 balise = valideNom(balise);
                                 // URL values are cached like enclosures and replaced by the local
                                 // link.
@@ -938,7 +940,7 @@ namespace QuaviZo.booking
 
                 BraraLinService1 tvt = new BraraLinService1();
 
-                string certif = braralinDir + "\\QuaviZo\\certif.cer";
+                string certif = BraraLinDir + "\\QuaviZo\\certif.cer";
                 // The client certificate is optional. Without certif.cer no certificate is sent.
                 if (File.Exists(certif))
                 {

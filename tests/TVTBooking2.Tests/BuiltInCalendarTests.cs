@@ -27,7 +27,7 @@ namespace TVTBooking2.Tests
                 "INSERT INTO rooms([site],[level],[name],[calendarName],[Flags1],[Param1]) VALUES (1, 1, 'Closed', 'Closed', 64, '')",
                 "INSERT INTO rooms([site],[level],[name],[calendarName],[Flags1],[Param1]) VALUES (99, 1, 'Nowhere', 'Nowhere', 0, '')",
                 "INSERT INTO Batiments([bookingElt],[name],[Param1]) VALUES (99, 'Annex', '')",
-                "INSERT INTO rooms([site],[level],[name],[calendarName],[Flags1],[Param1]) VALUES (4, 1, 'Annex room', 'Annex room', 0, '')",
+                "INSERT INTO rooms([site],[level],[name],[calendarName],[Flags1],[Param1]) VALUES ((SELECT MAX(id) FROM Batiments), 1, 'Annex room', 'Annex room', 0, '')",
                 Event(1, "Standup", today.AddHours(9), today.AddHours(10), 0),
                 Event(1, "Weekly", today.AddDays(-7).AddHours(14), today.AddDays(-7).AddHours(15), 1),
                 "INSERT INTO TVTRoomBraraLinEventsRecur([eventId],[roomId],[StartDate],[EndDate]) VALUES (2, 1, '" + Sql(today.AddDays(1).AddHours(14)) + "', '" + Sql(today.AddDays(1).AddHours(15)) + "')");
@@ -186,9 +186,10 @@ namespace TVTBooking2.Tests
             Assert.Equal((int)CommandList.AddRoom, unknown.com);
             Assert.Equal((int)CommandErrorList.Internal_Error, unknown.var1);
             Assert.Equal("cannot find room id=1000", unknown.command1);
-            Assert.Equal("room is disabled", add(9).command1);
-            Assert.StartsWith("cannot find batiment", add(10).command1);
-            Assert.StartsWith("cannot find booking configuration", add(11).command1);
+            int closed = bat.Rooms.Single(r => r.name == "Closed").id;
+            Assert.Equal("room is disabled", add(closed).command1);
+            Assert.StartsWith("cannot find batiment", add(closed + 1).command1);
+            Assert.StartsWith("cannot find booking configuration", add(closed + 2).command1);
         }
     }
 }

@@ -26,7 +26,7 @@ namespace TVTBooking2.Tests
             {
                 Assert.True(service.success, service.error);
                 Assert.Equal(3, service.BookingParams.TVTBookingElts[0].Batiments.Single().Rooms.Count);
-                Assert.Equal(3, service.taskStates.Count);
+                Assert.Equal(6, service.taskStates.Count);
                 Assert.Equal(bookingSystem.CT_RUNNING, service.capteurTaskState);
                 Assert.Equal(bookingSystem.CT_RUNNING, service.googleSynchroTaskState);
                 Assert.True(File.Exists(Path.Combine(dataDir, "prive", "dotnet", "TVTBooking", "IPX800", "config.xml")));
@@ -34,7 +34,7 @@ namespace TVTBooking2.Tests
                 Assert.True(WaitFor(() => new[] { "1.xml", "2.xml", "3.xml", "100001.xml", "100002.xml" }.All(f => File.Exists(Path.Combine(booking, f)))));
                 TVTBooking b = new TVTBooking().load(Path.Combine(booking, "3.xml"));
                 Assert.Contains(b.TVTRoomInfos, ri => ri.name == "Hopper");
-                Assert.Contains("booking initialized with 3 elements", File.ReadAllText(Path.Combine(localDir, "logBookings.txt")));
+                Assert.Contains("booking initialized with 6 elements", File.ReadAllText(Path.Combine(localDir, "logBookings.txt")));
             }
             finally
             {
@@ -51,7 +51,7 @@ namespace TVTBooking2.Tests
                 "INSERT INTO TVTRoomBookingElts([level],[mode],[flags],[Flags1],[filename]) VALUES (1, 1, 8, 0, 'tls10.xml')");
             bookingSystem service = new bookingSystem(dataDir, localDir, 0, "");
             service.stopTasks();
-            Assert.Equal(new[] { "exchange.xml", "google.xml", "headquarters.xml" }, service.BookingParams.TVTBookingElts.Select(e => e.filename).OrderBy(f => f));
+            Assert.Equal(new[] { "exchange.xml", "google.xml", "grr.xml", "headquarters.xml", "ical.xml", "requea.xml" }, service.BookingParams.TVTBookingElts.Select(e => e.filename).OrderBy(f => f));
         }
 
         [Fact]

@@ -17,8 +17,7 @@ namespace TVTBooking2.Tests
         static StandIns()
         {
             Environment.SetEnvironmentVariable("STANDIN_DATA", Data);
-            ResetStore("exchange");
-            ResetStore("google");
+            foreach (string store in new[] { "exchange", "google", "web", "requea", "everywhere" }) ResetStore(store);
         }
 
         static WebStandIn.WebServer web;
@@ -91,11 +90,12 @@ namespace TVTBooking2.Tests
             Directory.CreateDirectory(localDir);
             string database = "booking" + Guid.NewGuid().ToString("N");
             ConnectionString(database);
-            string extra = Path.Combine(root, "extra.sql");
+            string extra = Path.Combine(root, "extra.sql"), seed = Path.Combine(root, "seed.sql"), web = "127.0.0.1:" + Web().Port;
             File.WriteAllText(extra, string.Join("\nGO\n", statements));
-            sql.RunScripts(database, new[] { Path.Combine(example, "schema.sql"), Path.Combine(example, "seed.sql"), extra });
+            File.WriteAllText(seed, File.ReadAllText(Path.Combine(example, "seed.sql")).Replace("127.0.0.1:8090", web));
+            sql.RunScripts(database, new[] { Path.Combine(example, "schema.sql"), seed, extra });
             File.WriteAllText(Path.Combine(localDir, "QuaviZoOptions.xml"), File.ReadAllText(Path.Combine(example, "QuaviZoOptions.xml"))
-                .Replace("127.0.0.1,14330", "127.0.0.1," + sql.Port).Replace("<database>booking<", "<database>" + database + "<"));
+                .Replace("127.0.0.1,14330", "127.0.0.1," + sql.Port).Replace("<database>booking<", "<database>" + database + "<").Replace("127.0.0.1:8090", web));
         }
 
         /// <summary>A data layer over a new, empty database with the schema created.</summary>
