@@ -78,13 +78,12 @@ namespace QuaviZo.booking
                                                         bool ok2 = false;
                                                         int extend = 5;
                                                         // An extension is allowed when this is the room's
-                                                        // last event, or when the next event passes the
-                                                        // start test against now minus 5 minutes. It is
-                                                        // recorded in addEv1 with the event id and a
-                                                        // 5-minute duration.
+                                                        // last event, or when the next event starts after
+                                                        // the extended end. It is recorded in addEv1 with
+                                                        // the event id and a 5-minute duration.
                                                         if (j < r.tvtr.Count - 1)
                                                         {
-                                                            now2 = now2.AddMinutes(-extend);
+                                                            now2 = re.endTime.AddMinutes(extend);
                                                             if (r.tvtr[j + 1].startTime != ref1 &&
                                                                 r.tvtr[j + 1].startTime >= now2) ok2 = true;
                                                         }

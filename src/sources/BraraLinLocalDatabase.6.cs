@@ -130,7 +130,7 @@ namespace QuaviZo.sources
             };
         }
 
-        /// <summary>Mode 0: the buildings of booking element id; mode 2: building id. Each comes with its floors, rooms and IPX800 boards.</summary>
+        /// <summary>Mode 0: the buildings of booking element id; mode 2: building id. Each comes with its floors, rooms, IPX800 boards and sensors.</summary>
         public List<Batiment> getBatimentSQL(int id, int mode)
         {
             List<Batiment> list = readListSQL("getBatimentSQL", readBatiment,
@@ -145,6 +145,13 @@ namespace QuaviZo.sources
                 bat.Rooms = readListSQL("getBatimentSQL", readRoom, "SELECT * FROM rooms WHERE site=@id ORDER BY id;", "@id", bat.id);
                 bat.metArgument();
                 bat.IPX800s = getIPX800SQL(bat.id, 0);
+                // Flags1 bit 0 marks a board that drives the building's general lighting, on output Flags2.
+                foreach (IPX800 x in bat.IPX800s)
+                {
+                    x.generalLumFL = (x.Flags1 & 1) != 0;
+                    x.generalLumOutput = x.Flags2;
+                }
+                bat.capteurs = getCapteursSQL(bat.id, 0);
             }
             return list;
         }

@@ -162,6 +162,10 @@ namespace TVTBooking2.Tests
             bat.capteurs[0].batDate = DateTime.Now;
             Fetch(everest);
             Assert.True(Appointment.Bind(store, meeting.Id, new PropertySet()).End <= DateTime.Now.AddMinutes(1));
+
+            everest.addEv = new addEventClass { duree = 15 };
+            Fetch(everest);
+            Assert.Contains(Items(DateTime.Today, 1), a => a.Subject == "Reserved by sensor" && a.Body.Text == "automatic reservation by BraraLin due to sensor activity");
         }
 
         [Fact]
