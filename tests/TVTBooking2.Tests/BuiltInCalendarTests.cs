@@ -36,7 +36,7 @@ namespace TVTBooking2.Tests
             booking = Path.Combine(dataDir, "misc", "booking");
             t = service.BookingParams.TVTBookingElts[0];
             bat = t.Batiments[0];
-            Assert.True(WaitFor(() => System.IO.File.Exists(Path.Combine(booking, "100002.xml"))));
+            Assert.True(StandIns.WaitFor(() => System.IO.File.Exists(Path.Combine(booking, "100002.xml"))));
         }
 
         public void Dispose() { service.stopTasks(); }
@@ -47,12 +47,6 @@ namespace TVTBooking2.Tests
         {
             return "INSERT INTO TVTRoomBraraLinEvents([batId],[solId],[roomId],[eventId],[StartDate],[EndDate],[title],[author],[authorMail],[recurrenceType],[confCode]) VALUES (1, 1, "
                 + room + ", '', '" + Sql(start) + "', '" + Sql(end) + "', '" + title + "', 'Ada', 'ada@example.org', " + recurrenceType + ", '')";
-        }
-
-        static bool WaitFor(Func<bool> condition, int seconds = 20)
-        {
-            for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
-            return condition();
         }
 
         Room Room(int id) { return bat.Rooms.Single(r => r.id == id); }
@@ -77,7 +71,7 @@ namespace TVTBooking2.Tests
         [Fact]
         public void BookingFileHoldsTheRoomsEventsAndOccurrences()
         {
-            Assert.True(WaitFor(() => File("1.xml") != null && File("1.xml").TVTRoomEvents.Count == 2));
+            Assert.True(StandIns.WaitFor(() => File("1.xml") != null && File("1.xml").TVTRoomEvents.Count == 2));
             List<TVTRoomEvent> events = File("1.xml").TVTRoomEvents;
             Assert.Equal(DateTime.Today.AddHours(9), events[0].startTime);
             TVTRoomEvent occurrence = events.Single(e => e.recurrenceType == 2);
@@ -92,11 +86,11 @@ namespace TVTBooking2.Tests
             string when = DateTime.Today.AddDays(1).ToString("dd/MM/yyyy ");
             new GeneralParams { command1 = "2", command2 = "Turing", command3 = "5", command4 = when + "10:00", command5 = when + "11:00", command6 = "Review¤Grace" }
                 .write(Path.Combine(dataDir, "prive", "dotnet", "TVTBooking", "jobsV2", "config_2_create.xml"));
-            Assert.True(WaitFor(() => EventsOf(2).Count == 1));
+            Assert.True(StandIns.WaitFor(() => EventsOf(2).Count == 1));
             TVTRoomBraraLinEventBDD created = EventsOf(2)[0];
             Assert.Equal("Review", created.title);
             Assert.Equal("reserved by Grace", created.description);
-            Assert.True(WaitFor(() => File("2.xml").TVTRoomEvents.Count == 1));
+            Assert.True(StandIns.WaitFor(() => File("2.xml").TVTRoomEvents.Count == 1));
             Assert.True(System.IO.File.Exists(Path.Combine(dataDir, "wsNew", "jobs", "job_2.txt")));
 
             string id = created.compteur.ToString();

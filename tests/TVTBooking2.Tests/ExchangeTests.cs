@@ -34,16 +34,10 @@ namespace TVTBooking2.Tests
             bat = t.Batiments[0];
             everest = bat.Rooms.Single(r => r.name == "Everest");
             board = bat.Rooms.Single(r => r.name == "Board");
-            Assert.True(WaitFor(() => File.Exists(Path.Combine(booking, "6_full.xml"))));
+            Assert.True(StandIns.WaitFor(() => File.Exists(Path.Combine(booking, "6_full.xml"))));
         }
 
         public void Dispose() { service.stopTasks(); }
-
-        static bool WaitFor(Func<bool> condition, int seconds = 20)
-        {
-            for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
-            return condition();
-        }
 
         TVTBooking Booking(Room r, string suffix = "") { return new TVTBooking().load(Path.Combine(booking, r.id + suffix + ".xml")); }
 

@@ -34,16 +34,10 @@ namespace TVTBooking2.Tests
             t = service.BookingParams.TVTBookingElts.Single(e => e.mode == 0);
             bat = t.Batiments[0];
             orchard = bat.Rooms.Single();
-            Assert.True(WaitFor(() => File.Exists(Path.Combine(booking, orchard.id + "_full.xml"))));
+            Assert.True(StandIns.WaitFor(() => File.Exists(Path.Combine(booking, orchard.id + "_full.xml"))));
         }
 
         public void Dispose() { service.stopTasks(); }
-
-        static bool WaitFor(Func<bool> condition, int seconds = 20)
-        {
-            for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
-            return condition();
-        }
 
         TVTBooking Booking(string suffix = "") { return new TVTBooking().load(Path.Combine(booking, orchard.id + suffix + ".xml")); }
 
@@ -147,13 +141,13 @@ namespace TVTBooking2.Tests
             string notices = Path.Combine(localDir, "prive", "dotnet", "TVTBooking", "googleNotifs");
             DateTime expiry = DateTime.Today.AddDays(3);
             new GeneralParams { command1 = "unknown/events", var1 = 1, command2 = expiry.ToString("yyyy-MM-dd HH:mm:ss") }.write(Path.Combine(notices, "notif_0.xml"));
-            Assert.True(WaitFor(() => Directory.GetFiles(notices).Length == 0));
+            Assert.True(StandIns.WaitFor(() => Directory.GetFiles(notices).Length == 0));
             Assert.False(orchard.googleWatchSignal);
 
             new GeneralParams { command1 = "orchard/events", var1 = 1, command2 = expiry.ToString("yyyy-MM-dd HH:mm:ss") }.write(Path.Combine(notices, "notif_1.xml"));
             new GeneralParams { command1 = "https://www.googleapis.com/drive/v2/files/folder1?alt=json", var1 = 1 }.write(Path.Combine(notices, "notif_2.xml"));
-            Assert.True(WaitFor(() => orchard.googleWatchSignal));
-            Assert.True(WaitFor(() => service.googleSynchroTaskDirectoryIDs.Contains("folder1")
+            Assert.True(StandIns.WaitFor(() => orchard.googleWatchSignal));
+            Assert.True(StandIns.WaitFor(() => service.googleSynchroTaskDirectoryIDs.Contains("folder1")
                 || (service.googleSynchroTaskDirectoryID2s != null && service.googleSynchroTaskDirectoryID2s.Contains("folder1"))));
             Assert.Contains(argument.get(service.myTVTHelper.TVT.tvtEVW.findRoom(1, orchard.id).Param1, 4), new[] { expiry.ToString("yyyy-MM-dd HH:mm:ss") });
         }
@@ -177,7 +171,7 @@ namespace TVTBooking2.Tests
             File.WriteAllText(sync, "<TELREVEXAwesomiumParams><var1>" + root.compteur + "</var1><command1>Lobby</command1><command2>1//example-refresh-token</command2><command3>folder1</command3></TELREVEXAwesomiumParams>");
             service.googleSynchroTaskMustUpdate = 1;
             string copy = Path.Combine(dataDir, "videos", "lobby", "clip.mp4");
-            Assert.True(WaitFor(() => File.Exists(copy), 30));
+            Assert.True(StandIns.WaitFor(() => File.Exists(copy), 30));
             Assert.Equal("video", File.ReadAllText(copy));
             Assert.Equal(modified, new FileInfo(copy).LastWriteTime);
             Assert.Contains(service.myTVTHelper.TVT.tvtEVW.getMediaItemFromLevelSQL(1, root.compteur, null, "", false, ""), m => m.name == "clip.mp4");

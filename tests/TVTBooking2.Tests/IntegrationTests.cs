@@ -27,12 +27,6 @@ namespace TVTBooking2.Tests
 
         public void Dispose() { service.stopTasks(); }
 
-        static bool WaitFor(Func<bool> condition, int seconds = 20)
-        {
-            for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
-            return condition();
-        }
-
         TVTBookingElt Element(int mode) { return service.BookingParams.TVTBookingElts.Single(e => e.mode == mode); }
 
         TVTBooking Booking(Room r, string suffix = "") { return new TVTBooking().load(Path.Combine(booking, r.id + suffix + ".xml")); }
@@ -63,7 +57,7 @@ namespace TVTBooking2.Tests
         {
             TVTBookingElt t = Element(5);
             Room lab = t.Batiments[0].Rooms.Single();
-            Assert.True(WaitFor(() => Booking(lab, "_full") != null));
+            Assert.True(StandIns.WaitFor(() => Booking(lab, "_full") != null));
             Assert.Equal(new[] { DateTime.Today.AddHours(8), DateTime.Today.AddDays(1).AddHours(8) }, Booking(lab).TVTRoomEvents.Select(e => e.startTime));
             Assert.Equal(7, Booking(lab, "_full").TVTRoomEvents.Count);
             TVTRoomEvent seminar = Booking(lab).TVTRoomEvents[0];
@@ -89,7 +83,7 @@ namespace TVTBooking2.Tests
         public void EveryWhereIsNotifiedOfTheRoomsUnlessRefused()
         {
             string calls = Path.Combine(StandIns.Data, "everywhere", "calls.txt");
-            Assert.True(WaitFor(() => File.Exists(calls) && File.ReadAllLines(calls).Any(l => l.StartsWith("36,0,0,4,5,6"))));
+            Assert.True(StandIns.WaitFor(() => File.Exists(calls) && File.ReadAllLines(calls).Any(l => l.StartsWith("36,0,0,4,5,6"))));
             File.Delete(calls);
             Assert.True(service.sendNotificationEveryWhere(36, 0, 0, "4", ""));
             Assert.Contains("36,0,0,4,", File.ReadAllLines(calls));
@@ -123,7 +117,7 @@ namespace TVTBooking2.Tests
         [Fact]
         public void BookingFolderIsZipped()
         {
-            Assert.True(WaitFor(() => File.Exists(Path.Combine(booking, "1.xml"))));
+            Assert.True(StandIns.WaitFor(() => File.Exists(Path.Combine(booking, "1.xml"))));
             service.zipFiles();
             Assert.True(File.Exists(Path.Combine(dataDir, "misc", "booking.zip")));
             Assert.True(long.Parse(File.ReadAllText(Path.Combine(dataDir, "misc", "bfiles.txt"))) > 0);

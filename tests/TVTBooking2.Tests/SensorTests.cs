@@ -27,12 +27,6 @@ namespace TVTBooking2.Tests
 
         public void Dispose() { service.stopTasks(); }
 
-        static bool WaitFor(Func<bool> condition, int seconds = 20)
-        {
-            for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
-            return condition();
-        }
-
         capteur Sensor(string ieee) { return service.myTVTHelper.TVT.tvtEVW.getCapteursSQL(1, 0).SingleOrDefault(c => c.IEEE == ieee); }
 
         string Drop(string folder, string name, string content)
@@ -48,7 +42,7 @@ namespace TVTBooking2.Tests
         {
             string now = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
             string file = Drop("Cleode", "F_1.txt", "1," + now + ",3,1,00-0D-6F-01!1,yesterday,3,0,00-0D-6F-01!1," + now + ",2,20,00-0D-6F-01!1," + now + ",3,0,00-0D-6F-09");
-            Assert.True(WaitFor(() => !File.Exists(file) && Sensor("00-0D-6F-09") != null));
+            Assert.True(StandIns.WaitFor(() => !File.Exists(file) && Sensor("00-0D-6F-09") != null));
             capteur motion = Sensor("00-0D-6F-01");
             Assert.Equal(1, motion.occupancy);
             Assert.Equal(20, motion.bat);
@@ -65,7 +59,7 @@ namespace TVTBooking2.Tests
         {
             string file = Drop("IPX800", "F_ID_1.xml", "<nsDataExchange><ipxs><nsDataExchangeIPX><ipxBatId>1</ipxBatId><ipxId>1</ipxId>"
                 + "<I1>1</I1><I2>1</I2><O1>4</O1><O2>0</O2></nsDataExchangeIPX></ipxs></nsDataExchange>");
-            Assert.True(WaitFor(() => !File.Exists(file) && Sensor("ipx-1-in-31").occupancy == 1));
+            Assert.True(StandIns.WaitFor(() => !File.Exists(file) && Sensor("ipx-1-in-31").occupancy == 1));
             Assert.Equal(1, Sensor("ipx-1-in-1").occupancy);
             IPX800 board = service.myTVTHelper.TVT.tvtEVW.getIPX800SQL(1, 0).Single();
             Assert.Equal(1, board.input1);
@@ -81,7 +75,7 @@ namespace TVTBooking2.Tests
             hq.capteurs.Single(c => c.IEEE == "00-0D-6F-01").batDate = DateTime.Now;
             service.regardeSiDoitLiberer(hq);
             Assert.Equal(15, lovelace.addEv.duree);
-            Assert.True(WaitFor(() => service.myTVTHelper.TVT.tvtEVW.findRoom(1, lovelace.id).occupied));
+            Assert.True(StandIns.WaitFor(() => service.myTVTHelper.TVT.tvtEVW.findRoom(1, lovelace.id).occupied));
 
             DateTime end = DateTime.Now.AddMinutes(2);
             Func<DateTime, List<TVTRoomEvent>> events = next => new List<TVTRoomEvent>
@@ -102,7 +96,7 @@ namespace TVTBooking2.Tests
         public void LightsAreSwitchedThroughDomoticJobs()
         {
             string jobs = Path.Combine(dataDir, "wsNew", "jobs");
-            Assert.True(WaitFor(() => Directory.Exists(jobs) && Directory.GetFiles(jobs, "lum_1_*.xml").Length > 0));
+            Assert.True(StandIns.WaitFor(() => Directory.Exists(jobs) && Directory.GetFiles(jobs, "lum_1_*.xml").Length > 0));
             List<GeneralParams> sent = Directory.GetFiles(jobs, "lum_1_*.xml").Select(f => new GeneralParams().load(f)).ToList();
             int minutes = DateTime.Now.Hour * 60 + DateTime.Now.Minute;
             string general = "1,1," + (minutes >= 420 && minutes <= 1200 ? 1 : 0);

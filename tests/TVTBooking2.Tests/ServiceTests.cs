@@ -10,12 +10,6 @@ namespace TVTBooking2.Tests
 {
     public class ServiceTests
     {
-        static bool WaitFor(Func<bool> condition, int seconds = 20)
-        {
-            for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
-            return condition();
-        }
-
         [Fact]
         public void ServiceLoadsTheExampleAndWritesTheBookingFiles()
         {
@@ -31,7 +25,7 @@ namespace TVTBooking2.Tests
                 Assert.Equal(bookingSystem.CT_RUNNING, service.googleSynchroTaskState);
                 Assert.True(File.Exists(Path.Combine(dataDir, "prive", "dotnet", "TVTBooking", "IPX800", "config.xml")));
                 string booking = Path.Combine(dataDir, "misc", "booking");
-                Assert.True(WaitFor(() => new[] { "1.xml", "2.xml", "3.xml", "100001.xml", "100002.xml" }.All(f => File.Exists(Path.Combine(booking, f)))));
+                Assert.True(StandIns.WaitFor(() => new[] { "1.xml", "2.xml", "3.xml", "100001.xml", "100002.xml" }.All(f => File.Exists(Path.Combine(booking, f)))));
                 TVTBooking b = new TVTBooking().load(Path.Combine(booking, "3.xml"));
                 Assert.Contains(b.TVTRoomInfos, ri => ri.name == "Hopper");
                 Assert.Contains("booking initialized with 6 elements", File.ReadAllText(Path.Combine(localDir, "logBookings.txt")));

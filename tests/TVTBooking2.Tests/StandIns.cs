@@ -69,6 +69,13 @@ namespace TVTBooking2.Tests
             return "Data Source=127.0.0.1," + sql.Port + ";Initial Catalog=" + database + ";User ID=sa;Password=standin;";
         }
 
+        /// <summary>Waits until the condition holds (the service's tasks run on their own), at most the given seconds.</summary>
+        public static bool WaitFor(Func<bool> condition, int seconds = 20)
+        {
+            for (int i = 0; i < seconds * 10 && !condition(); i++) System.Threading.Thread.Sleep(100);
+            return condition();
+        }
+
         /// <summary>A SQL Server stand-in of its own, over an empty folder; returns its data source.</summary>
         public static string NewSqlServer()
         {
