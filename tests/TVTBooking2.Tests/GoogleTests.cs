@@ -142,11 +142,11 @@ namespace TVTBooking2.Tests
             DateTime expiry = DateTime.Today.AddDays(3);
             new GeneralParams { command1 = "unknown/events", var1 = 1, command2 = expiry.ToString("yyyy-MM-dd HH:mm:ss") }.write(Path.Combine(notices, "notif_0.xml"));
             Assert.True(StandIns.WaitFor(() => Directory.GetFiles(notices).Length == 0));
-            Assert.False(orchard.googleWatchSignal);
+            Assert.NotEqual(expiry, orchard.googleWatchEventDate);
 
             new GeneralParams { command1 = "orchard/events", var1 = 1, command2 = expiry.ToString("yyyy-MM-dd HH:mm:ss") }.write(Path.Combine(notices, "notif_1.xml"));
             new GeneralParams { command1 = "https://www.googleapis.com/drive/v2/files/folder1?alt=json", var1 = 1 }.write(Path.Combine(notices, "notif_2.xml"));
-            Assert.True(StandIns.WaitFor(() => orchard.googleWatchSignal));
+            Assert.True(StandIns.WaitFor(() => orchard.googleWatchEventDate == expiry));
             Assert.True(StandIns.WaitFor(() => service.googleSynchroTaskDirectoryIDs.Contains("folder1")
                 || (service.googleSynchroTaskDirectoryID2s != null && service.googleSynchroTaskDirectoryID2s.Contains("folder1"))));
             Assert.Contains(argument.get(service.myTVTHelper.TVT.tvtEVW.findRoom(1, orchard.id).Param1, 4), new[] { expiry.ToString("yyyy-MM-dd HH:mm:ss") });
