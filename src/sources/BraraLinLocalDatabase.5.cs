@@ -184,78 +184,20 @@ namespace QuaviZo.sources
 
         public int ScheduleLevelsAddSubLevelSQL(Int32 companyID, Int32 level, string name, string paramSL, Int32 masterLevel)
         {
-            int id = 0;
-            SqlConnection myConnection = null;
-            try
-            {
-                myConnection = new SqlConnection(myConnectionString);
-                myConnection.Open();
-                SqlCommand myCommand = new SqlCommand("INSERT INTO ScheduleLevels([company_ID],[level],[name],[paramSL],[masterLevel]) VALUES (@company,@level,@name,@paramSL,@masterLevel);", myConnection);
-                myCommand.Parameters.Add("@company", SqlDbType.Int).Value = companyID;
-                myCommand.Parameters.Add("@level", SqlDbType.Int).Value = level;
-                myCommand.Parameters.Add("@name", SqlDbType.NVarChar, 255).Value = name ?? "";
-                myCommand.Parameters.Add("@paramSL", SqlDbType.NVarChar, 4000).Value = paramSL ?? "";
-                myCommand.Parameters.Add("@masterLevel", SqlDbType.Int).Value = masterLevel;
-                myCommand.ExecuteNonQuery();
-                myCommand.CommandText = "Select @@Identity";
-                id = Convert.ToInt32(myCommand.ExecuteScalar());
-                myCommand.Dispose();
-            }
-            catch (Exception e)
-            {
-                error = e.Message;
-                TVT.AjouteDebug("ScheduleLevelsAddSubLevelSQL error:" + error);
-            }
-            finally
-            {
-                if (myConnection != null)
-                {
-                    if (myConnection.State == ConnectionState.Open) myConnection.Close();
-                    myConnection.Dispose();
-                }
-            }
-            return id;
+            return executeSQL("ScheduleLevelsAddSubLevelSQL", "INSERT INTO ScheduleLevels([company_ID],[level],[name],[paramSL],[masterLevel]) VALUES (@company,@level,@name,@paramSL,@masterLevel);",
+                "@company", companyID, "@level", level, "@name", name, "@paramSL", paramSL, "@masterLevel", masterLevel);
         }
 
         public void ScheduleLevelsUpdateSQL(ScheduleLevels mySL, Int32 idUser)
         {
-            ScheduleLevelsExecuteSQL("UPDATE ScheduleLevels SET [name]=@name,[paramSL]=@paramSL WHERE compteur=@id;", mySL);
+            executeSQL("ScheduleLevelsUpdateSQL", "UPDATE ScheduleLevels SET [name]=@name,[paramSL]=@paramSL WHERE compteur=@id;",
+                "@name", mySL.name, "@paramSL", mySL.paramSL, "@id", mySL.compteur);
         }
 
         public void ScheduleLevelsUpdateLevelSQL(ScheduleLevels mySL, Int32 idUser)
         {
-            ScheduleLevelsExecuteSQL("UPDATE ScheduleLevels SET [level]=@level,[masterLevel]=@masterLevel WHERE compteur=@id;", mySL);
-        }
-
-        void ScheduleLevelsExecuteSQL(string sql, ScheduleLevels mySL)
-        {
-            SqlConnection myConnection = null;
-            try
-            {
-                myConnection = new SqlConnection(myConnectionString);
-                myConnection.Open();
-                SqlCommand myCommand = new SqlCommand(sql, myConnection);
-                myCommand.Parameters.Add("@name", SqlDbType.NVarChar, 255).Value = mySL.name ?? "";
-                myCommand.Parameters.Add("@paramSL", SqlDbType.NVarChar, 4000).Value = mySL.paramSL ?? "";
-                myCommand.Parameters.Add("@level", SqlDbType.Int).Value = mySL.level;
-                myCommand.Parameters.Add("@masterLevel", SqlDbType.Int).Value = mySL.masterLevel;
-                myCommand.Parameters.Add("@id", SqlDbType.Int).Value = mySL.compteur;
-                myCommand.ExecuteNonQuery();
-                myCommand.Dispose();
-            }
-            catch (Exception e)
-            {
-                error = e.Message;
-                TVT.AjouteDebug("ScheduleLevelsUpdateSQL error:" + error);
-            }
-            finally
-            {
-                if (myConnection != null)
-                {
-                    if (myConnection.State == ConnectionState.Open) myConnection.Close();
-                    myConnection.Dispose();
-                }
-            }
+            executeSQL("ScheduleLevelsUpdateLevelSQL", "UPDATE ScheduleLevels SET [level]=@level,[masterLevel]=@masterLevel WHERE compteur=@id;",
+                "@level", mySL.level, "@masterLevel", mySL.masterLevel, "@id", mySL.compteur);
         }
     }
 }
