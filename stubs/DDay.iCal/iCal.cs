@@ -84,6 +84,7 @@ namespace DDay.iCal
                 string[] head = line.Substring(0, colon).Split(';');
                 string name = head[0].ToUpperInvariant(), value = line.Substring(colon + 1);
                 string cn = head.Where(h => h.StartsWith("CN=", StringComparison.OrdinalIgnoreCase)).Select(h => h.Substring(3).Trim('"')).FirstOrDefault() ?? "";
+                string tzid = head.Where(h => h.StartsWith("TZID=", StringComparison.OrdinalIgnoreCase)).Select(h => h.Substring(5).Trim('"')).FirstOrDefault();
                 if (name == "BEGIN" && value == "VEVENT") current = new Event();
                 else if (current == null) continue;
                 else if (name == "END" && value == "VEVENT") { if (current.End == DateTime.MinValue) current.End = current.Start; calendar.events.Add(current); current = null; }
@@ -91,11 +92,11 @@ namespace DDay.iCal
                 else if (name == "DESCRIPTION") current.Description = Unescape(value);
                 else if (name == "LOCATION") current.Location = Unescape(value);
                 else if (name == "UID") current.UID = value;
-                else if (name == "DTSTART") current.Start = ParseDate(value);
-                else if (name == "DTEND") current.End = ParseDate(value);
+                else if (name == "DTSTART") current.Start = ParseDate(value, tzid);
+                else if (name == "DTEND") current.End = ParseDate(value, tzid);
                 else if (name == "ATTENDEE") current.Attendees.Add(new Person { CommonName = cn });
                 else if (name == "ORGANIZER") current.Organizer = new Person { CommonName = cn };
-                else if (name == "EXDATE") current.ExDates.AddRange(value.Split(',').Select(ParseDate));
+                else if (name == "EXDATE") current.ExDates.AddRange(value.Split(',').Select(v => ParseDate(v, tzid)));
                 else if (name == "RRULE") current.Rule = RecurrenceRule.Parse(value);
             }
             return calendar;
@@ -106,12 +107,13 @@ namespace DDay.iCal
             return s.Replace("\\n", "\n").Replace("\\N", "\n").Replace("\\,", ",").Replace("\\;", ";").Replace("\\\\", "\\");
         }
 
-        // UTC times (ending in Z) are turned into local time; others are taken as local already.
-        internal static DateTime ParseDate(string s)
+        // UTC times (ending in Z) and times of a TZID zone are turned into local time; others are taken as local already.
+        internal static DateTime ParseDate(string s, string tzid = null)
         {
             string[] formats = { "yyyyMMdd'T'HHmmss", "yyyyMMdd'T'HHmm", "yyyyMMdd" };
             DateTime d = DateTime.ParseExact(s.TrimEnd('Z', 'z'), formats, CultureInfo.InvariantCulture, DateTimeStyles.None);
-            return s.EndsWith("Z", StringComparison.OrdinalIgnoreCase) ? DateTime.SpecifyKind(d, DateTimeKind.Utc).ToLocalTime() : d;
+            if (s.EndsWith("Z", StringComparison.OrdinalIgnoreCase)) return DateTime.SpecifyKind(d, DateTimeKind.Utc).ToLocalTime();
+            return tzid != null ? TimeZoneInfo.ConvertTime(d, TimeZoneInfo.FindSystemTimeZoneById(tzid), TimeZoneInfo.Local) : d;
         }
 
         public IList<Occurrence> GetOccurrences(DateTime startTime, DateTime endTime)

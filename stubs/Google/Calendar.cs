@@ -84,7 +84,7 @@ namespace Google.Apis.Calendar.v3
             if (e == null && cut > 0)
             {
                 Event master = Store.Read<Event>(EventFile(calendarId, eventId.Substring(0, cut)));
-                if (master != null) e = Instance(master, DateTime.ParseExact(eventId.Substring(cut + 1), "yyyyMMdd'T'HHmmss", null));
+                if (master != null) e = Instance(master, DateTime.ParseExact(eventId.Substring(cut + 1), "yyyyMMdd'T'HHmmss", null, System.Globalization.DateTimeStyles.AssumeLocal));
             }
             if (e == null) throw new Google.GoogleApiException("calendar", "Not Found");
             return e;

@@ -19,7 +19,8 @@ namespace Google.Apis.StandIn
 
         public static T Read<T>(string file) where T : class
         {
-            return File.Exists(file) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(file)) : null;
+            // times are handed back as local time, as the client library does
+            return File.Exists(file) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(file), new JsonSerializerSettings { DateTimeZoneHandling = DateTimeZoneHandling.Local }) : null;
         }
 
         public static IEnumerable<T> ReadAll<T>(string folder) where T : class

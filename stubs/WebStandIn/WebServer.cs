@@ -86,6 +86,7 @@ namespace WebStandIn
         }
 
         int sessions;
+        readonly object callsLock = new object();
 
         /// <summary>The everyWhere operations, SOAP 1.1 document/literal.</summary>
         string Soap(string request)
@@ -106,7 +107,7 @@ namespace WebStandIn
                     result = new XElement(ns + "StartAdminSessionResult", Interlocked.Increment(ref sessions));
                     break;
                 case "genericMethod":
-                    File.AppendAllText(Path.Combine(everywhere, "calls.txt"), string.Join(",", new[] { "com", "val1", "val2", "s1" }.Select(arg)) + "," + arg("s2") + Environment.NewLine);
+                    lock (callsLock) File.AppendAllText(Path.Combine(everywhere, "calls.txt"), string.Join(",", new[] { "com", "val1", "val2", "s1" }.Select(arg)) + "," + arg("s2") + Environment.NewLine);
                     result = new XElement(ns + "genericMethodResult", "ok");
                     break;
                 default:

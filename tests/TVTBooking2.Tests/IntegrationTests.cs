@@ -3,6 +3,7 @@ using System.Data.Odbc;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using QuaviZo.booking;
 using QuaviZo.sources;
 using Xunit;
@@ -64,6 +65,12 @@ namespace TVTBooking2.Tests
             Assert.Equal("Lab seminar", seminar.name);
             Assert.Equal("Grace Hopper", seminar.author);
             Assert.Equal("Alan Turing", seminar.participants);
+            string ics = Path.Combine(StandIns.Data, "web", "ical", "lab.ics"), day = DateTime.Today.AddDays(2).ToString("yyyyMMdd");
+            File.WriteAllText(ics, File.ReadAllText(ics).Replace("END:VCALENDAR", "BEGIN:VEVENT\nUID:paris\nSUMMARY:Paris call\nDTSTART;TZID=Europe/Paris:" + day
+                + "T160000\nDTEND;TZID=Europe/Paris:" + day + "T170000\nEND:VEVENT\nEND:VCALENDAR"));
+            service.chercheEvenementsRoom(t, t.Batiments[0], lab, true, 0, null, false);
+            Assert.Equal(TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(DateTime.Today.AddDays(2).AddHours(16), DateTimeKind.Unspecified), TimeZoneInfo.FindSystemTimeZoneById("Europe/Paris"), TimeZoneInfo.Local),
+                Booking(lab, "_full").TVTRoomEvents.Single(e => e.name == "Paris call").startTime);
         }
 
         [Fact]
@@ -85,8 +92,10 @@ namespace TVTBooking2.Tests
             string calls = Path.Combine(StandIns.Data, "everywhere", "calls.txt");
             Assert.True(StandIns.WaitFor(() => File.Exists(calls) && File.ReadAllLines(calls).Any(l => l.StartsWith("36,0,0,4,5,6"))));
             File.Delete(calls);
-            Assert.True(service.sendNotificationEveryWhere(36, 0, 0, "4", ""));
-            Assert.Contains("36,0,0,4,", File.ReadAllLines(calls));
+            // rooms notified at once are all recorded
+            Task<bool>[] sends = Enumerable.Range(100, 20).Select(room => Task.Factory.StartNew(() => service.sendNotificationEveryWhere(36, 0, 0, "x" + room, ""), TaskCreationOptions.LongRunning)).ToArray();
+            Assert.All(sends, s => Assert.True(s.Result));
+            Assert.Equal(20, File.ReadAllLines(calls).Count(l => l.StartsWith("36,0,0,x")));
             File.WriteAllText(Path.Combine(StandIns.Data, "everywhere", "company.json"), "{ \"company\": \"acme\", \"password\": \"other\", \"companyID\": 7 }");
             Assert.False(service.sendNotificationEveryWhere(36, 0, 0, "5", ""));
             Assert.DoesNotContain("36,0,0,5,", File.ReadAllLines(calls));
