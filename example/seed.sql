@@ -36,13 +36,18 @@ VALUES ('ipx-1-in-1', 'Turing contact', 1, 2, 0, 0, '', '', '', '', '', 2, 21, 1
 GO
 -- An Exchange element (mode 1) signed in as svc@example.org (password svcpw), impersonating "mail:" rooms
 -- (Flags1 bit 8), with a building of three rooms: a room mailbox, a public folder by name, a folder by id.
+-- Tower books Everest for 15 minutes when its motion sensor reports presence, and ends its meeting after 10
+-- minutes empty (cleodeFlags bit 1).
 INSERT INTO TVTRoomBookingElts([level],[mode],[flags],[Flags1],[filename],[nbreJours],[nbreJours1],[nbreJours2],[url],[user],[password],[btimezoneStd],[Param1])
 VALUES (1, 1, 0, 256, 'exchange.xml', 2, 7, 0, 'https://127.0.0.1/EWS/Exchange.asmx', 'svc@example.org', '276B1F6E207E517A774803FFD0DA5E0C', '', '')
 GO
-INSERT INTO Batiments([bookingElt],[name],[cleodeFlags],[domoticServerID],[Param1]) VALUES (2, 'Tower', 0, 0, '1,Reserved by sensor')
+INSERT INTO Batiments([bookingElt],[name],[cleodeFlags],[cleodeLiberation],[cleodeEventDuration1],[domoticServerID],[Param1]) VALUES (2, 'Tower', 2, 10, 15, 0, '1,Reserved by sensor')
 GO
-INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[floorID],[floorIDs],[nbreJour],[capacity],[Param1])
-VALUES (2, 1, 'Everest', 'Everest', 'mail:everest@example.org', 0, 0, '', 2, 10, '')
+INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[floorID],[floorIDs],[nbreJour],[capacity],[idCapteur],[Param1])
+VALUES (2, 1, 'Everest', 'Everest', 'mail:everest@example.org', 0, 0, '', 2, 10, 4, '')
+GO
+INSERT INTO capteurs([IEEE],[name],[batID],[roomID],[bat],[occupancy],[Param1],[Param2],[Param3],[Param4],[Param5],[flags],[ctype],[ipx800ID],[ipx800Port])
+VALUES ('00-0D-6F-04', 'Everest motion', 2, 4, 80, 0, '', '', '', '', '', 2, 0, 0, 0)
 GO
 INSERT INTO rooms([site],[level],[name],[signageName],[calendarName],[Flags1],[floorID],[floorIDs],[nbreJour],[capacity],[Param1])
 VALUES (2, 1, 'Board', 'Board room', 'Board', 0, 0, '', 2, 16, '')

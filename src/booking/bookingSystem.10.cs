@@ -155,8 +155,9 @@ namespace QuaviZo.booking
                             // ConvertTimeToUtc throws when a Local-kind value is paired with a
                             // non-local zone, so the kind is cleared first. With the booking zone
                             // at UTC+2 and the server at UTC, 10:00 in rev becomes 08:00 on the
-                            // appointment. rev itself keeps the booking-zone wall time, which the
-                            // conflict check compares against later.
+                            // appointment. rev itself keeps the booking-zone wall time; the
+                            // conflict view is built from the appointment's times, and the items
+                            // found are moved back into the zone before being compared with rev.
                             var dtt = TimeZoneInfo.ConvertTimeToUtc(rev.StartDate, zone);
                             appointment.Start = TimeZoneInfo.ConvertTimeFromUtc(dtt, localZone);
                             dtt = TimeZoneInfo.ConvertTimeToUtc(rev.EndDate, zone);
@@ -426,8 +427,8 @@ namespace QuaviZo.booking
 
 
                     
-                    DateTime dts = rev.StartDate;
-                    DateTime dte = rev.EndDate;
+                    DateTime dts = appointment.Start;
+                    DateTime dte = appointment.End;
 
 
                     // At most BookingParams.maxEvents items are returned, so overlaps beyond that

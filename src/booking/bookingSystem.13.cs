@@ -666,6 +666,7 @@ namespace QuaviZo.booking
                         }
 
                         mei1.name = ext;
+                        myTVTHelper.TVT.tvtEVW.updateModifsMediaItems(mei1, mei1.compteur);
                     }
 
 

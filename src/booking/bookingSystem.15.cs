@@ -66,7 +66,13 @@ namespace QuaviZo.booking
             DateTime today = DateTime.Today, done;
             if (statsDone.TryGetValue(bat.id, out done) && done == today) return;
             statsDone[bat.id] = today;
-            foreach (Room r in bat.Rooms) chercheStatsRoom(t, bat, r, today.AddDays(-1), 1);
+            foreach (Room r in bat.Rooms)
+            {
+                // the stats fetch fills r.tvtr with yesterday's events; the room keeps its own
+                List<TVTRoomEvent> shown = r.tvtr;
+                chercheStatsRoom(t, bat, r, today.AddDays(-1), 1);
+                r.tvtr = shown;
+            }
         }
 
         /// <summary>True when the building's settings changed in the database since it was loaded.</summary>

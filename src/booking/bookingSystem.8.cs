@@ -1163,10 +1163,10 @@ namespace QuaviZo.booking
                 // puis message a l'auteur - seul le code
                 try
                 {
-                    if (r.codeConfirmation)
+                    if (r.codeConfirmation && !modeStats)
                     {
-                        // A code is generated only for rooms with codeConfirmation on, and only
-                        // when the event's extended data holds none yet. Events created outside
+                        // A code is generated only for rooms with codeConfirmation on, never in
+                        // stats mode, and only when the event's extended data holds none yet. Events created outside
                         // this service start with an empty extended string and get one too.
                         if (oneRes.confCode == "")
                         {

@@ -363,7 +363,7 @@ namespace QuaviZo.booking
         if (dom.domBats != null && dom.domBats.Count > 0)
         {
           AjouteDebug("generateIPXFile save " + dom.domBats.Count.ToString() + " record");
-          string ss = myTVTHelper.SerializeObject(dom);
+          string ss = SerializeObject(dom);
           String path1 = myTVTHelper.BraraLinOptionsDir + "\\prive\\dotnet\\TVTBooking\\IPX800\\config.xml";
           myTVTHelper.creeTousDirectory(path1);
           StreamWriter sw = System.IO.File.CreateText(path1);

@@ -89,11 +89,6 @@ namespace QuaviZo.Helper
             TVT.creeTousDirectory(path);
         }
 
-        public string SerializeObject(object o)
-        {
-            return xmlFile.toString(o);
-        }
-
         public object DeserializeObjectString(string text, object o)
         {
             using (StringReader r = new StringReader(text))

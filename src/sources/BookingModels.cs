@@ -263,6 +263,9 @@ namespace QuaviZo.sources
             if (other == null) { error = "no booking"; return false; }
             TVTBooking a = (TVTBooking)MemberwiseClone(), b = (TVTBooking)other.MemberwiseClone();
             a.lastModified = b.lastModified;
+            a.timeZone2 = b.timeZone2;
+            a.timeZoneID = b.timeZoneID;
+            a.timeZoneIANA = b.timeZoneIANA;
             if (xmlFile.toString(a) == xmlFile.toString(b)) return true;
             error = TVTRoomEvents.Count != other.TVTRoomEvents.Count ? "events count " + TVTRoomEvents.Count + "/" + other.TVTRoomEvents.Count : "content";
             return false;

@@ -96,6 +96,13 @@ namespace TVTBooking2.Tests
             Assert.DoesNotContain("Salary", shown.name);
             Assert.StartsWith("TVTCloud:Medias/misc/booking/files/", shown.attachment1);
             Assert.Equal("agenda", File.ReadAllText(Path.Combine(dataDir, "misc", "booking", "files", Path.GetFileName(shown.attachment1))));
+
+            // a building time zone alone does not make an unchanged file differ
+            t.btimezoneStd = "Europe/Paris";
+            Fetch(board);
+            File.SetLastWriteTime(Path.Combine(booking, board.id + ".xml"), new DateTime(2020, 1, 1));
+            service.chercheEvenementsRoom(t, bat, board, false, 0, null, false);
+            Assert.Equal(new DateTime(2020, 1, 1), File.GetLastWriteTime(Path.Combine(booking, board.id + ".xml")));
         }
 
         [Fact]
@@ -138,26 +145,26 @@ namespace TVTBooking2.Tests
             Assert.NotEqual("", code.confCode);
             Assert.Contains(Booking(everest).TVTRoomEvents, e => e.confCode == code.confCode);
 
-            // An empty room: its motion sensor (a badge, bit 1) reports no presence for long enough.
-            everest.idCapteur = 1;
-            bat.cleodeFlags = 2;
-            bat.cleodeLiberation = 10;
-            bat.capteurs.Add(new capteur { id = 1, roomID = everest.id, ctype = (int)captType.PIR, Flags = 2, occupancy = 0, batDate = DateTime.Now, occupancyDate = DateTime.Now.AddMinutes(-30) });
+            // An empty room: the example's motion sensor of Everest (a badge, bit 1) reports no presence for long enough.
+            capteur motion = bat.capteurs.Single(c => c.roomID == everest.id);
+            motion.batDate = DateTime.Now;
+            motion.occupancyDate = DateTime.Now.AddMinutes(-30);
             bool occupied = false;
             Assert.False(service.regardeSiDoitLibererSalle(everest, bat, DateTime.Now.AddMinutes(-5), ref occupied));
             Assert.True(service.regardeSiDoitLibererSalle(everest, bat, DateTime.Now.AddMinutes(-20), ref occupied));
-            bat.capteurs[0].occupancy = 1;
+            motion.occupancy = 1;
             Assert.False(service.regardeSiDoitLibererSalle(everest, bat, DateTime.Now.AddMinutes(-20), ref occupied));
             Assert.True(occupied);
-            bat.capteurs[0].occupancy = 0;
-            bat.capteurs[0].batDate = DateTime.Now.AddHours(-3);
+            motion.occupancy = 0;
+            motion.batDate = DateTime.Now.AddHours(-3);
             Assert.False(service.regardeSiDoitLibererSalle(everest, bat, DateTime.Now.AddMinutes(-20), ref occupied));
 
-            bat.capteurs[0].batDate = DateTime.Now;
+            motion.batDate = DateTime.Now;
             Fetch(everest);
             Assert.True(Appointment.Bind(store, meeting.Id, new PropertySet()).End <= DateTime.Now.AddMinutes(1));
 
-            everest.addEv = new addEventClass { duree = 15 };
+            motion.occupancy = 1;
+            service.regardeSiDoitLiberer(bat);
             Fetch(everest);
             Assert.Contains(Items(DateTime.Today, 1), a => a.Subject == "Reserved by sensor" && a.Body.Text == "automatic reservation by BraraLin due to sensor activity");
         }
@@ -188,6 +195,7 @@ namespace TVTBooking2.Tests
             Assert.Equal(DayOfTheWeekIndex.First, first.DayOfTheWeekIndex);
             Assert.Equal(DayOfTheWeek.Sunday, first.DayOfTheWeek);
 
+            t.btimezoneStd = "Europe/Paris";
             DateTime evening = monday.AddDays(2).AddHours(10);
             TVTRoomEventBDD single = new TVTRoomEventBDD { title = "One", StartDate = evening, EndDate = evening.AddHours(1) };
             string singleId = service.creeEvent(t, bat, everest, single).Result;
@@ -218,9 +226,11 @@ namespace TVTBooking2.Tests
             service.mySendMailEWS("everest@example.org", dataDir, new List<string> { "ada@example.org" }, "Report", "<b>ok</b>", "", true, 0).Wait();
             Assert.Single(Directory.GetFiles(Path.Combine(StandIns.Data, "exchange", "mailboxes", "everest@example.org", "Outbox")));
 
-            Save("Yesterday", DateTime.Today.AddDays(-1).AddHours(10), 60);
+            Appointment yesterday = Save("Yesterday", DateTime.Today.AddDays(-1).AddHours(10), 60);
+            everest.codeConfirmation = true;
             service.chercheStatsE(t, bat, everest, DateTime.Today.AddDays(-1), 1);
             Assert.Contains(everest.tvtr, e => e.name == "Yesterday");
+            Assert.Empty(Appointment.Bind(store, yesterday.Id, new PropertySet()).ExtendedProperties);
         }
     }
 }

@@ -131,7 +131,10 @@ namespace TVTBooking2.Tests
         {
             service.chercheEvenementsRoomAvecRecurrence(t, orchard, DateTime.Today, DateTime.Today.AddDays(7));
             Assert.Contains(orchard.tvtr, e => e.name == "Lunch and learn" && e.recurrence.Contains("FREQ=DAILY"));
+            List<TVTRoomEvent> shown = orchard.tvtr;
             service.regardeSiDoitFaireStats(t, bat);
+            Assert.Same(shown, orchard.tvtr);
+            service.chercheStatsG(t, bat, orchard, DateTime.Today.AddDays(-1), 1);
             Assert.Contains(orchard.tvtr, e => e.startTime == DateTime.Today.AddDays(-1).AddHours(12));
         }
 
@@ -165,6 +168,12 @@ namespace TVTBooking2.Tests
                 Id = "clip", Title = "clip.mp4", MimeType = "video/mp4", ModifiedDate = modified,
                 DownloadUrl = "http://127.0.0.1:" + web.Port + "/clip.mp4", Parents = new[] { new Google.Apis.Drive.v2.Data.ParentReference { Id = "folder1" } }
             }));
+            // a title that is not a valid file name is stored under ID<n> with its title
+            File.WriteAllText(Path.Combine(StandIns.Data, "google", "drive", "plan.json"), JsonConvert.SerializeObject(new Google.Apis.Drive.v2.Data.File
+            {
+                Id = "plan", Title = "Plan été.pdf", MimeType = "application/pdf", ModifiedDate = modified,
+                DownloadUrl = "http://127.0.0.1:" + web.Port + "/clip.mp4", Parents = new[] { new Google.Apis.Drive.v2.Data.ParentReference { Id = "folder1" } }
+            }));
             MediaItems root = service.myTVTHelper.TVT.tvtEVW.createMediaItems(0, 0, 1, 1, "Lobby", "lobby", 0, 0, "");
             string sync = Path.Combine(localDir, "prive", "dotnet", "TVTBooking", "googleSync", "sync_1.xml");
             Directory.CreateDirectory(Path.GetDirectoryName(sync));
@@ -175,6 +184,8 @@ namespace TVTBooking2.Tests
             Assert.Equal("video", File.ReadAllText(copy));
             Assert.Equal(modified, new FileInfo(copy).LastWriteTime);
             Assert.Contains(service.myTVTHelper.TVT.tvtEVW.getMediaItemFromLevelSQL(1, root.compteur, null, "", false, ""), m => m.name == "clip.mp4");
+            Assert.True(StandIns.WaitFor(() => service.myTVTHelper.TVT.tvtEVW.getMediaItemFromLevelSQL(1, root.compteur, null, "", false, "")
+                .Any(m => m.title == "Plan été.pdf" && m.name == "ID" + m.compteur + ".pdf")));
         }
     }
 }

@@ -23,7 +23,9 @@ namespace TVTBooking2.Tests
                 Assert.Equal(6, service.taskStates.Count);
                 Assert.Equal(bookingSystem.CT_RUNNING, service.capteurTaskState);
                 Assert.Equal(bookingSystem.CT_RUNNING, service.googleSynchroTaskState);
-                Assert.True(File.Exists(Path.Combine(dataDir, "prive", "dotnet", "TVTBooking", "IPX800", "config.xml")));
+                System.Xml.XmlDocument ipx = new System.Xml.XmlDocument();
+                ipx.Load(Path.Combine(dataDir, "prive", "dotnet", "TVTBooking", "IPX800", "config.xml"));
+                Assert.Equal("domoticServerExchange", ipx.DocumentElement.Name);
                 string booking = Path.Combine(dataDir, "misc", "booking");
                 Assert.True(StandIns.WaitFor(() => new[] { "1.xml", "2.xml", "3.xml", "100001.xml", "100002.xml" }.All(f => File.Exists(Path.Combine(booking, f)))));
                 TVTBooking b = new TVTBooking().load(Path.Combine(booking, "3.xml"));
