@@ -1166,8 +1166,9 @@ namespace QuaviZo.booking
                     if (r.codeConfirmation && !modeStats)
                     {
                         // A code is generated only for rooms with codeConfirmation on, never in
-                        // stats mode, and only when the event's extended data holds none yet. Events created outside
-                        // this service start with an empty extended string and get one too.
+                        // stats mode, and only when the event's extended data holds none yet.
+                        // Events created outside this service start with an empty extended
+                        // string and get one too.
                         if (oneRes.confCode == "")
                         {
                             // il faut ajouter le code quelque part...
