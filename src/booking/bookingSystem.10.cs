@@ -230,6 +230,8 @@ namespace QuaviZo.booking
 
                                 case 0:
                                     AjouteDebug("rev.myRecurBooking.dailyEveryMode=" + rev.myRecurBooking.dailyEveryMode);
+                                    if (rev.myRecurBooking.dailyEveryMode == 0)
+                                        rev.myRecurBooking.dailyEveryMode = 1;
 
                                     appointment.Recurrence = new Recurrence.DailyPattern(dtr, rev.myRecurBooking.dailyEveryMode);
                                     break;
@@ -418,7 +420,8 @@ namespace QuaviZo.booking
                     AjouteDebug("attachmentP1b fid après");
                     // Saved before the conflict check so the check can recognise the new item by
                     // its id. On conflict the item is deleted again. SendToNone sends no
-                    // invitations.
+                    // invitations. With no folder resolved nothing is saved.
+                    if (fId == null) return "";
                     appointment.Save(fId, SendInvitationsMode.SendToNone);
                     
                     rev.eventId = appointment.Id.ToString();

@@ -141,7 +141,7 @@ namespace QuaviZo.booking
                                 DateTime dte = appointment.Recurrence.EndDate.Value;
                                 // Recurrence dates are stored as day-first text in the dd/MM/yyyy
                                 // HH:mm:ss format, independent of the machine culture.
-                                e.myRecurBooking.endDate = dte.ToString("dd/MM/yyyy HH:mm:ss"); 
+                                e.myRecurBooking.endDate = dte.ToString("dd/MM/yyyy HH:mm:ss", provider); 
                             }
                         }
                         AjouteDebug("getEventE getrecurrence2");
@@ -152,7 +152,7 @@ namespace QuaviZo.booking
                         }
                         AjouteDebug("getEventE getrecurrence3");
 
-                        e.myRecurBooking.startDate = appointment.Recurrence.StartDate.ToString("dd/MM/yyyy HH:mm:ss");
+                        e.myRecurBooking.startDate = appointment.Recurrence.StartDate.ToString("dd/MM/yyyy HH:mm:ss", provider);
                         AjouteDebug("getEventE getrecurrence4");
 
                         Type recurrenceType = appointment.Recurrence.GetType();

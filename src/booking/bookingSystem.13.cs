@@ -1054,15 +1054,14 @@ namespace QuaviZo.booking
 
                          AjouteDebug("dt1=" + dt.ToString("yyyy-MM-dd HH:mm"));
                         g.startTime = new DateTime(dt.Ticks, DateTimeKind.Utc);
-                        // The value read back is treated as UTC and then shifted by one fixed
-                        // hour. The shift does not follow daylight saving, so in summer displayed
-                        // times can be off by one hour compared with local time.
-                        g.startTime = g.startTime.AddHours(1);
+                        // The value read back is treated as UTC and turned into local time,
+                        // daylight saving included.
+                        g.startTime = g.startTime.ToLocalTime();
                         AjouteDebug("g.startTime=" + g.startTime.ToString("yyyy-MM-dd HH:mm"));
 
                         dt = DateTime.ParseExact(dr1.GetString(2), "yyyy-MM-dd HH:mm:ss", provider);
                         g.endTime = new DateTime(dt.Ticks, DateTimeKind.Utc);
-                        g.endTime = g.endTime.AddHours(1);
+                        g.endTime = g.endTime.ToLocalTime();
                         g.name = dr1.GetString(3);
                         g.description = dr1.GetString(4);
                         g.type = dr1.GetString(5);

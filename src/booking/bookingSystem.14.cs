@@ -363,6 +363,7 @@ namespace QuaviZo.booking
 
                 // Get the stream containing content returned by the server.
                 var responses = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                response.Close();
 
                 if (responses != null && responses != "")
                 {

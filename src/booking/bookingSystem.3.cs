@@ -31,12 +31,11 @@ namespace QuaviZo.booking
                 DateTime sttm2 = rte.StartDate;
                 // Stored times are read as wall-clock times in localZone, taken to UTC, then shown
                 // in zone. With localZone at UTC+1 and zone at UTC-5, 10:00 becomes 09:00 UTC and
-                // then 04:00. Marking the value Local means localZone has to be the machine's own
-                // zone, because ConvertTimeToUtc throws otherwise and the catch below returns
-                // null. If either zone is null, the stored value is used unchanged.
+                // then 04:00. The value is marked Unspecified, so localZone need not be the
+                // machine's own zone. If either zone is null, the stored value is used unchanged.
                 if (zone != null && localZone != null)
                 {
-                    sttm2 = DateTime.SpecifyKind(sttm2, DateTimeKind.Local);
+                    sttm2 = DateTime.SpecifyKind(sttm2, DateTimeKind.Unspecified);
                     DateTime sttm3 = TimeZoneInfo.ConvertTimeToUtc(sttm2, localZone);
                     sttm2 = TimeZoneInfo.ConvertTimeFromUtc(sttm3, zone);
                 }
@@ -47,7 +46,7 @@ namespace QuaviZo.booking
                 DateTime endtm2 = rte.EndDate;
                 if (zone != null && localZone != null)
                 {
-                    endtm2 = DateTime.SpecifyKind(endtm2, DateTimeKind.Local);
+                    endtm2 = DateTime.SpecifyKind(endtm2, DateTimeKind.Unspecified);
                     DateTime endtm3 = TimeZoneInfo.ConvertTimeToUtc(endtm2, localZone);
                     endtm2 = TimeZoneInfo.ConvertTimeFromUtc(endtm3, zone);
                 }

@@ -20,6 +20,11 @@ namespace QuaviZo.booking
             // mustOcuppied, but they never take part in release or extension handling.
             DateTime ref1 = new DateTime(2000, 1, 1); 
             DateTime now = DateTime.Now;
+            // r.tvtr holds times in the zone of the building's element, so now is taken in that
+            // zone too; the sensor check gets the start back in server time.
+            DateTime serverNow = now;
+            TVTBookingElt be = BookingParams.TVTBookingElts.FirstOrDefault(e => e.idBElt == bat.bookingElt);
+            if (be != null && be.btimezoneStd != "") now = TimeZoneInfo.ConvertTime(now, TimeZoneInfo.FindSystemTimeZoneById(be.btimezoneStd));
             if (bat.Rooms != null && bat.Rooms.Count > 0)
             {
                 for (int i = 0; i < bat.Rooms.Count; i++)
@@ -52,7 +57,7 @@ namespace QuaviZo.booking
                                     {
                                         doitGererReservation = false;
                                         bool autorise = false;
-                                        bool ok = regardeSiDoitLibererSalle(r, bat, re.startTime, ref autorise);
+                                        bool ok = regardeSiDoitLibererSalle(r, bat, re.startTime - (now - serverNow), ref autorise);
                                         if (ok)
                                         {
                                             AjouteDebug("regardeSiDoitLiberer (bat): doit libérer room=" + r.name);
@@ -71,7 +76,7 @@ namespace QuaviZo.booking
                                                 if (re.description == "automatic reservation by BraraLin due to sensor activity")
                                                 {
                                                     //on regarde s'il reste moins de 3mn
-                                                    DateTime now2 = DateTime.Now;
+                                                    DateTime now2 = now;
                                                     TimeSpan ts = re.endTime.Subtract(now2);
                                                     if (ts.TotalMinutes < 3)
                                                     {

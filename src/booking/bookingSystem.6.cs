@@ -233,7 +233,7 @@ namespace QuaviZo.booking
                                     // AcquireTokenSilent works only from the cache that tch filled
                                     // from the stored token. When no matching account or token is
                                     // found it throws instead of returning null, and the catch
-                                    // below logs that case.
+                                    // below logs that case and drops the service.
                                     AuthenticationResult result = await pca.AcquireTokenSilent(ewsScopes, Be.tokenIssuer).ExecuteAsync();
                                     AjouteDebug("OAuth normal2");
 		        if (result != null)
@@ -298,6 +298,8 @@ namespace QuaviZo.booking
     catch (Exception ex)
     {
                 AjouteDebug("GetExchangeService exception for room " + r.name + ":" + ex.Message);
+                // A service left without credentials or URL is dropped, so the next call builds it again.
+                r.myService = null;
     }
 }
 
@@ -382,8 +384,8 @@ namespace QuaviZo.booking
       {
     		debugMess+="getAppointmentsForRoom initialize notifications \r\n";
 				    AjouteDebug("Office365 before for "+r.name);
-	  // Blocks on the async setup. GetExchangeService catches its own errors, so myService may
-	  // still be set but have no usable credentials or URL, and the first call on it then fails.
+	  // Blocks on the async setup. GetExchangeService catches its own errors and then leaves
+	  // myService null, so the calls on it fail and the next pass builds it again.
 	  GetExchangeService(Be, r).GetAwaiter().GetResult();
 
                     AjouteDebug("Office365 after");

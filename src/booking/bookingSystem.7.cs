@@ -41,8 +41,7 @@ namespace QuaviZo.booking
             ResolveNameSearchLocation.DirectoryOnly, false);
                         if (ncol != null && ncol.Count > 0)
                         {
-                            // bp is created on the first resolved group, which keeps it null for
-                            // rooms without a group policy.
+                            // bp is created on the first resolved group.
                             if (r.bp == null) r.bp = new roomBookinPolicy();
                             // Only the first match for each name is kept.
                             r.bp.groups.Add(ncol[0].Mailbox.Address.ToString());
@@ -50,9 +49,9 @@ namespace QuaviZo.booking
                     }
 
                 }
-                // The other settings are read only when at least one group resolved, so a room
-                // with no resolvable groups keeps bp null and its duration, window and processing
-                // flags are never read.
+                // The other settings are read whether or not a group resolved, so a room without
+                // groups still gets a bp for its duration, window and processing flags.
+                if (r.bp == null) r.bp = new roomBookinPolicy();
                 if (r.bp != null)
                 {
                     object objBooking2;

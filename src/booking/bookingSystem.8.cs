@@ -1322,13 +1322,14 @@ namespace QuaviZo.booking
                 {
                     DateTime now = DateTime.Now;
                     // Auto-release is only considered while the current time is inside the event,
-                    // bounds included. Past and future events are always added unless a name
-                    // filter drops them.
-                    if (now >= oneRes.startTime && now <= oneRes.endTime)
+                    // bounds included, compared with the item's server-local times (oneRes holds
+                    // them in the building's zone). Past and future events are always added
+                    // unless a name filter drops them.
+                    if (now >= app.Start && now <= app.End)
                     {
                         // now is during the appointment
                         bool watTimeToDo = false;
-                        bool doDelete = regardeSiDoitLibererSalle(r, bat, oneRes.startTime, ref watTimeToDo);
+                        bool doDelete = regardeSiDoitLibererSalle(r, bat, app.Start, ref watTimeToDo);
                         // When the room is released, the event ends at the current minute. If the
                         // event has not started yet, it ends one minute after its start, so the
                         // end never precedes the start. The event is then left out of r.tvtr.

@@ -206,12 +206,12 @@ namespace QuaviZo.booking
                                                         // calendar with the same start time and name is
                                                         // merged rather than duplicated: it is set to linked
                                                         // 0, this event's id is appended after a '¤', and
-                                                        // its "¤8,1" marker becomes "¤8,0". Only the first
-                                                        // match is changed.
+                                                        // its "8,1" marker, leading or after a '¤', becomes
+                                                        // "8,0". Only the first match is changed.
                                                         r.tvtr[i2].linked = 0; // now it's an asset !
                                                         r.tvtr[i2].idEvent += "¤" + tvtr1.idEvent;
-                                                        if (r.tvtr[i2].extented.Contains("¤8,")) {
-                                                            r.tvtr[i2].extented = r.tvtr[i2].extented.Replace("¤8,1", "¤8,0");
+                                                        if (("¤" + r.tvtr[i2].extented).Contains("¤8,")) {
+                                                            r.tvtr[i2].extented = ("¤" + r.tvtr[i2].extented).Replace("¤8,1", "¤8,0").Substring(1);
                                                         }
                                                         break;
                                                     }
@@ -221,13 +221,13 @@ namespace QuaviZo.booking
                                             {
                                                 // Events seen once so far take this room's id, are
                                                 // flagged linked 1, and get the "8,1" marker; an
-                                                // existing "¤8,0" is switched to "¤8,1", otherwise
-                                                // the marker is appended, with no '¤' in front when
-                                                // extented was empty.
+                                                // existing "8,0" (leading or after a '¤') is switched
+                                                // to "8,1", otherwise the marker is appended, with no
+                                                // '¤' in front when extented was empty.
                                                 tvtr1.id = r.id;
                                                 tvtr1.linked = 1;
-                                                if (tvtr1.extented.Contains("¤8,")) {
-                                                    tvtr1.extented = tvtr1.extented.Replace("¤8,0", "¤8,1");
+                                                if (("¤" + tvtr1.extented).Contains("¤8,")) {
+                                                    tvtr1.extented = ("¤" + tvtr1.extented).Replace("¤8,0", "¤8,1").Substring(1);
                                                 }
                                                 else {
                                                     if (tvtr1.extented == "") tvtr1.extented = "8,1";

@@ -106,7 +106,7 @@ namespace QuaviZo.booking
 
       verifieDebugLum();
       verifieDebugGoogleSync();
-      string BraraLinCustom1 = myTVTHelper.BraraLinOptionsDir + "\\prive\\dotnet\\TVTBooking\\LogSynchro.txt";
+      string BraraLinCustom1 = BraraLinDir + "\\prive\\dotnet\\TVTBooking\\LogSynchro.txt";
       verifieDebugCustom(BraraLinCustom1);
       
       try

@@ -159,6 +159,8 @@ namespace TVTBooking2.Tests
             {
                 TVTBooking full = new TVTBooking { startDate = DateTime.Today, endDate = DateTime.Today.AddDays(2) };
                 full.TVTRoomEvents.Add(new TVTRoomEvent { idEvent = "e" + id, name = "Meeting " + id, startTime = DateTime.Today.AddHours(8 + id), endTime = DateTime.Today.AddHours(9 + id) });
+                // The same meeting in both rooms is merged into one, marked 8,0.
+                full.TVTRoomEvents.Add(new TVTRoomEvent { idEvent = "s" + id, name = "Shared", startTime = DateTime.Today.AddHours(14), endTime = DateTime.Today.AddHours(15) });
                 full.write(Path.Combine(booking, id + "_full.xml"));
             }
             string aggregate = Path.Combine(booking, both.id + ".xml");
@@ -169,7 +171,8 @@ namespace TVTBooking2.Tests
 
             Room(1).lastError = DateTime.Now.AddMinutes(-16);
             service.chercheEvenementsRoom(t, bat, Room(1), true, 0, null, false);
-            Assert.Equal(new[] { "e1", "e2" }, File(both.id + ".xml").TVTRoomEvents.Select(e => e.idEvent).OrderBy(e => e));
+            Assert.Equal(new[] { "e1", "e2", "s1¤s2" }, File(both.id + ".xml").TVTRoomEvents.Select(e => e.idEvent).OrderBy(e => e));
+            Assert.Equal("8,0", File(both.id + ".xml").TVTRoomEvents.Single(e => e.name == "Shared").extented);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -72,8 +73,7 @@ namespace TVTBooking2.Tests
             t.metArgument();
             Room office = new Room { name = "Office", calendarName = "mail:everest@example.org" };
             service.GetExchangeService(t, office).Wait();
-            Assert.Null(office.myService.Credentials);
-            Assert.Null(office.myService.Url);
+            Assert.Null(office.myService);
         }
 
         [Fact]
@@ -159,14 +159,19 @@ namespace TVTBooking2.Tests
             motion.batDate = DateTime.Now.AddHours(-3);
             Assert.False(service.regardeSiDoitLibererSalle(everest, bat, DateTime.Now.AddMinutes(-20), ref occupied));
 
+            // Released while running, and booked once on presence, also when the building's zone is not the server's.
             motion.batDate = DateTime.Now;
+            t.btimezoneStd = TimeZoneInfo.Local.BaseUtcOffset == TimeSpan.FromHours(9) ? "America/New_York" : "Asia/Tokyo";
             Fetch(everest);
             Assert.True(Appointment.Bind(store, meeting.Id, new PropertySet()).End <= DateTime.Now.AddMinutes(1));
 
             motion.occupancy = 1;
             service.regardeSiDoitLiberer(bat);
             Fetch(everest);
-            Assert.Contains(Items(DateTime.Today, 1), a => a.Subject == "Reserved by sensor" && a.Body.Text == "automatic reservation by BraraLin due to sensor activity");
+            service.regardeSiDoitLiberer(bat);
+            Fetch(everest);
+            t.btimezoneStd = "";
+            Assert.Single(Items(DateTime.Today, 1), a => a.Subject == "Reserved by sensor" && a.Body.Text == "automatic reservation by BraraLin due to sensor activity");
         }
 
         [Fact]
@@ -180,7 +185,11 @@ namespace TVTBooking2.Tests
             };
             string id = service.creeEvent(t, bat, everest, weekly).Result;
             Assert.NotEqual("", id);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             TVTRoomEventBDD read = service.getEvent(t, bat, everest, new TVTRoomEventBDD { eventId = id }, 1).Result;
+            CultureInfo.CurrentCulture = culture;
+            Assert.Equal(monday.Date, DateTime.ParseExact(read.myRecurBooking.startDate, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture).Date);
             Assert.Equal(2, read.myRecurBooking.weeklyDays);
             Assert.Equal("everest@example.org", read.authorEmail);
             service.creeEvent(t, bat, everest, read).Wait();

@@ -50,6 +50,7 @@ namespace TVTBooking2.Tests
             TVTRoomEvent study = Booking(reading).TVTRoomEvents.Single();
             Assert.Equal("Study group", study.name);
             Assert.Equal("Main library", study.location);
+            Assert.Equal(new DateTime(DateTime.UtcNow.Date.AddHours(10).Ticks, DateTimeKind.Utc).ToLocalTime(), study.startTime);
             Assert.Contains(Booking(reading, "_full").TVTRoomEvents, e => e.name == "Later");
         }
 

@@ -97,10 +97,13 @@ namespace TVTBooking2.Tests
         {
             string jobs = Path.Combine(dataDir, "wsNew", "jobs");
             Assert.True(StandIns.WaitFor(() => Directory.Exists(jobs) && Directory.GetFiles(jobs, "lum_1_*.xml").Length > 0));
+            // Lighting hours over the whole day: the board's output 1, off so far, is switched on.
+            hq.capteurLumStart = 0;
+            hq.capteurLumEnd = 24 * 60;
+            service.getBatimentDoitAllumeEteint(hq);
             List<GeneralParams> sent = Directory.GetFiles(jobs, "lum_1_*.xml").Select(f => new GeneralParams().load(f)).ToList();
             int minutes = DateTime.Now.Hour * 60 + DateTime.Now.Minute;
-            string general = "1,1," + (minutes >= 420 && minutes <= 1200 ? 1 : 0);
-            Assert.Contains(sent, g => g.var3 == 12 && g.command1 == general);
+            Assert.Contains(sent, g => g.var3 == 12 && g.command1 == "1,1,1");
             Assert.Contains(sent, g => g.var3 == 10 && g.command1 == "12" && g.command3.StartsWith("00-0D-6F-02"));
 
             hq.capteurLumStart = 22 * 60;
