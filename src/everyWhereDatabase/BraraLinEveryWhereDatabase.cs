@@ -292,6 +292,7 @@ namespace everyWhereDatabase
                     string vb = myReader["version"].ToString();
                     if (!myReader.IsDBNull(1))
                         currentVersion = myReader.GetInt32(1);
+                    myReader.Close();
                     if (currentVersion < myVersion)
                     {
                         SQL = "UPDATE databaseVersion SET databaseVersion.[version]=" + myVersion.ToString() + ";";
@@ -304,6 +305,7 @@ namespace everyWhereDatabase
                 }
                 else
                 {
+                    myReader.Close();
                     SQL = "INSERT INTO databaseVersion([version]) VALUES (";
                     SQL += "'" + myVersion.ToString() + "');";
                     myCommand = new OleDbCommand(SQL);

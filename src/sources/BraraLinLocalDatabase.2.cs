@@ -43,10 +43,10 @@ namespace QuaviZo.sources
                     // The sizes 255, 512 and 4000 must match or exceed the column widths.
                     // Exceeding values are cut or rejected, depending on the server, not by this
                     // code.
-                    myCommand.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = user.Name;
+                    myCommand.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = (object)user.Name ?? DBNull.Value;
                     myCommand.Parameters.Add("@dt", SqlDbType.DateTime).Value = user.dt;
-                    myCommand.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = user.unite;
-                    myCommand.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = user.Objet;
+                    myCommand.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = (object)user.unite ?? DBNull.Value;
+                    myCommand.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = (object)user.Objet ?? DBNull.Value;
                     myCommand.Connection = myConnection;
                     myCommand.ExecuteNonQuery();
                     myCommand.Dispose();
@@ -161,11 +161,10 @@ namespace QuaviZo.sources
                 if (myConnection != null)
                     {
                     myConnection.Open();
-                    // An entry with an empty Name is silently skipped, and user.compteur keeps its
-                    // old value. The finally block still closes the connection that was already
-                    // opened. Only the empty string is caught here; a null Name does not take this
-                    // branch.
-                    if (user.Name == "")
+                    // An entry with an empty or null Name is silently skipped, and user.compteur
+                    // keeps its old value. The finally block still closes the connection that was
+                    // already opened.
+                    if (string.IsNullOrEmpty(user.Name))
                         {
                         return;
                         }
@@ -180,10 +179,10 @@ namespace QuaviZo.sources
                     mstrSQL += "@unite,";
                     mstrSQL += "@Objet);";
                     SqlCommand myCommand = new SqlCommand(mstrSQL);
-                    myCommand.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = user.Name;
+                    myCommand.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = (object)user.Name ?? DBNull.Value;
                     myCommand.Parameters.Add("@dt", SqlDbType.DateTime).Value = user.dt;
-                    myCommand.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = user.unite;
-                    myCommand.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = user.Objet;
+                    myCommand.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = (object)user.unite ?? DBNull.Value;
+                    myCommand.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = (object)user.Objet ?? DBNull.Value;
                     myCommand.Connection = myConnection;
                     myCommand.ExecuteNonQuery();
                     // @@Identity is read on the same command and the same open connection, right
@@ -305,10 +304,10 @@ namespace QuaviZo.sources
                     mstrSQL += " WHERE ((CCFUniteNotables4.compteur)=" + user.compteur.ToString() + ");";
                     TVT.AjouteDebug("FloorsUpdateSQL:" + mstrSQL);
                     SqlCommand myCommand = new SqlCommand(mstrSQL);
-                    myCommand.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = user.Name;
+                    myCommand.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = (object)user.Name ?? DBNull.Value;
                     myCommand.Parameters.Add("@dt", SqlDbType.DateTime).Value = user.dt;
-                    myCommand.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = user.unite;
-                    myCommand.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = user.Objet;
+                    myCommand.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = (object)user.unite ?? DBNull.Value;
+                    myCommand.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = (object)user.Objet ?? DBNull.Value;
                     myCommand.Connection = myConnection;
                     myCommand.ExecuteNonQuery();
                     myCommand.Dispose();
@@ -421,7 +420,7 @@ namespace QuaviZo.sources
                 if (myConnection != null)
                     {
                     myConnection.Open();
-                    if (user.Name == "")
+                    if (string.IsNullOrEmpty(user.Name))
                         {
                         return;
                         }
@@ -434,10 +433,10 @@ namespace QuaviZo.sources
                     mstrSQL += "@unite,";
                     mstrSQL += "@Objet);";
                     SqlCommand myCommand = new SqlCommand(mstrSQL);
-                    myCommand.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = user.Name;
+                    myCommand.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = (object)user.Name ?? DBNull.Value;
                     myCommand.Parameters.Add("@dt", SqlDbType.DateTime).Value = user.dt;
-                    myCommand.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = user.unite;
-                    myCommand.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = user.Objet;
+                    myCommand.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = (object)user.unite ?? DBNull.Value;
+                    myCommand.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = (object)user.Objet ?? DBNull.Value;
                     myCommand.Connection = myConnection;
                     myCommand.ExecuteNonQuery();
                     // The identity must be read on this same connection, immediately after the
@@ -788,9 +787,9 @@ namespace QuaviZo.sources
                     mstrSQL += ",GCMSites.[telephone]=@telephone";
                     mstrSQL += " WHERE ((GCMSites.compteur)=" + user.compteur.ToString() + ");";
                     SqlCommand myCommand = new SqlCommand(mstrSQL);
-                    myCommand.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = user.Name;
-                    myCommand.Parameters.Add("@Centre", SqlDbType.NVarChar, 255).Value = user.Centre;
-                    myCommand.Parameters.Add("@Designation", SqlDbType.NVarChar, 255).Value = user.Designation;
+                    myCommand.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = (object)user.Name ?? DBNull.Value;
+                    myCommand.Parameters.Add("@Centre", SqlDbType.NVarChar, 255).Value = (object)user.Centre ?? DBNull.Value;
+                    myCommand.Parameters.Add("@Designation", SqlDbType.NVarChar, 255).Value = (object)user.Designation ?? DBNull.Value;
                     // The six optional text fields are replaced with "" on the caller's own
                     // object, so the object changes as a side effect of saving. Name, Centre and
                     // Designation are passed as they stand.
@@ -919,7 +918,7 @@ namespace QuaviZo.sources
                 if (myConnection != null)
                     {
                     myConnection.Open();
-                    if (user.Name == "")
+                    if (string.IsNullOrEmpty(user.Name))
                         {
                         return;
                         }
@@ -934,9 +933,9 @@ namespace QuaviZo.sources
                     mstrSQL += "@horaire,";
                     mstrSQL += "@telephone);";
                     SqlCommand myCommand = new SqlCommand(mstrSQL);
-                    myCommand.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = user.Name;
-                    myCommand.Parameters.Add("@Centre", SqlDbType.NVarChar, 255).Value = user.Centre;
-                    myCommand.Parameters.Add("@Designation", SqlDbType.NVarChar, 255).Value = user.Designation;
+                    myCommand.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = (object)user.Name ?? DBNull.Value;
+                    myCommand.Parameters.Add("@Centre", SqlDbType.NVarChar, 255).Value = (object)user.Centre ?? DBNull.Value;
+                    myCommand.Parameters.Add("@Designation", SqlDbType.NVarChar, 255).Value = (object)user.Designation ?? DBNull.Value;
                     // The same null-to-empty substitution as in the update, also applied to the
                     // caller's object.
                     if (user.Centre1 == null) user.Centre1 = "";

@@ -411,16 +411,15 @@ namespace QuaviZo.sources
                 TELREVEX.AjouteDebug("capteurUpdateCE:" + sqlString);
 
                 SqlCommand myCommand = new SqlCommand(sqlString);
-                // With SqlClient, a parameter whose Value is null counts as not supplied and makes
-                // the command fail. These string fields must therefore be non-null, for example an
-                // empty string, for the update to run.
-                myCommand.Parameters.Add("@IEEE", System.Data.SqlDbType.NVarChar, 255).Value = user.IEEE;
-                myCommand.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 255).Value = user.name;
-                myCommand.Parameters.Add("@Param1", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param1;
-                myCommand.Parameters.Add("@Param2", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param2;
-                myCommand.Parameters.Add("@Param3", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param3;
-                myCommand.Parameters.Add("@Param4", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param4;
-                myCommand.Parameters.Add("@Param5", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param5;
+                // With SqlClient, a parameter whose Value is null counts as not supplied, so a null
+                // string field is passed as DBNull and stored as NULL.
+                myCommand.Parameters.Add("@IEEE", System.Data.SqlDbType.NVarChar, 255).Value = (object)user.IEEE ?? DBNull.Value;
+                myCommand.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 255).Value = (object)user.name ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param1", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param1 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param2", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param2 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param3", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param3 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param4", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param4 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param5", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param5 ?? DBNull.Value;
                 myCommand.Connection = myConnection;
                 myCommand.ExecuteNonQuery();
                 myCommand.Dispose();
@@ -543,13 +542,13 @@ namespace QuaviZo.sources
                 sqlString += "@Param5);";
                 TELREVEX.AjouteDebug("capteurAddSql:" + sqlString);
                 SqlCommand myCommand = new SqlCommand(sqlString);
-                myCommand.Parameters.Add("@IEEE", System.Data.SqlDbType.NVarChar, 255).Value = user.IEEE;
-                myCommand.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 255).Value = user.name;
-                myCommand.Parameters.Add("@Param1", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param1;
-                myCommand.Parameters.Add("@Param2", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param2;
-                myCommand.Parameters.Add("@Param3", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param3;
-                myCommand.Parameters.Add("@Param4", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param4;
-                myCommand.Parameters.Add("@Param5", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param5;
+                myCommand.Parameters.Add("@IEEE", System.Data.SqlDbType.NVarChar, 255).Value = (object)user.IEEE ?? DBNull.Value;
+                myCommand.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 255).Value = (object)user.name ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param1", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param1 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param2", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param2 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param3", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param3 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param4", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param4 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param5", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param5 ?? DBNull.Value;
                 myCommand.Connection = myConnection;
                 myCommand.ExecuteNonQuery();
                 // Reuses the same command on the same connection so that @@Identity refers to the
@@ -632,9 +631,8 @@ namespace QuaviZo.sources
                             sqlString += "capteurs.[Param1]=@param1";
                             sqlString = sqlString + " WHERE ((capteurs.compteur)=" + idCapteur.ToString() + ");";
                             myCommand = new SqlCommand(sqlString);
-                            // A null Param1 counts as an unsupplied parameter, so the update fails
-                            // and is only logged.
-                            myCommand.Parameters.Add("@param1", System.Data.SqlDbType.NVarChar, 4000).Value = Param1;
+                            // A null Param1 is stored as NULL.
+                            myCommand.Parameters.Add("@param1", System.Data.SqlDbType.NVarChar, 4000).Value = (object)Param1 ?? DBNull.Value;
                             myCommand.Connection = myConnection;
                             myCommand.ExecuteNonQuery();
                             myCommand.Dispose();
@@ -792,15 +790,15 @@ namespace QuaviZo.sources
                 // placeholder.
                 TELREVEX.AjouteDebug("IPX800UpdateSQL Param1:" + user.Param1);
                 SqlCommand myCommand = new SqlCommand(sqlString);
-                myCommand.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 255).Value = user.name;
+                myCommand.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 255).Value = (object)user.name ?? DBNull.Value;
                 // The update allows Description up to 4000 characters, but the insert declares it
                 // as 255.
-                myCommand.Parameters.Add("@Description", System.Data.SqlDbType.NVarChar, 4000).Value = user.description;
-                myCommand.Parameters.Add("@Param1", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param1;
-                myCommand.Parameters.Add("@Param2", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param2;
-                myCommand.Parameters.Add("@Param3", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param3;
-                myCommand.Parameters.Add("@Param4", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param4;
-                myCommand.Parameters.Add("@Param5", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param5;
+                myCommand.Parameters.Add("@Description", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.description ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param1", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param1 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param2", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param2 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param3", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param3 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param4", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param4 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param5", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param5 ?? DBNull.Value;
                 myCommand.Connection = myConnection;
                 myCommand.ExecuteNonQuery();
                 myCommand.Dispose();
@@ -913,13 +911,13 @@ namespace QuaviZo.sources
                 sqlString += "@Param5);";
                 TELREVEX.AjouteDebug("IPX800AddSql:" + sqlString);
                 SqlCommand myCommand = new SqlCommand(sqlString);
-                myCommand.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 255).Value = user.name;
-                myCommand.Parameters.Add("@description", System.Data.SqlDbType.NVarChar, 255).Value = user.description;
-                myCommand.Parameters.Add("@Param1", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param1;
-                myCommand.Parameters.Add("@Param2", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param2;
-                myCommand.Parameters.Add("@Param3", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param3;
-                myCommand.Parameters.Add("@Param4", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param4;
-                myCommand.Parameters.Add("@Param5", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param5;
+                myCommand.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 255).Value = (object)user.name ?? DBNull.Value;
+                myCommand.Parameters.Add("@description", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.description ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param1", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param1 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param2", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param2 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param3", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param3 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param4", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param4 ?? DBNull.Value;
+                myCommand.Parameters.Add("@Param5", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param5 ?? DBNull.Value;
                 myCommand.Connection = myConnection;
                 myCommand.ExecuteNonQuery();
                 // Must follow the INSERT on the same open connection for @@Identity to return this

@@ -78,12 +78,12 @@ namespace QuaviZo.sources
 					myCommand.Parameters.Add("@maDate2", System.Data.SqlDbType.DateTime).Value = myDate2;
 					myCommand.Parameters.Add("@maDate3", System.Data.SqlDbType.DateTime).Value = myDate3;
 					myCommand.Parameters.Add("@maDate4", System.Data.SqlDbType.DateTime).Value = myDate4;
-					myCommand.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 255).Value = user.name;
-					myCommand.Parameters.Add("@Param1", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param1;
-					myCommand.Parameters.Add("@Param2", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param2;
-					myCommand.Parameters.Add("@Param3", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param3;
-					myCommand.Parameters.Add("@Param4", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param4;
-					myCommand.Parameters.Add("@Param5", System.Data.SqlDbType.NVarChar, 4000).Value = user.Param5;
+					myCommand.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 255).Value = (object)user.name ?? DBNull.Value;
+					myCommand.Parameters.Add("@Param1", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param1 ?? DBNull.Value;
+					myCommand.Parameters.Add("@Param2", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param2 ?? DBNull.Value;
+					myCommand.Parameters.Add("@Param3", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param3 ?? DBNull.Value;
+					myCommand.Parameters.Add("@Param4", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param4 ?? DBNull.Value;
+					myCommand.Parameters.Add("@Param5", System.Data.SqlDbType.NVarChar, 4000).Value = (object)user.Param5 ?? DBNull.Value;
 
 					myCommand.Connection = myConnection;
 					myCommand.ExecuteNonQuery();

@@ -320,9 +320,9 @@ namespace QuaviZo.sources
             Command.Parameters.Add("@compteur3", SqlDbType.Int).Value = user.compteur3;
             Command.Parameters.Add("@compteur4", SqlDbType.Int).Value = user.compteur4;
             // NVarChar size 4000 is the largest non-max nvarchar parameter size. A null string
-            // here is passed as-is to the parameter.
-            Command.Parameters.Add("@Param1", SqlDbType.NVarChar, 4000).Value = user.Param1;
-            Command.Parameters.Add("@Param2", SqlDbType.NVarChar, 4000).Value = user.Param2;
+            // here is stored as NULL.
+            Command.Parameters.Add("@Param1", SqlDbType.NVarChar, 4000).Value = (object)user.Param1 ?? DBNull.Value;
+            Command.Parameters.Add("@Param2", SqlDbType.NVarChar, 4000).Value = (object)user.Param2 ?? DBNull.Value;
             Command.Connection = myConnection;
             Command.ExecuteNonQuery();
             // The same command object is reused on the same connection, so @@Identity reads the
@@ -541,10 +541,10 @@ namespace QuaviZo.sources
                     myCommand += " WHERE ((CCFUniteNotables.compteur)=@compteur);";
                     TELREVEX.AjouteDebug("FloorsUpdateSQL:" + myCommand + "");
                     SqlCommand Command = new SqlCommand(myCommand);
-                    Command.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = user.Name;
+                    Command.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = (object)user.Name ?? DBNull.Value;
                     Command.Parameters.Add("@dt", SqlDbType.DateTime).Value = user.dt;
-                    Command.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = user.unite;
-                    Command.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = user.Objet;
+                    Command.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = (object)user.unite ?? DBNull.Value;
+                    Command.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = (object)user.Objet ?? DBNull.Value;
                     Command.Parameters.Add("@Color", SqlDbType.Int).Value = user.Color;
                     Command.Parameters.Add("@styleText", SqlDbType.Int).Value = user.styleText;
                     // compteur is only used to find the row and is never itself updated.
@@ -657,10 +657,9 @@ namespace QuaviZo.sources
                 if (myConnection != null)
                 {
                     myConnection.Open();  // #GLOBALCONTROL
-                    // An empty Name skips the insert. The check runs after Open, and the finally
-                    // block still closes the connection. A null Name does not equal "" and is not
-                    // caught here.
-                    if (user.Name == "")
+                    // An empty or null Name skips the insert. The check runs after Open, and the
+                    // finally block still closes the connection.
+                    if (string.IsNullOrEmpty(user.Name))
                     {
                         return;
                     }
@@ -672,12 +671,12 @@ namespace QuaviZo.sources
                     myInsertCommand += "@unite,";
                     myInsertCommand += "@Objet);";
                     SqlCommand myInsertCmd = new SqlCommand(myInsertCommand);
-                    myInsertCmd.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = user.Name;
+                    myInsertCmd.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = (object)user.Name ?? DBNull.Value;
                     myInsertCmd.Parameters.Add("@Color", SqlDbType.Int).Value = user.Color;
                     myInsertCmd.Parameters.Add("@styleText", SqlDbType.Int).Value = user.styleText;
                     myInsertCmd.Parameters.Add("@dt", SqlDbType.DateTime).Value = user.dt;
-                    myInsertCmd.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = user.unite;
-                    myInsertCmd.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = user.Objet;
+                    myInsertCmd.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = (object)user.unite ?? DBNull.Value;
+                    myInsertCmd.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = (object)user.Objet ?? DBNull.Value;
                     myInsertCmd.Connection = myConnection;
                     myInsertCmd.ExecuteNonQuery();
                     myInsertCommand = "Select @@Identity";
@@ -816,10 +815,10 @@ namespace QuaviZo.sources
                     myCommand += " WHERE ((CCFUniteNotables2.compteur)=@compteur);";
                     TELREVEX.AjouteDebug("FloorsUpdateSQL:" + myCommand + "");
                     SqlCommand Command = new SqlCommand(myCommand);
-                    Command.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = user.Name;
+                    Command.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = (object)user.Name ?? DBNull.Value;
                     Command.Parameters.Add("@dt", SqlDbType.DateTime).Value = user.dt;
-                    Command.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = user.unite;
-                    Command.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = user.Objet;
+                    Command.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = (object)user.unite ?? DBNull.Value;
+                    Command.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = (object)user.Objet ?? DBNull.Value;
                     Command.Parameters.Add("@Color", SqlDbType.Int).Value = user.Color;
                     Command.Parameters.Add("@styleText", SqlDbType.Int).Value = user.styleText;
                     Command.Parameters.Add("@compteur", SqlDbType.Int).Value = user.compteur;
@@ -930,7 +929,7 @@ namespace QuaviZo.sources
                 if (myConnection != null)
                 {
                     myConnection.Open();  // #GLOBALCONTROL
-                    if (user.Name == "")
+                    if (string.IsNullOrEmpty(user.Name))
                     {
                         return;
                     }
@@ -942,12 +941,12 @@ namespace QuaviZo.sources
                     myInsertCommand += "@unite,";
                     myInsertCommand += "@Objet);";
                     SqlCommand myInsertCmd = new SqlCommand(myInsertCommand);
-                    myInsertCmd.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = user.Name;
+                    myInsertCmd.Parameters.Add("@Name", SqlDbType.NVarChar, 255).Value = (object)user.Name ?? DBNull.Value;
                     myInsertCmd.Parameters.Add("@Color", SqlDbType.Int).Value = user.Color;
                     myInsertCmd.Parameters.Add("@styleText", SqlDbType.Int).Value = user.styleText;
                     myInsertCmd.Parameters.Add("@dt", SqlDbType.DateTime).Value = user.dt;
-                    myInsertCmd.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = user.unite;
-                    myInsertCmd.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = user.Objet;
+                    myInsertCmd.Parameters.Add("@unite", SqlDbType.NVarChar, 512).Value = (object)user.unite ?? DBNull.Value;
+                    myInsertCmd.Parameters.Add("@Objet", SqlDbType.NVarChar, 4000).Value = (object)user.Objet ?? DBNull.Value;
                     myInsertCmd.Connection = myConnection;
                     myInsertCmd.ExecuteNonQuery();
                     myInsertCommand = "Select @@Identity";

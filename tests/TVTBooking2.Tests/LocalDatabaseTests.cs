@@ -81,7 +81,7 @@ namespace TVTBooking2.Tests
         {
             db.logsStatsInsertSQL(new logsStats { idUser = 4, dt = new DateTime(2024, 2, 1), compteur2 = 7, Param2 = "b" });
             db.logsStatsInsertSQL(new logsStats { idUser = 4, dt = new DateTime(2024, 1, 1), compteur1 = 3, Param1 = "a" });
-            db.logsStatsInsertSQL(new logsStats { idUser = 5, dt = new DateTime(2024, 1, 1) });
+            db.logsStatsInsertSQL(new logsStats { idUser = 5, dt = new DateTime(2024, 1, 1), Param1 = null });
             List<logsStats> list = db.getlogsStatsSQL(4, 0);
             Assert.Equal(new[] { 3, 0 }, list.Select(s => s.compteur1));
             Assert.Equal(new DateTime(2024, 2, 1), list[1].dt);
@@ -99,13 +99,15 @@ namespace TVTBooking2.Tests
         public void CcfListsAreAddedUpdatedFilteredAndDeleted()
         {
             CCFUniteNotable old = new CCFUniteNotable { Name = "old", dt = DateTime.Now.AddDays(-10), unite = "u", Objet = "o", Color = 3 };
-            CCFUniteNotable recent = new CCFUniteNotable { Name = "recent", dt = DateTime.Now };
+            CCFUniteNotable recent = new CCFUniteNotable { Name = "recent", dt = DateTime.Now, unite = null };
             db.CCFUniteNotableAddSQL(old);
             db.CCFUniteNotableAddSQL(recent);
             db.CCFUniteNotableAddSQL(new CCFUniteNotable { Name = "" });
+            db.CCFUniteNotableAddSQL(new CCFUniteNotable { Name = null });
             Assert.Equal(new[] { "recent", "old" }, db.getCCFUniteNotablesSQL(0, 0).Select(u => u.Name));
             Assert.Equal(new[] { "recent" }, db.getCCFUniteNotablesSQL(0, 2).Select(u => u.Name));
             old.Objet = "changed";
+            old.unite = null;
             db.CCFUniteNotableUpdateSQL(old);
             CCFUniteNotable read = db.getCCFUniteNotablesSQL(old.compteur, 0).Single();
             Assert.Equal("changed", read.Objet);
@@ -236,7 +238,7 @@ namespace TVTBooking2.Tests
         [Fact]
         public void ScheduledJobWithoutDatesGetsTheDefaultRange()
         {
-            ScheduledJobs job = new ScheduledJobs { name = "nightly", type = 2 };
+            ScheduledJobs job = new ScheduledJobs { name = "nightly", type = 2, Param1 = null };
             db.ScheduledJobsAddSQL(job, 7);
             Assert.True(job.compteur > 0, db.error);
             Assert.Equal(new DateTime(2040, 1, 1), Convert.ToDateTime(Scalar("SELECT endDate FROM scheduledJobs")));
