@@ -206,8 +206,8 @@ namespace QuaviZo.booking
                         appointment.SetExtendedProperty(_extendedPropEventId, rev.Param1);
                     }
                     AjouteDebug("attachmentP1a");
-                    // A failure while building the recurrence is only logged. The appointment is
-                    // still saved, with whatever recurrence had been set before the failure.
+                    // A failure while building the recurrence is logged and nothing is saved, so the
+                    // caller gets "" rather than a booking without its recurrence.
                     try
                     {
                         if (rev.myRecurBooking != null)
@@ -244,8 +244,7 @@ namespace QuaviZo.booking
                                     List<DayOfTheWeek> dow1 = new List<DayOfTheWeek>();
                                     // Bit n of weeklyDays picks a day, from bit 0 for Sunday to
                                     // bit 6 for Saturday. A value of 34 (bits 1 and 5) gives
-                                    // Monday and Friday. A value of 0 passes no days to the
-                                    // pattern.
+                                    // Monday and Friday. A value of 0 takes the start's day.
                                     if (rev.myRecurBooking.weeklyDays != 0)
                                     {
                                         bool val;
@@ -289,7 +288,7 @@ namespace QuaviZo.booking
                                         appointment.Recurrence = new Recurrence.WeeklyPattern(dtr, rev.myRecurBooking.weeklyEvery, dow1.ToArray());
                                     }
                                     else
-                                        appointment.Recurrence = new Recurrence.WeeklyPattern(dtr, rev.myRecurBooking.weeklyEvery, null);
+                                        appointment.Recurrence = new Recurrence.WeeklyPattern(dtr, rev.myRecurBooking.weeklyEvery, (DayOfTheWeek)dtr.DayOfWeek);
                                     break;
 
                                 case 2:
@@ -413,6 +412,7 @@ namespace QuaviZo.booking
                     {
                         AjouteDebug("getAppointmentsForRoom recurrence Exceptionap: " + ex.Message);
                         debugMess += "getAppointmentsForRoom recurrence Exception: " + ex.Message + "\r\n";
+                        return "";
                     }
                     bool conflitDetected = false;
                     AjouteDebug("attachmentP1b fid avant");

@@ -552,8 +552,9 @@ namespace QuaviZo.booking
                             for (int i = 0; i < atc.Count && i < 3; i++)
                             {
                                 FileAttachment fileAttachment = atc[i] as FileAttachment;
-                                bool doitA = true;
-                                if (specialLogo)
+                                // An attached item, such as a forwarded mail, is not a file and is skipped.
+                                bool doitA = fileAttachment != null;
+                                if (specialLogo && doitA)
                                 {
                                     doitA = false;
                                     string nA = fileAttachment.Name;

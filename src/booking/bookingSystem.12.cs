@@ -302,7 +302,8 @@ namespace QuaviZo.booking
 
                         str = tvtb.SerializeObjectToString(tvtb);
                     }
-
+                    service.Dispose();
+                    service1.Dispose();
 
                 }
                 catch (Exception e2)

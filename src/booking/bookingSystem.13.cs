@@ -859,14 +859,14 @@ namespace QuaviZo.booking
                 });
 
 
-                // The watch is registered only once per folder, then the state is set to 1. This
-                // keeps each pass from adding another channel.
+                // The watch is registered only once per folder, then the state is set to 1 once it
+                // succeeded. This keeps each pass from adding another channel.
                 if (g.googleWatchEvent == 0)
                 {
                     AjouteDebugGoogleSync("google subscribe for " + g.name);
 
-                    SubscribeDrive(service, g.directoryId);
-                    g.googleWatchEvent = 1;
+                    if (SubscribeDrive(service, g.directoryId))
+                        g.googleWatchEvent = 1;
                 }
 
                 // The query selects only direct children of the folder and excludes subfolders, so
@@ -902,9 +902,9 @@ namespace QuaviZo.booking
 
         /// <summary>
         /// Registers a Drive push channel on the folder, using a fresh random channel id. Failures
-        /// are only logged.
+        /// are logged and answered false, so the folder is subscribed again on the next pass.
         /// </summary>
-        private void SubscribeDrive(DriveService service, string directoryId)
+        private bool SubscribeDrive(DriveService service, string directoryId)
         {
 
             Dictionary<string, string> payload = new Dictionary<string, string>();
@@ -935,10 +935,12 @@ namespace QuaviZo.booking
                 try
             {
                 var result = service.Files.Watch(channelbody, directoryId).Execute();
+                return true;
             }
             catch (Exception ex)
             {
                 AjouteDebugGoogleSync("google subscribe Exception: " + ex.Message);
+                return false;
             }
 
         }
@@ -955,6 +957,7 @@ namespace QuaviZo.booking
         /// </summary>
         public void chercheEvenementsRoomGRR(TVTBookingElt Be, Batiment bat, Room r, bool force, int mode)
         {
+            System.Data.Odbc.OdbcConnection cnn1 = null;
             try
             {
                 // A null url is not caught here. It fails when the connection opens and ends up in
@@ -984,7 +987,7 @@ namespace QuaviZo.booking
 
                 string connectionString = Be.url;   
 
-                System.Data.Odbc.OdbcConnection cnn1 = new System.Data.Odbc.OdbcConnection(connectionString);
+                cnn1 = new System.Data.Odbc.OdbcConnection(connectionString);
                 if (!(cnn1.State == System.Data.ConnectionState.Open))
                 {
                     cnn1.Open();
@@ -1187,7 +1190,7 @@ namespace QuaviZo.booking
 
 
                 // This runs only after the reader and connection are closed. When an error is
-                // thrown earlier, the connection is not closed.
+                // thrown earlier, the finally below closes the connection.
                 gereSaveEvents(Be, r, t,t1, force, mode);
 
 
@@ -1198,6 +1201,10 @@ namespace QuaviZo.booking
             {
                 AjouteDebug("Database error=" + ex.Message);
               }
+            finally
+            {
+                if (cnn1 != null) cnn1.Dispose();
+            }
         }
 
 

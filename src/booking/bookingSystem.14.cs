@@ -1011,10 +1011,10 @@ namespace QuaviZo.booking
                         else
                         {
                             AjouteDebug("everyWhere session started with EVWCompanyID= " + id1.ToString() + " and myNumID=" + id.ToString());
-                            tvt.genericMethod(com, val1, val2, s1, s2);
-                            // If genericMethod throws, this call is skipped and the method returns
-                            // false.
-                            tvt.StopSession1(id);
+                            // If genericMethod throws, the session is still stopped and the method
+                            // returns false.
+                            try { tvt.genericMethod(com, val1, val2, s1, s2); }
+                            finally { tvt.StopSession1(id); }
                             return true;
                         }
                     }

@@ -576,15 +576,26 @@ namespace QuaviZo.booking
                 string dir1 = myTVTHelper.TVT.BraraLinLocalDirectory + "\\prive\\dotnet\\TVTBooking\\Cleode\\files";
                 foreach (string s in System.IO.Directory.GetFiles(dir1, "F_*.txt"))
                 {
-                    // The file is queued for deletion only after it has been read. If reading
-                    // throws, the outer catch ends the scan and the queued files are not deleted.
-                    System.IO.StreamReader file =
-                           new System.IO.StreamReader(s);
-                    string text = file.ReadToEnd();
-                    file.Close();
-                    file.Dispose();
-                    fToBeDeleteds.Add(s);
-                    traiteCleodeFile(text);
+                    // The file is queued for deletion only after it has been read. Each file has
+                    // its own catch, so one bad file does not stop the scan or the deletions.
+                    try
+                    {
+                        System.IO.StreamReader file =
+                               new System.IO.StreamReader(s);
+                        string text;
+                        try { text = file.ReadToEnd(); }
+                        finally
+                        {
+                            file.Close();
+                            file.Dispose();
+                        }
+                        fToBeDeleteds.Add(s);
+                        traiteCleodeFile(text);
+                    }
+                    catch (Exception e)
+                    {
+                        AjouteDebug("traiteCleodeFiles Exception: " + e.Message);
+                    }
                 }
                 if (fToBeDeleteds.Count > 0)
                 {
@@ -619,9 +630,13 @@ namespace QuaviZo.booking
                     {
                         System.IO.FileInfo fi = new System.IO.FileInfo(s);
                         System.IO.StreamReader file = new System.IO.StreamReader(s);
-                        string text = file.ReadToEnd();
-                        file.Close();
-                        file.Dispose();
+                        string text;
+                        try { text = file.ReadToEnd(); }
+                        finally
+                        {
+                            file.Close();
+                            file.Dispose();
+                        }
                         fToBeDeleteds.Add(s);
                         nsDataExchange ipxe = new nsDataExchange();
                         ipxe = (nsDataExchange)myTVTHelper.DeserializeObjectString(text, ipxe);

@@ -140,12 +140,11 @@ namespace QuaviZo.booking
     	if (attachment!=null)
     	  if (attachment!="")
     {
-        // Several attachment paths are separated by ';'. Each piece is passed as it stands, so an
-        // empty piece from a trailing or doubled ';' reaches AddFileAttachment and throws, and
-        // that exception skips the send.
+        // Several attachment paths are separated by ';'. Empty pieces from a trailing or doubled
+        // ';' are dropped.
         if (attachment.Contains(';'))
         {
-            List<string> atms = attachment.Split(new Char[] { ';' }).ToList();
+            List<string> atms = attachment.Split(new Char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             for (int i=0; i<atms.Count; i++)
             {
                 mail.Attachments.AddFileAttachment(atms[i]);
@@ -167,6 +166,7 @@ namespace QuaviZo.booking
     }
 
             AjouteDebug("mySendMailEWS mail sent to " + emails + ". Subject=" + subject);
+            return true;
         }
             
     } catch (Exception ee)
@@ -174,8 +174,7 @@ namespace QuaviZo.booking
                 AjouteDebug("mySendMailEWS error: " + ee.Message);
             }
 
-            // The result is false on every path, including after a successful Send, so callers
-            // cannot use it to tell success from failure; errors show only in the debug log.
+            // The result is true only after a successful Send; errors show in the debug log.
             return false;
 }
     
@@ -393,13 +392,15 @@ namespace QuaviZo.booking
                     if (Be.rlu != null)
       	  if (Be.rlu.Count > 0)
       {
-            // Each room list is expanded once per booking element. done is set before ExpandGroup,
-            // so a failed expansion is not retried and its rooms list stays empty.
+            // Each room list is expanded once per booking element. A failed expansion clears done
+            // again, so it is retried on the next pass, and the room's calendar is still read.
             for (int i=0; i<Be.rlu.Count; i++)
       	    if (!Be.rlu[i].done)
             {
               Be.rlu[i].done = true;
             	Be.rlu[i].rooms=new List<string>();
+              try
+              {
             Microsoft.Exchange.WebServices.Data.ExpandGroupResults res=r.myService.ExpandGroup(Be.rlu[i].rl);  
           	  if (res != null)
           	    if (res.Members != null)
@@ -408,6 +409,12 @@ namespace QuaviZo.booking
           {
           	  Be.rlu[i].rooms.Add(address.Address);
           }
+              }
+              catch (Exception exRl)
+              {
+                Be.rlu[i].done = false;
+                AjouteDebug("ExpandGroup exception for " + Be.rlu[i].rl + ":" + exRl.Message);
+              }
           }
           }
       }
@@ -458,6 +465,7 @@ namespace QuaviZo.booking
               debugMess+="Calendar[" + i + "]=" + folderPaths[i] + "\r\n";
 
         	        FolderId CalendarID = null;
+        	        bPublicFolder = false;
         	        // "ID:" takes the rest as an EWS unique id through the implicit string
         	        // conversion, so CalendarID cannot be null here and the null check never
         	        // fires.
@@ -474,8 +482,7 @@ namespace QuaviZo.booking
       	if (folderPaths[i].StartsWith("mail:"))
       	{
                   debugMess+="take from mail address:" + folderPaths[i].Substring(5) + "\r\n";
-      	        // bPublicFolder is never reset inside the loop, so once one folder sets it, every
-      	        // later folder in the list is also handled as public.
+      	        // bPublicFolder is reset for each folder of the list.
       	        bPublicFolder=true;
       	      try
       	      {

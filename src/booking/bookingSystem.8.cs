@@ -1059,10 +1059,11 @@ namespace QuaviZo.booking
                             for (int attind = 0; attind < allAtt.Count && attind < 3; attind++)
                             {
                                 FileAttachment fileAttachment = allAtt[attind] as FileAttachment;
-                                bool isOK = true;
+                                // An attached item, such as a forwarded mail, is not a file and is skipped.
+                                bool isOK = fileAttachment != null;
                                 // When logo_<idBElt>.txt exists, only attachments whose name
                                 // starts with "logo", in any case, are kept.
-                                if (isLogo)
+                                if (isLogo && isOK)
                                 {
                                     isOK = false;
                                     String attName = fileAttachment.Name;
@@ -1260,18 +1261,18 @@ namespace QuaviZo.booking
                 bool doadd = true;
 
                 // With parfs set, only events whose name starts with "0001" or "001" are kept, and
-                // that text is removed from the name.
+                // that leading text is removed from the name.
                 if (r.parfs)
                 {
                     doadd = false;
                     if (oneRes.name.StartsWith("0001"))
                     {
-                        oneRes.name = oneRes.name.Replace("0001", "");
+                        oneRes.name = oneRes.name.Substring(4);
                         doadd = true;
                     }
                     if (oneRes.name.StartsWith("001"))
                     {
-                        oneRes.name = oneRes.name.Replace("001", "");
+                        oneRes.name = oneRes.name.Substring(3);
                         doadd = true;
                     }
                 }

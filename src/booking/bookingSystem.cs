@@ -455,6 +455,7 @@ namespace QuaviZo.booking
 
                     gpr.var1 = (int)CommandErrorList.Internal_Error;
                     gpr.command1 = "cannot get datas for room id=" + id.ToString() + " name=" + r.name+ " exception="+er.Message;
+                    r.closeConnection();
                   }
 
                   try
