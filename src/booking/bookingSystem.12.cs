@@ -723,12 +723,12 @@ new SavedDataStore(storedResponse), null
 
         /// <summary>
         /// Zips the booking folder, then overwrites bfiles.txt with the current tick count. The
-        /// stamp therefore changes only after the archive step has returned.
+        /// stamp therefore changes only after the archive step has run without an error.
         /// </summary>
         public void zipFiles()
         {
-            compresseZip(myTVTHelper.TVT.BraraLinDir + "\\misc\\booking.zip",
-                        myTVTHelper.TVT.BraraLinDir + "\\misc\\booking"); ;
+            if (!compresseZip(myTVTHelper.TVT.BraraLinDir + "\\misc\\booking.zip",
+                        myTVTHelper.TVT.BraraLinDir + "\\misc\\booking")) return;
 
 
 
@@ -743,7 +743,7 @@ new SavedDataStore(storedResponse), null
 
 
 
-        public void compresseZip(string filename, string sourceDir)
+        public bool compresseZip(string filename, string sourceDir)
         {
 
             try
@@ -798,10 +798,12 @@ new SavedDataStore(storedResponse), null
                     x = null;
                 }
                 AjouteDebug("compresseZip end");
+                return true;
             }
             catch (Exception e1)
             {
                 if (e1.Message != null) AjouteDebug("compresseZip for " + filename + " error=" + e1.Message);
+                return false;
             }
         }
 
