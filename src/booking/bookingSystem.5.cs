@@ -576,19 +576,14 @@ namespace QuaviZo.booking
                 string dir1 = myTVTHelper.TVT.BraraLinLocalDirectory + "\\prive\\dotnet\\TVTBooking\\Cleode\\files";
                 foreach (string s in System.IO.Directory.GetFiles(dir1, "F_*.txt"))
                 {
-                    // The file is queued for deletion only after it has been read. Each file has
-                    // its own catch, so one bad file does not stop the scan or the deletions.
+                    // The file is queued for deletion only after it has been read, and its reader
+                    // is closed either way. Each file has its own catch, so one bad file does not
+                    // stop the scan or the deletions.
                     try
                     {
-                        System.IO.StreamReader file =
-                               new System.IO.StreamReader(s);
                         string text;
-                        try { text = file.ReadToEnd(); }
-                        finally
-                        {
-                            file.Close();
-                            file.Dispose();
-                        }
+                        using (System.IO.StreamReader file = new System.IO.StreamReader(s))
+                            text = file.ReadToEnd();
                         fToBeDeleteds.Add(s);
                         traiteCleodeFile(text);
                     }
@@ -629,14 +624,9 @@ namespace QuaviZo.booking
                     try
                     {
                         System.IO.FileInfo fi = new System.IO.FileInfo(s);
-                        System.IO.StreamReader file = new System.IO.StreamReader(s);
                         string text;
-                        try { text = file.ReadToEnd(); }
-                        finally
-                        {
-                            file.Close();
-                            file.Dispose();
-                        }
+                        using (System.IO.StreamReader file = new System.IO.StreamReader(s))
+                            text = file.ReadToEnd();
                         fToBeDeleteds.Add(s);
                         nsDataExchange ipxe = new nsDataExchange();
                         ipxe = (nsDataExchange)myTVTHelper.DeserializeObjectString(text, ipxe);

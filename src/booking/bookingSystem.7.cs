@@ -52,7 +52,6 @@ namespace QuaviZo.booking
                 // The other settings are read whether or not a group resolved, so a room without
                 // groups still gets a bp for its duration, window and processing flags.
                 if (r.bp == null) r.bp = new roomBookinPolicy();
-                if (r.bp != null)
                 {
                     object objBooking2;
                     object objBooking3;
