@@ -91,7 +91,7 @@ namespace TVTBooking2.Tests
             Assert.Equal("Review", created.title);
             Assert.Equal("reserved by Grace", created.description);
             Assert.True(StandIns.WaitFor(() => File("2.xml").TVTRoomEvents.Count == 1));
-            Assert.True(System.IO.File.Exists(Path.Combine(dataDir, "wsNew", "jobs", "job_2.txt")));
+            Assert.True(StandIns.WaitFor(() => System.IO.File.Exists(Path.Combine(dataDir, "wsNew", "jobs", "job_2.txt"))));
 
             string id = created.compteur.ToString();
             Run(Job(2, "Turing", 2, id, "15"));

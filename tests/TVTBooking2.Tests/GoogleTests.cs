@@ -152,7 +152,7 @@ namespace TVTBooking2.Tests
             Assert.True(StandIns.WaitFor(() => orchard.googleWatchEventDate == expiry));
             Assert.True(StandIns.WaitFor(() => service.googleSynchroTaskDirectoryIDs.Contains("folder1")
                 || (service.googleSynchroTaskDirectoryID2s != null && service.googleSynchroTaskDirectoryID2s.Contains("folder1"))));
-            Assert.Contains(argument.get(service.myTVTHelper.TVT.tvtEVW.findRoom(1, orchard.id).Param1, 4), new[] { expiry.ToString("yyyy-MM-dd HH:mm:ss") });
+            Assert.True(StandIns.WaitFor(() => argument.get(service.myTVTHelper.TVT.tvtEVW.findRoom(1, orchard.id).Param1, 4) == expiry.ToString("yyyy-MM-dd HH:mm:ss")));
         }
 
         [Fact]
@@ -180,9 +180,9 @@ namespace TVTBooking2.Tests
             File.WriteAllText(sync, "<TELREVEXAwesomiumParams><var1>" + root.compteur + "</var1><command1>Lobby</command1><command2>1//example-refresh-token</command2><command3>folder1</command3></TELREVEXAwesomiumParams>");
             service.googleSynchroTaskMustUpdate = 1;
             string copy = Path.Combine(dataDir, "videos", "lobby", "clip.mp4");
-            Assert.True(StandIns.WaitFor(() => File.Exists(copy), 30));
+            // the copy takes the Drive date once it is written
+            Assert.True(StandIns.WaitFor(() => File.Exists(copy) && new FileInfo(copy).LastWriteTime == modified, 30));
             Assert.Equal("video", File.ReadAllText(copy));
-            Assert.Equal(modified, new FileInfo(copy).LastWriteTime);
             Assert.Contains(service.myTVTHelper.TVT.tvtEVW.getMediaItemFromLevelSQL(1, root.compteur, null, "", false, ""), m => m.name == "clip.mp4");
             Assert.True(StandIns.WaitFor(() => service.myTVTHelper.TVT.tvtEVW.getMediaItemFromLevelSQL(1, root.compteur, null, "", false, "")
                 .Any(m => m.title == "Plan été.pdf" && m.name == "ID" + m.compteur + ".pdf")));
